@@ -1,0 +1,9 @@
+using TellaRel.UserDialogSystem;
+
+namespace TellaRel.Login
+{
+	/// <summary>
+	/// Lets the dialog manager find the dialog for this result type.
+	/// </summary>
+	public class AuthenticationChoicesSubscriberDialogProvider : UserDialogProvider<AuthenticationChoicesSubscriberDialogResult> { }
+}

@@ -1,0 +1,33 @@
+// Stand-in for the engine's UnityEngine.AsyncOperation: a load that completes on a later frame.
+using System;
+
+namespace UnityEngine
+{
+    public class AsyncOperation
+    {
+        private Action<AsyncOperation> onCompleted;
+
+        public bool isDone { get; private set; }
+
+        public float progress => isDone ? 1f : 0f;
+
+        public bool allowSceneActivation { get; set; } = true;
+
+        public event Action<AsyncOperation> completed
+        {
+            add
+            {
+                if (isDone) value(this);
+                else onCompleted += value;
+            }
+            remove => onCompleted -= value;
+        }
+
+        internal void Complete()
+        {
+            if (isDone) return;
+            isDone = true;
+            onCompleted?.Invoke(this);
+        }
+    }
+}

@@ -1,0 +1,104 @@
+// Stand-in for the engine's main thread: work posted to it (UniTask continuations, work sent
+// back from other threads) runs when a frame is pumped. The frame loop drives RunFrame.
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace UnityEngine
+{
+    public static class EngineLoop
+    {
+        private sealed class MainContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) => EngineLoop.Post(() => d(state));
+
+            public override void Send(SendOrPostCallback d, object state) => d(state);
+
+            public override SynchronizationContext CreateCopy() => this;
+        }
+
+        private static readonly object gate = new object();
+        private static List<Action> posted = new List<Action>();
+        private static List<Action> nextFrame = new List<Action>();
+        private static readonly AutoResetEvent wake = new AutoResetEvent(false);
+
+        public static readonly SynchronizationContext Context = new MainContext();
+
+        /// <summary>Frames run so far.</summary>
+        public static int FrameCount { get; private set; }
+
+        /// <summary>Runs the action on the main thread, in this frame's drain or the next one.</summary>
+        public static void Post(Action action)
+        {
+            lock (gate) posted.Add(action);
+            wake.Set();
+        }
+
+        /// <summary>Runs the action at the start of the next frame.</summary>
+        public static void NextFrame(Action action)
+        {
+            lock (gate) nextFrame.Add(action);
+        }
+
+        /// <summary>Called by the frame loop at each frame, between its own steps.</summary>
+        public static event Action Update;
+
+        /// <summary>One frame: the actions waiting for it, the frame's updates, then posted work.</summary>
+        public static void RunFrame()
+        {
+            SynchronizationContext.SetSynchronizationContext(Context);
+            FrameCount++;
+            List<Action> due;
+            lock (gate)
+            {
+                due = nextFrame;
+                nextFrame = new List<Action>();
+            }
+            foreach (var action in due) Run(action);
+            Update?.Invoke();
+            Drain();
+        }
+
+        /// <summary>Runs the posted work until none is left.</summary>
+        public static void Drain()
+        {
+            SynchronizationContext.SetSynchronizationContext(Context);
+            while (true)
+            {
+                List<Action> work;
+                lock (gate)
+                {
+                    if (posted.Count == 0) return;
+                    work = posted;
+                    posted = new List<Action>();
+                }
+                foreach (var action in work) Run(action);
+            }
+        }
+
+        /// <summary>Pumps frames until the condition holds or the time runs out; true if it held.</summary>
+        public static bool RunUntil(Func<bool> condition, double seconds = 10)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end) return false;
+                RunFrame();
+                wake.WaitOne(5);
+            }
+            return true;
+        }
+
+        private static void Run(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+    }
+}

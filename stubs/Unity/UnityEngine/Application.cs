@@ -1,8 +1,54 @@
-// Stand-in for the engine's UnityEngine.Application: the device's state, set by the host.
+// Stand-in for the engine's UnityEngine.Application: the device's state, set by the host (the
+// stand-in device): platform, data folder, launch URL, network, deep links, focus and quitting.
 using System;
+using System.IO;
 
 namespace UnityEngine
 {
+    public enum RuntimePlatform
+    {
+        OSXEditor = 0,
+        OSXPlayer = 1,
+        WindowsPlayer = 2,
+        WindowsEditor = 7,
+        IPhonePlayer = 8,
+        Android = 11,
+        LinuxPlayer = 13,
+        LinuxEditor = 16,
+        WebGLPlayer = 17
+    }
+
+    public enum NetworkReachability
+    {
+        NotReachable,
+        ReachableViaCarrierDataNetwork,
+        ReachableViaLocalAreaNetwork
+    }
+
+    public enum SystemLanguage
+    {
+        Afrikaans = 0,
+        Arabic = 1,
+        Chinese = 6,
+        Danish = 8,
+        Dutch = 9,
+        English = 10,
+        Finnish = 13,
+        French = 14,
+        German = 15,
+        Italian = 21,
+        Japanese = 22,
+        Korean = 23,
+        Norwegian = 25,
+        Portuguese = 28,
+        Russian = 30,
+        Spanish = 34,
+        Swedish = 35,
+        ChineseSimplified = 40,
+        ChineseTraditional = 41,
+        Unknown = 42
+    }
+
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -10,13 +56,82 @@ namespace UnityEngine
         public static event LogCallback logMessageReceived;
 
         /// <summary>Where debug output goes; standard error unless the host sets another.</summary>
-        public static System.IO.TextWriter DebugOutput = Console.Error;
+        public static TextWriter DebugOutput = Console.Error;
+
+        /// <summary>The device's screen: what OpenURL and the text player print.</summary>
+        public static TextWriter ScreenOutput = Console.Out;
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             lock (DebugOutput)
                 DebugOutput.WriteLine(type + ": " + condition);
             logMessageReceived?.Invoke(condition, stackTrace, type);
+        }
+
+        public static RuntimePlatform platform { get; set; } = RuntimePlatform.Android;
+        public static bool isEditor => platform == RuntimePlatform.OSXEditor || platform == RuntimePlatform.WindowsEditor || platform == RuntimePlatform.LinuxEditor;
+        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
+        public static bool isPlaying => true;
+        public static bool isFocused { get; private set; } = true;
+        public static bool runInBackground { get; set; }
+        public static int targetFrameRate { get; set; } = -1;
+
+        /// <summary>The URL the app was launched with; "" when none.</summary>
+        public static string absoluteURL { get; set; } = string.Empty;
+        public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
+        public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "tellarel-data");
+        public static string temporaryCachePath => Path.Combine(persistentDataPath, "cache");
+        public static string dataPath => AppContext.BaseDirectory;
+        public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
+        public static string version { get; set; } = "1.0.0";
+        public static string identifier { get; set; } = "com.tellarel.app";
+        public static string productName { get; set; } = "TellaRel";
+        public static string companyName { get; set; } = "TellaRel";
+        public static string unityVersion => "2021.3.0f1";
+        public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
+
+        public static event Action<string> deepLinkActivated;
+        public static event Action quitting;
+        public static event Action<bool> focusChanged;
+
+        /// <summary>The device opens the URL: printed on its screen; the host's browser may follow it.</summary>
+        public static void OpenURL(string url)
+        {
+            lock (ScreenOutput)
+                ScreenOutput.WriteLine("OpenURL: " + url);
+            URLOpened?.Invoke(url);
+        }
+
+        /// <summary>The stand-in device's browser, which may answer an opened URL.</summary>
+        public static event Action<string> URLOpened;
+
+        /// <summary>The device hands the app a deep link.</summary>
+        public static void ActivateDeepLink(string url)
+        {
+            absoluteURL = url;
+            deepLinkActivated?.Invoke(url);
+        }
+
+        /// <summary>The device pauses or resumes the app.</summary>
+        public static void SetPaused(bool paused)
+        {
+            isFocused = !paused;
+            Runtime.Broadcast("OnApplicationFocus", !paused);
+            focusChanged?.Invoke(!paused);
+            Runtime.Broadcast("OnApplicationPause", paused);
+            Paused?.Invoke(paused);
+        }
+
+        internal static event Action<bool> Paused;
+
+        public static bool IsQuitting { get; private set; }
+
+        public static void Quit()
+        {
+            if (IsQuitting) return;
+            IsQuitting = true;
+            Runtime.Broadcast("OnApplicationQuit");
+            quitting?.Invoke();
         }
     }
 }

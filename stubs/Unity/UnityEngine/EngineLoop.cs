@@ -1,5 +1,5 @@
 // Stand-in for the engine's main thread: work posted to it (UniTask continuations, work sent
-// back from other threads) runs when a frame is pumped. The frame loop drives RunFrame.
+// back from other threads) runs when a frame is pumped; each frame also runs the scripts' messages.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -48,6 +48,7 @@ namespace UnityEngine
         {
             SynchronizationContext.SetSynchronizationContext(Context);
             FrameCount++;
+            Time.BeginFrame();
             List<Action> due;
             lock (gate)
             {
@@ -55,7 +56,9 @@ namespace UnityEngine
                 nextFrame = new List<Action>();
             }
             foreach (var action in due) Run(action);
+            Runtime.Frame();
             Update?.Invoke();
+            Runtime.LateFrame();
             Drain();
         }
 

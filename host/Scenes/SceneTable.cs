@@ -1,0 +1,16 @@
+using UnityEngine.SceneManagement;
+
+namespace TellaRel.Host
+{
+    /// <summary>
+    /// The scenes the code loads, each built by a short builder in place of its scene file.
+    /// </summary>
+    public static partial class SceneTable
+    {
+        public static void Register()
+        {
+            SceneManager.Register("TestScene", NumberSentenceScenes.TestScene);
+            SceneManager.Register("StoreExample", NumberSentenceScenes.StoreExample);
+        }
+    }
+}

@@ -1,0 +1,483 @@
+// Stand-ins for the engine's UnityEngine.UI and EventSystems controls: they keep their state and
+// raise their events; nothing is drawn. The text player reads and drives them.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class Graphic : UIBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+    }
+
+    public class MaskableGraphic : Graphic
+    {
+    }
+
+    public class Text : MaskableGraphic
+    {
+        public string text { get; set; } = string.Empty;
+        public int fontSize { get; set; } = 14;
+        public bool resizeTextForBestFit { get; set; }
+        public Font font { get; set; }
+    }
+
+    public class Font : Object
+    {
+    }
+
+    public enum FillMethod
+    {
+        Horizontal,
+        Vertical,
+        Radial90,
+        Radial180,
+        Radial360
+    }
+
+    public class Image : MaskableGraphic
+    {
+        public Sprite sprite { get; set; }
+        public float fillAmount { get; set; } = 1f;
+        public bool preserveAspect { get; set; }
+        public FillMethod fillMethod { get; set; }
+    }
+
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+    }
+
+    public class Selectable : UIBehaviour
+    {
+        public bool interactable { get; set; } = true;
+        public Graphic targetGraphic { get; set; }
+
+        public virtual void Select() => EventSystem.current.selected = gameObject;
+
+        public bool IsInteractable() => interactable && enabled;
+    }
+
+    public class Button : Selectable, IPointerClickHandler
+    {
+        [Serializable]
+        public class ButtonClickedEvent : UnityEvent
+        {
+        }
+
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (isActiveAndEnabled && IsInteractable()) onClick.Invoke();
+        }
+    }
+
+    public class Toggle : Selectable, IPointerClickHandler
+    {
+        [Serializable]
+        public class ToggleEvent : UnityEvent<bool>
+        {
+        }
+
+        private bool on;
+        private ToggleGroup toggleGroup;
+
+        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+
+        public ToggleGroup group
+        {
+            get => toggleGroup;
+            set
+            {
+                toggleGroup?.toggles.Remove(this);
+                toggleGroup = value;
+                toggleGroup?.toggles.Add(this);
+            }
+        }
+
+        public bool isOn
+        {
+            get => on;
+            set => Set(value, true);
+        }
+
+        public void SetIsOnWithoutNotify(bool value) => Set(value, false);
+
+        private void Set(bool value, bool notify)
+        {
+            if (on == value) return;
+            if (!value && toggleGroup != null && !toggleGroup.allowSwitchOff && toggleGroup.toggles.All(t => t == this || !t.isOn)) return;
+            on = value;
+            if (value && toggleGroup != null)
+                foreach (var other in toggleGroup.toggles.Where(t => t != this && t.isOn).ToList())
+                    other.isOn = false;
+            if (notify) onValueChanged.Invoke(on);
+        }
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (isActiveAndEnabled && IsInteractable()) isOn = !isOn;
+        }
+    }
+
+    public class ToggleGroup : UIBehaviour
+    {
+        internal readonly List<Toggle> toggles = new List<Toggle>();
+
+        public bool allowSwitchOff { get; set; }
+
+        public bool AnyTogglesOn() => toggles.Any(t => t.isOn);
+
+        public IEnumerable<Toggle> ActiveToggles() => toggles.Where(t => t.isOn);
+
+        public void SetAllTogglesOff(bool sendCallback = true)
+        {
+            var previous = allowSwitchOff;
+            allowSwitchOff = true;
+            foreach (var toggle in toggles)
+                if (sendCallback) toggle.isOn = false;
+                else toggle.SetIsOnWithoutNotify(false);
+            allowSwitchOff = previous;
+        }
+
+        public void RegisterToggle(Toggle toggle)
+        {
+            if (!toggles.Contains(toggle)) toggles.Add(toggle);
+        }
+    }
+
+    public class InputField : Selectable
+    {
+        public enum ContentType
+        {
+            Standard,
+            Autocorrected,
+            IntegerNumber,
+            DecimalNumber,
+            Alphanumeric,
+            Name,
+            EmailAddress,
+            Password,
+            Pin,
+            Custom
+        }
+
+        [Serializable]
+        public class SubmitEvent : UnityEvent<string>
+        {
+        }
+
+        [Serializable]
+        public class OnChangeEvent : UnityEvent<string>
+        {
+        }
+
+        private string value = string.Empty;
+
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public int characterLimit { get; set; }
+        public ContentType contentType { get; set; }
+        public bool shouldHideMobileInput { get; set; }
+        public Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public TouchScreenKeyboard touchScreenKeyboard { get; private set; }
+        public bool isFocused { get; private set; }
+
+        public string text
+        {
+            get => value;
+            set
+            {
+                var v = value ?? string.Empty;
+                if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
+                if (this.value == v) return;
+                this.value = v;
+                onValueChanged.Invoke(v);
+            }
+        }
+
+        public void SetTextWithoutNotify(string input) => value = input ?? string.Empty;
+
+        public void ActivateInputField()
+        {
+            isFocused = true;
+            touchScreenKeyboard = TouchScreenKeyboard.Open(value);
+        }
+
+        public void DeactivateInputField() => isFocused = false;
+
+        /// <summary>The user types the text and ends the edit, as the text player's "type" does.</summary>
+        public void Type(string input)
+        {
+            ActivateInputField();
+            text = input;
+            isFocused = false;
+            if (touchScreenKeyboard != null) touchScreenKeyboard.status = TouchScreenKeyboard.Status.Done;
+            onEndEdit.Invoke(value);
+        }
+    }
+
+    public class Dropdown : Selectable
+    {
+        [Serializable]
+        public class OptionData
+        {
+            public OptionData()
+            {
+            }
+
+            public OptionData(string text)
+            {
+                this.text = text;
+            }
+
+            public string text { get; set; }
+            public Sprite image { get; set; }
+        }
+
+        [Serializable]
+        public class DropdownEvent : UnityEvent<int>
+        {
+        }
+
+        private int index;
+
+        public List<OptionData> options { get; set; } = new List<OptionData>();
+        public DropdownEvent onValueChanged { get; set; } = new DropdownEvent();
+
+        public int value
+        {
+            get => index;
+            set
+            {
+                var v = options.Count == 0 ? 0 : Mathf.Clamp(value, 0, options.Count - 1);
+                if (v == index) return;
+                index = v;
+                onValueChanged.Invoke(index);
+            }
+        }
+
+        public void SetValueWithoutNotify(int input) => index = options.Count == 0 ? 0 : Mathf.Clamp(input, 0, options.Count - 1);
+
+        public void AddOptions(List<string> newOptions) => options.AddRange(newOptions.Select(o => new OptionData(o)));
+
+        public void AddOptions(List<OptionData> newOptions) => options.AddRange(newOptions);
+
+        public void ClearOptions()
+        {
+            options.Clear();
+            index = 0;
+        }
+
+        public void RefreshShownValue()
+        {
+        }
+    }
+
+    public class Slider : Selectable
+    {
+        [Serializable]
+        public class SliderEvent : UnityEvent<float>
+        {
+        }
+
+        private float current;
+
+        public float minValue { get; set; }
+        public float maxValue { get; set; } = 1f;
+        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
+
+        public float value
+        {
+            get => current;
+            set
+            {
+                var v = Mathf.Clamp(value, minValue, maxValue);
+                if (v == current) return;
+                current = v;
+                onValueChanged.Invoke(v);
+            }
+        }
+    }
+
+    public class ScrollRect : UIBehaviour
+    {
+        public RectTransform content { get; set; }
+        public Vector2 normalizedPosition { get; set; }
+        public float verticalNormalizedPosition { get; set; } = 1f;
+        public float horizontalNormalizedPosition { get; set; }
+    }
+
+    public class CanvasGroup : Behaviour
+    {
+        public float alpha { get; set; } = 1f;
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
+    }
+
+    public class LayoutGroup : UIBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+    }
+
+    public class GridLayoutGroup : LayoutGroup
+    {
+        public enum Constraint
+        {
+            Flexible,
+            FixedColumnCount,
+            FixedRowCount
+        }
+
+        public Vector2 cellSize { get; set; } = new Vector2(100, 100);
+        public Vector2 spacing { get; set; }
+        public Constraint constraint { get; set; }
+        public int constraintCount { get; set; } = 2;
+    }
+
+    public class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+    }
+
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+    }
+
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
+    {
+    }
+
+    public class LayoutElement : UIBehaviour
+    {
+        public float preferredWidth { get; set; } = -1;
+        public float preferredHeight { get; set; } = -1;
+    }
+
+    public static class LayoutRebuilder
+    {
+        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
+        {
+        }
+
+        public static void MarkLayoutForRebuild(RectTransform rect)
+        {
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    public class RectOffset
+    {
+        public int left;
+        public int right;
+        public int top;
+        public int bottom;
+    }
+
+    public sealed class Canvas : Behaviour
+    {
+        public int sortingOrder { get; set; }
+        public bool overrideSorting { get; set; }
+    }
+
+    /// <summary>The device's on-screen keyboard; the text player's "type" closes it as done.</summary>
+    public class TouchScreenKeyboard
+    {
+        public enum Status
+        {
+            Visible,
+            Done,
+            Canceled,
+            LostFocus
+        }
+
+        public static bool visible { get; private set; }
+        public static bool isSupported => Application.isMobilePlatform;
+        public string text { get; set; }
+        public bool active { get; set; } = true;
+        public Status status { get; set; } = Status.Visible;
+
+        public static TouchScreenKeyboard Open(string text) => new TouchScreenKeyboard { text = text };
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class UIBehaviour : MonoBehaviour
+    {
+    }
+
+    public class EventSystem : UIBehaviour
+    {
+        private static EventSystem instance;
+
+        public static EventSystem current
+        {
+            get
+            {
+                if (!instance) instance = new GameObject("EventSystem").AddComponent<EventSystem>();
+                return instance;
+            }
+            set => instance = value;
+        }
+
+        internal GameObject selected;
+
+        public GameObject currentSelectedGameObject => selected;
+
+        public void SetSelectedGameObject(GameObject selected) => this.selected = selected;
+    }
+
+    public class BaseEventData
+    {
+        public BaseEventData(EventSystem eventSystem)
+        {
+        }
+    }
+
+    public class PointerEventData : BaseEventData
+    {
+        public enum InputButton
+        {
+            Left,
+            Right,
+            Middle
+        }
+
+        public PointerEventData(EventSystem eventSystem) : base(eventSystem)
+        {
+        }
+
+        public Vector2 position { get; set; }
+        public InputButton button { get; set; }
+        public GameObject pointerPress { get; set; }
+        public int clickCount { get; set; } = 1;
+    }
+
+    public interface IEventSystemHandler
+    {
+    }
+
+    public interface IPointerClickHandler : IEventSystemHandler
+    {
+        void OnPointerClick(PointerEventData eventData);
+    }
+
+    public interface IPointerDownHandler : IEventSystemHandler
+    {
+        void OnPointerDown(PointerEventData eventData);
+    }
+
+    public interface IPointerUpHandler : IEventSystemHandler
+    {
+        void OnPointerUp(PointerEventData eventData);
+    }
+}

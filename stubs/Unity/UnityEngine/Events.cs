@@ -1,0 +1,56 @@
+// Stand-in for the engine's UnityEngine.Events: events with runtime listeners.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
+    public abstract class UnityEventBase
+    {
+        public abstract int GetListenerCount();
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        private readonly List<UnityAction> listeners = new List<UnityAction>();
+
+        public void AddListener(UnityAction call) => listeners.Add(call);
+
+        public void RemoveListener(UnityAction call) => listeners.Remove(call);
+
+        public void RemoveAllListeners() => listeners.Clear();
+
+        public override int GetListenerCount() => listeners.Count;
+
+        public void Invoke()
+        {
+            foreach (var listener in listeners.ToList()) listener();
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
+
+        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
+
+        public void RemoveAllListeners() => listeners.Clear();
+
+        public override int GetListenerCount() => listeners.Count;
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (var listener in listeners.ToList()) listener(arg0);
+        }
+    }
+}

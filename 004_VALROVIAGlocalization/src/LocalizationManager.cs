@@ -83,7 +83,7 @@ namespace VALROVIA.Glocalization
             // same type is logged and ignored, and the first manager stays in place.
             if (!this.supportedLocalizationTypes.All(type => type != localizationType))
             {
-                Debug.LogError("The localization type " + localizationType.Name + " was already registered by manager " + localizationType.Name);
+                Debug.LogError("The localization type " + localizationType.Name + " was already registered by manager " + this.localizationTypeManagerMap[localizationType].GetType().Name);
                 return;
             }
 

@@ -2,7 +2,7 @@
 // each null serialized field (public, or [SerializeField]) is filled as the editor would have
 // left it: a concrete Component gets the object's own component of that type if it has one, else
 // a child object named after the field that carries one; a GameObject gets such a child; a
-// concrete ScriptableObject or [Serializable] class gets a new instance; a string gets "";
+// concrete ScriptableObject (on a component) or [Serializable] class gets a new instance; a string gets "";
 // arrays and lists stay empty. Abstract types stay null for the host's scene builder to set.
 using System;
 using System.Collections;
@@ -69,7 +69,7 @@ namespace UnityEngine
             if (type == typeof(GameObject))
                 return owner == null || depth >= MaxDepth ? null : Child(owner, field.Name);
             if (typeof(ScriptableObject).IsAssignableFrom(type))
-                return ScriptableObject.CreateInstance(type);
+                return owner == null ? null : ScriptableObject.CreateInstance(type);
             if (typeof(Object).IsAssignableFrom(type))
                 return null;
             if (IsPlainSerializable(type) && depth < MaxDepth)

@@ -27,3 +27,47 @@ namespace TellaRel.Tests
         public void Dispose() => Application.ScreenOutput = previous;
     }
 }
+
+namespace TellaRel.Tests
+{
+    using System.Reactive.Linq;
+    using System.Reactive.Threading.Tasks;
+    using System.Threading.Tasks;
+    using Cysharp.Threading.Tasks;
+
+    public static class Awaiting
+    {
+        /// <summary>Pumps the main loop until the task ends; gives its result or throws its fault.</summary>
+        public static T Result<T>(this Task<T> task, double seconds = 10)
+        {
+            if (!UnityEngine.EngineLoop.RunUntil(() => task.IsCompleted, seconds)) throw new TimeoutException("task not completed");
+            return task.GetAwaiter().GetResult();
+        }
+
+        public static T Result<T>(this UniTask<T> task, double seconds = 10) => task.AsTask().Result(seconds);
+
+        public static void Result(this UniTask task, double seconds = 10) => task.AsTask().ContinueWith(t => { t.GetAwaiter().GetResult(); return 0; }).Result(seconds);
+
+        /// <summary>The observable's last value, pumping the main loop meanwhile.</summary>
+        public static T Result<T>(this IObservable<T> observable, double seconds = 10) => observable.LastAsync().ToTask().Result(seconds);
+
+        public static Exception Error<T>(this IObservable<T> observable) => Error(() => observable.Result());
+
+        public static Exception Error(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (AggregateException e)
+            {
+                return e.InnerException;
+            }
+            catch (Exception e)
+            {
+                return e;
+            }
+            throw new Xunit.Sdk.XunitException("no error");
+        }
+    }
+}

@@ -1,5 +1,4 @@
 using System;
-using TalreLin.Authenticator;
 
 namespace TellaRel.StudentPass
 {

@@ -162,3 +162,16 @@ namespace UniRx
         }
     }
 }
+
+namespace Cysharp.Threading.Tasks
+{
+    public static class ObservableAsUniTask
+    {
+        /// <summary>The observable's last value (or first, with useFirstValue) as a task.</summary>
+        public static UniTask<T> ToUniTask<T>(this IObservable<T> source, bool useFirstValue = false, System.Threading.CancellationToken cancellationToken = default)
+        {
+            var sequence = useFirstValue ? System.Reactive.Linq.Observable.FirstAsync(source) : System.Reactive.Linq.Observable.LastAsync(source);
+            return new UniTask<T>(System.Reactive.Threading.Tasks.TaskObservableExtensions.ToTask(sequence, cancellationToken));
+        }
+    }
+}

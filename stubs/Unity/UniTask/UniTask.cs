@@ -177,3 +177,19 @@ namespace Cysharp.Threading.Tasks
         }
     }
 }
+
+namespace Cysharp.Threading.Tasks
+{
+    public class UniTaskCompletionSource<T>
+    {
+        private readonly System.Threading.Tasks.TaskCompletionSource<T> source = new System.Threading.Tasks.TaskCompletionSource<T>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+
+        public UniTask<T> Task => new UniTask<T>(source.Task);
+
+        public bool TrySetResult(T result) => source.TrySetResult(result);
+
+        public bool TrySetException(System.Exception exception) => source.TrySetException(exception);
+
+        public bool TrySetCanceled(System.Threading.CancellationToken cancellationToken = default) => source.TrySetCanceled(cancellationToken);
+    }
+}

@@ -94,16 +94,44 @@ namespace UnityEngine
         public static event Action quitting;
         public static event Action<bool> focusChanged;
 
-        /// <summary>The device opens the URL: printed on its screen; the host's browser may follow it.</summary>
+        /// <summary>
+        /// The device opens the URL: printed on its screen. A page on this machine is loaded by the
+        /// device's browser, which follows its redirects; one to an app's scheme comes back to the
+        /// app as a deep link.
+        /// </summary>
         public static void OpenURL(string url)
         {
             lock (ScreenOutput)
                 ScreenOutput.WriteLine("OpenURL: " + url);
-            URLOpened?.Invoke(url);
+            if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.IsLoopback && (uri.Scheme == "http" || uri.Scheme == "https"))
+                Browse(uri);
         }
 
-        /// <summary>The stand-in device's browser, which may answer an opened URL.</summary>
-        public static event Action<string> URLOpened;
+        private static readonly System.Net.Http.HttpClient browser = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false });
+
+        private static async void Browse(Uri uri)
+        {
+            try
+            {
+                for (var hops = 0; hops < 10; hops++)
+                {
+                    using var response = await browser.GetAsync(uri).ConfigureAwait(false);
+                    var location = response.Headers.Location;
+                    if ((int)response.StatusCode < 300 || (int)response.StatusCode >= 400 || location == null) return;
+                    uri = location.IsAbsoluteUri ? location : new Uri(uri, location);
+                    if (uri.Scheme != "http" && uri.Scheme != "https")
+                    {
+                        var link = uri.OriginalString;
+                        EngineLoop.Post(() => ActivateDeepLink(link));
+                        return;
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                EngineLoop.Post(() => Debug.LogWarning("The device's browser could not load " + uri + ": " + e.Message));
+            }
+        }
 
         /// <summary>The device hands the app a deep link.</summary>
         public static void ActivateDeepLink(string url)

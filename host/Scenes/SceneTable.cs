@@ -11,6 +11,7 @@ namespace TellaRel.Host
         {
             SceneManager.Register("TestScene", NumberSentenceScenes.TestScene);
             SceneManager.Register("StoreExample", NumberSentenceScenes.StoreExample);
+            SceneManager.Register("AccountServicesExample", AccountServicesExample.Build);
         }
     }
 }

@@ -92,3 +92,55 @@ namespace Cysharp.Threading.Tasks
         }
     }
 }
+
+namespace Cysharp.Threading.Tasks
+{
+    public interface IUniTaskAsyncEnumerable<out T>
+    {
+        IUniTaskAsyncEnumerator<T> GetAsyncEnumerator(CancellationToken cancellationToken = default);
+    }
+
+    public interface IUniTaskAsyncEnumerator<out T> : IUniTaskAsyncDisposable
+    {
+        T Current { get; }
+
+        UniTask<bool> MoveNextAsync();
+    }
+
+    public interface IUniTaskAsyncDisposable
+    {
+        UniTask DisposeAsync();
+    }
+}
+
+namespace Cysharp.Threading.Tasks.Linq
+{
+    public static class UniTaskAsyncEnumerableExtensions
+    {
+        public static async UniTask ForEachAsync<T>(this IUniTaskAsyncEnumerable<T> source, Action<T> action, CancellationToken cancellationToken = default)
+        {
+            var e = source.GetAsyncEnumerator(cancellationToken);
+            try
+            {
+                while (await e.MoveNextAsync()) action(e.Current);
+            }
+            finally
+            {
+                await e.DisposeAsync();
+            }
+        }
+
+        public static async UniTask ForEachAwaitAsync<T>(this IUniTaskAsyncEnumerable<T> source, Func<T, UniTask> action, CancellationToken cancellationToken = default)
+        {
+            var e = source.GetAsyncEnumerator(cancellationToken);
+            try
+            {
+                while (await e.MoveNextAsync()) await action(e.Current);
+            }
+            finally
+            {
+                await e.DisposeAsync();
+            }
+        }
+    }
+}

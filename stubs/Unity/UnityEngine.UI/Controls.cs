@@ -187,7 +187,12 @@ namespace UnityEngine.UI
         public Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
         public TouchScreenKeyboard touchScreenKeyboard { get; private set; }
+        public TouchScreenKeyboardType keyboardType { get; set; }
         public bool isFocused { get; private set; }
+
+        protected virtual void Start()
+        {
+        }
 
         public string text
         {
@@ -388,6 +393,18 @@ namespace UnityEngine
         public bool overrideSorting { get; set; }
     }
 
+    public enum TouchScreenKeyboardType
+    {
+        Default,
+        ASCIICapable,
+        NumbersAndPunctuation,
+        URL,
+        NumberPad,
+        PhonePad,
+        NamePhonePad,
+        EmailAddress
+    }
+
     /// <summary>The device's on-screen keyboard; the text player's "type" closes it as done.</summary>
     public class TouchScreenKeyboard
     {
@@ -469,6 +486,16 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler
     {
         void OnPointerClick(PointerEventData eventData);
+    }
+
+    public interface IBeginDragHandler : IEventSystemHandler
+    {
+        void OnBeginDrag(PointerEventData eventData);
+    }
+
+    public interface IEndDragHandler : IEventSystemHandler
+    {
+        void OnEndDrag(PointerEventData eventData);
     }
 
     public interface IPointerDownHandler : IEventSystemHandler

@@ -70,6 +70,18 @@ namespace UnityEngine
         }
 
         public void Pause() => isPlayingValue = false;
+
+        /// <summary>Plays the clip from a new object at the position, removed when the clip ends.</summary>
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position)
+        {
+            if (clip == null) return;
+            var go = new GameObject("One shot audio");
+            go.transform.position = position;
+            var source = go.AddComponent<AudioSource>();
+            source.clip = clip;
+            source.Play();
+            Object.Destroy(go, clip.length);
+        }
     }
 
     /// <summary>Keeps the triggers and parameters it is given; nothing is animated.</summary>

@@ -21,6 +21,8 @@ namespace UnityEngine
 
         public static void LogWarning(object message) => Send(message, LogType.Warning);
 
+        public static void LogFormat(string format, params object[] args) => Send(string.Format(format, args), LogType.Log);
+
         public static void LogError(object message) => Send(message, LogType.Error);
 
         public static void LogException(Exception exception)

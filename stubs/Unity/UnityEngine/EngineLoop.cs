@@ -24,6 +24,16 @@ namespace UnityEngine
 
         public static readonly SynchronizationContext Context = new MainContext();
 
+        static EngineLoop()
+        {
+            // As UniTask does, a fault nobody observed is logged.
+            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (_, e) =>
+            {
+                e.SetObserved();
+                if (!(e.Exception.InnerException is OperationCanceledException)) Post(() => Debug.LogException(e.Exception.InnerException ?? e.Exception));
+            };
+        }
+
         /// <summary>Frames run so far.</summary>
         public static int FrameCount { get; private set; }
 

@@ -62,7 +62,7 @@ namespace UnityEngine
                 return placeholder;
             }
             if (typeof(Component).IsAssignableFrom(type) || type == typeof(GameObject))
-                return LoadPrefab(path, type);
+                return FindFile(path, ".json", ".prefab") == null ? null : LoadPrefab(path, type);
             var json = FindFile(path, ".json");
             if (type == typeof(TextAsset) || (json == null && type == typeof(Object)))
             {

@@ -146,7 +146,7 @@ namespace UnityEngine
         {
             var target = Matching(path).FirstOrDefault(g => g.GetComponents<IPointerClickHandler>().Length > 0)
                          ?? throw new PlayerError("nothing to click at " + path);
-            if (target.GetComponent<Selectable>() is Selectable selectable && !selectable.IsInteractable())
+            if ((target.GetComponent<Selectable>() is Selectable selectable && !selectable.IsInteractable()) || Blocked(target))
                 throw new PlayerError(path + " is not interactable");
             foreach (var handler in target.GetComponents<IPointerClickHandler>())
                 handler.OnPointerClick(new PointerEventData(EventSystem.current) { pointerPress = target });
@@ -162,8 +162,25 @@ namespace UnityEngine
             var names = path.Split('/');
             return SceneManager.LoadedScenes().SelectMany(s => s.GetRootGameObjects())
                 .SelectMany(r => r.Descendants(false))
-                .Where(g => g.activeInHierarchy && EndsWith(g, names))
+                .Where(g => g.activeInHierarchy && Shown(g) && EndsWith(g, names))
                 .Reverse();
+        }
+
+        /// <summary>A CanvasGroup at alpha 0 hides its object from the screen.</summary>
+        private static bool Hidden(GameObject go) => go.GetComponent<CanvasGroup>() is CanvasGroup group && group.alpha <= 0f;
+
+        private static bool Shown(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+                if (Hidden(t.gameObject)) return false;
+            return true;
+        }
+
+        private static bool Blocked(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+                if (t.GetComponent<CanvasGroup>() is CanvasGroup group && (!group.interactable || !group.blocksRaycasts)) return true;
+            return false;
         }
 
         private static bool EndsWith(GameObject go, string[] names)
@@ -183,7 +200,7 @@ namespace UnityEngine
             var text = new StringBuilder();
             foreach (var scene in SceneManager.LoadedScenes())
             {
-                var roots = scene.GetRootGameObjects().Where(g => g.activeSelf && (g.hideFlags & HideFlags.HideInHierarchy) == 0).ToList();
+                var roots = scene.GetRootGameObjects().Where(g => g.activeSelf && !Hidden(g) && (g.hideFlags & HideFlags.HideInHierarchy) == 0).ToList();
                 if (roots.Count == 0) continue;
                 text.AppendLine("[scene " + scene.name + "]");
                 foreach (var root in roots) Describe(root, 1, text);
@@ -210,6 +227,9 @@ namespace UnityEngine
                     case Toggle toggle:
                         text.Append(toggle.isOn ? " [toggle on]" : " [toggle off]");
                         break;
+                    case Image image when image.sprite != null && image.enabled:
+                        text.Append(" [image ").Append(image.sprite.name).Append(']');
+                        break;
                     case Dropdown dropdown:
                         text.Append(" [dropdown ").Append(dropdown.value).Append(": ")
                             .Append(dropdown.options.Count > dropdown.value ? dropdown.options[dropdown.value].text : "").Append(']');
@@ -217,7 +237,7 @@ namespace UnityEngine
                 }
             }
             text.AppendLine();
-            foreach (var child in go.transform.children.Where(c => c.gameObject.activeSelf))
+            foreach (var child in go.transform.children.Where(c => c.gameObject.activeSelf && !Hidden(c.gameObject)))
                 Describe(child.gameObject, depth + 1, text);
         }
     }

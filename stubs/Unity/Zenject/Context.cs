@@ -47,9 +47,37 @@ namespace Zenject
         }
     }
 
+    /// <summary>
+    /// The scene's container: at Awake it installs its installers and injects the scene's scripts;
+    /// it ticks at each frame and disposes when destroyed.
+    /// </summary>
     public class SceneContext : UnityEngine.MonoBehaviour
     {
+        public List<MonoInstaller> Installers = new List<MonoInstaller>();
+        public List<ScriptableObjectInstaller> ScriptableObjectInstallers = new List<ScriptableObjectInstaller>();
+
+        private ContainerRunner runner;
+
         public DiContainer Container { get; } = new DiContainer();
+
+        private void Awake()
+        {
+            foreach (IInstaller installer in Installers.Cast<IInstaller>().Concat(ScriptableObjectInstallers))
+            {
+                Container.Inject(installer);
+                installer.InstallBindings();
+            }
+            foreach (var root in gameObject.scene.GetRootGameObjects())
+                foreach (var script in root.GetComponentsInChildren<UnityEngine.MonoBehaviour>(true))
+                    if (script != this && !(script is IInstaller))
+                        Container.Inject(script);
+            runner = new ContainerRunner(Container);
+            runner.Initialize();
+        }
+
+        private void Update() => runner?.Tick();
+
+        private void OnDestroy() => runner?.Dispose();
     }
 
     public class SceneContextRegistry

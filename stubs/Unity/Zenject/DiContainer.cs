@@ -27,6 +27,9 @@ namespace Zenject
 
         public ConcreteBinderNonGeneric Bind(params Type[] contracts) => new ConcreteBinderNonGeneric(Add(contracts));
 
+        public FactoryBinder<TParam1, TValue, TFactory> BindFactory<TParam1, TValue, TFactory>() where TFactory : PlaceholderFactory<TParam1, TValue>, new()
+            => new FactoryBinder<TParam1, TValue, TFactory>(this);
+
         public ScopeConcreteIdArgConditionCopyNonLazyBinder BindInstance<TContract>(TContract instance)
         {
             var binding = Add(typeof(TContract));

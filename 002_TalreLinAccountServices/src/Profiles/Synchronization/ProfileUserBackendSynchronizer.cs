@@ -12,7 +12,6 @@ using UnityEngine;
 using UserBackend.Student;
 using VALROVIA.Backend;
 using VALROVIA.Backend.UserBackend;
-using VALROVIA.LoginAccess;
 using IInternalProfile = Ralvania.Profiles.IInternalProfile;
 
 namespace TalreLin.AccountServices.Profiles.Synchronization {

@@ -150,6 +150,8 @@ public class ProfileSelectorView : View {
             profileIndex = Mathf.Clamp(profileIndex, 0, profiles.Count - 1);
 
             var profile = profiles[profileIndex];
+            avatar.Avatar = profile.avatar;
+            name.Name = profile.name;
         }
         else {
             profileIndex = -1;

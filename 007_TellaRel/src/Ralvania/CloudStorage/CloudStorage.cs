@@ -29,15 +29,6 @@ namespace Ralvania.CloudStorage
         UniTask Delete(string path, CancellationToken cancellationToken = default);
     }
 
-    /// <summary>
-    /// A storage service that takes its token from an authenticator, which may come after it was
-    /// made, and asks it for a new token when the server refuses the current one.
-    /// </summary>
-    public interface ICloudStorageServiceWithRefreshableToken : ICloudStorageService
-    {
-        IAuthenticator Authenticator { get; set; }
-    }
-
     public class CloudStorageException : Exception
     {
         public CloudStorageException(long statusCode, string message, Exception innerException = null) : base(message, innerException)
@@ -56,6 +47,18 @@ namespace Ralvania.CloudStorage
         public Metadata Metadata;
     }
 
+}
+
+namespace Ralvania.Synchronization
+{
+    /// <summary>
+    /// A storage service that takes its token from an authenticator, which may come after it was
+    /// made, and asks it for a new token when the server refuses the current one.
+    /// </summary>
+    public interface ICloudStorageServiceWithRefreshableToken : Ralvania.CloudStorage.ICloudStorageService
+    {
+        IAuthenticator Authenticator { get; set; }
+    }
 }
 
 namespace Ralvania.CloudStorage.Models
@@ -94,6 +97,8 @@ namespace Ralvania.CloudStorage.Utilities
 
 namespace Ralvania.CloudStorage.Client
 {
+    using Ralvania.Synchronization;
+
     /// <summary>
     /// Cloud storage over HTTP; paths are taken below the service's root folder.
     /// </summary>

@@ -29,6 +29,10 @@ namespace Ralvania.Profiles
 
         public string id;
         public string nickname;
+        /// <summary>Whether the profile service keeps this profile.</summary>
+        public bool online;
+        /// <summary>UTC ticks of the last change of the nickname or groups.</summary>
+        public long updated;
         public List<GroupInfo> groups = new List<GroupInfo>();
 
         public event Action<IProfile> onInternalUpdate;
@@ -53,6 +57,7 @@ namespace Ralvania.Profiles
             {
                 if (nickname == value) return;
                 nickname = value;
+                updated = DateTime.UtcNow.Ticks;
                 onInternalUpdate?.Invoke(this);
             }
         }
@@ -60,6 +65,7 @@ namespace Ralvania.Profiles
         internal void SetGroups(IEnumerable<GroupInfo> newGroups)
         {
             groups = new List<GroupInfo>(newGroups);
+            updated = DateTime.UtcNow.Ticks;
             onInternalUpdate?.Invoke(this);
         }
 

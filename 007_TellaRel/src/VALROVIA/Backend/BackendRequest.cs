@@ -9,6 +9,21 @@ using UnityEngine.Networking;
 namespace VALROVIA.Backend
 {
     /// <summary>
+    /// A call to the maker's servers that failed, with the status and body of the answer.
+    /// </summary>
+    public class BackendExceptionBase : Exception
+    {
+        public BackendExceptionBase(long statusCode, string text, Exception innerException) : base("HTTP " + statusCode + " " + text, innerException)
+        {
+            StatusCode = statusCode;
+            Text = text;
+        }
+
+        public long StatusCode { get; }
+        public string Text { get; }
+    }
+
+    /// <summary>
     /// One HTTP call to the maker's servers, with the bearer token and the extra headers every
     /// request carries.
     /// </summary>

@@ -11,7 +11,7 @@ namespace TalreLin.AccountServices.Profiles.Synchronization.View {
 /// <summary>
 /// Shows the icon configured for the current synchronization state and raises onTouch when clicked.
 /// </summary>
-public class SynchronizationStatusView : View, ISynchronizationStatusView, IPointerClickHandler {
+public class SynchronizationStatusView : valrovia.ViewSystem.View, ISynchronizationStatusView, IPointerClickHandler {
     [Serializable]
     private class SynchronizationStateIcon {
         public SynchronizationState state;

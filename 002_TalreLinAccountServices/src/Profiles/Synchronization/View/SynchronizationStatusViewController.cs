@@ -9,7 +9,7 @@ namespace TalreLin.AccountServices.Profiles.Synchronization.View {
 /// <summary>
 /// Copies every state from the synchronizer's stream to the view until it is disposed.
 /// </summary>
-public class SynchronizationStatusViewController : IInitializable, IDisposable {
+public class SynchronizationStatusViewController : global::Zenject.IInitializable, IDisposable {
     private readonly ISynchronizer synchronizer;
     private readonly ISynchronizationStatusView statusView;
     private CancellationTokenSource cancellationTokenSource;

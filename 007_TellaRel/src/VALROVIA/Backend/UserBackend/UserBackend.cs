@@ -43,11 +43,19 @@ namespace VALROVIA.Backend.UserBackend
             this.authenticator = authenticator;
         }
 
+        /// <summary>The response as T; a failed call throws a BackendExceptionBase.</summary>
         public async UniTask<T> Send<T>(string method, string path, object body, CancellationToken cancellationToken)
         {
-            var text = await BackendRequest.SendAsync(
-                BackendRequest.Create(method, endpoint + path, authenticator()?.AccessToken, body == null ? null : JsonConvert.SerializeObject(body)), cancellationToken);
-            return JsonConvert.DeserializeObject<T>(text);
+            try
+            {
+                var text = await BackendRequest.SendAsync(
+                    BackendRequest.Create(method, endpoint + path, authenticator()?.AccessToken, body == null ? null : JsonConvert.SerializeObject(body)), cancellationToken);
+                return JsonConvert.DeserializeObject<T>(text);
+            }
+            catch (UnityWebRequestException e)
+            {
+                throw new BackendExceptionBase(e.ResponseCode, e.Text, e);
+            }
         }
     }
 

@@ -1,4 +1,4 @@
-namespace VALROVIA.LoginAccess
+namespace TalreLin.AccountServices.Login
 {
     public enum UserType
     {
@@ -9,13 +9,16 @@ namespace VALROVIA.LoginAccess
     }
 
     /// <summary>
-    /// The kind of account signed in.
+    /// The kind of account signed in to the user backend.
     /// </summary>
     public interface IUserTypeManager
     {
         UserType UserType { get; }
     }
+}
 
+namespace TalreLin.AccountServices.Login.Controllers
+{
     /// <summary>
     /// The account signed in to the user backend: for a student, its UserStudentInfo.
     /// </summary>

@@ -1,0 +1,30 @@
+using UnityEngine;
+using UnityEngine.UI;
+using valrovia.ViewSystem;
+
+namespace TalreLin.AccountServices.Utilities.Quit
+{
+    public static class AppQuitUtility
+    {
+        public static void Quit()
+        {
+            Application.Quit();
+        }
+    }
+}
+
+namespace TalreLin.AccountServices.Utilities.InputCodeComponent.Scripts
+{
+    /// <summary>
+    /// Shows a code to type.
+    /// </summary>
+    public class CodeDisplayerView : View
+    {
+        [SerializeField] private Text codeText;
+
+        public void Initialize(string code)
+        {
+            codeText.text = code;
+        }
+    }
+}

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Cysharp.Threading.Tasks;
 using Cysharp.Threading.Tasks.Linq;
 using Ralvania.CloudStorage;
@@ -94,7 +95,7 @@ namespace TellaRel.Demo
         
         private void OnShowFreeplayInfoPopupRequest()
         {
-            if (ralvania.Session is not null && ralvania.Session.Data.accessType == SessionData.AccessType.POLLEN_ID)
+            if (ralvania.Session is not null && ralvania.Session.Data.accessType == SessionData.AccessType.FreePlayAfterIntroFlow)
             {
                 ralvania.ShowFreeplayInfoPopup();
             }
@@ -152,7 +153,7 @@ namespace TellaRel.Demo
         
         private void OnStudentPassMenuRequest()
         {
-            if (ralvania.Session.Data.accessType == SessionData.AccessType.STUDENT_PASS)
+            if (ralvania.Session.Data.accessType == SessionData.AccessType.StudentPass)
             {
                 ralvania.GoToStudentPassMenu();
             }

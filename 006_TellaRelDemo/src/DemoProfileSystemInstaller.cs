@@ -4,6 +4,7 @@ using Ralvania.Profiles.Session;
 using Ralvania.Profiles.Synchronization.State;
 using Ralvania.Synchronization;
 using UnityEngine;
+using Zenject;
 
 namespace TellaRel.Demo
 {

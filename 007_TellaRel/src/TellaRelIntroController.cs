@@ -368,8 +368,8 @@ namespace TellaRel
             {
                 // If StudentPassController was launched with launch parameter, then check the associated userID with the backend user
                 manager.StudentPassController.ConfirmStudentPassUserIsSignedIn(
-                    onSuccess: () => VerifyAccessToFeature(userData),
-                    onFailure: CheckHasAccess
+                    onProceedWithCurrentUser: () => VerifyAccessToFeature(userData),
+                    onProceedAsDifferentUser: CheckHasAccess
                 );
             }
             else

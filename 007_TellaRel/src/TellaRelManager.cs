@@ -7,12 +7,10 @@ using TellaRel.Login;
 using TellaRel.UserDialogSystem;
 using TellaRel.StudentPass;
 using TellaRel.Backend;
-using TellaRel.Runtime.Subscription;
 using TalreLin.Analytics;
 using TalreLin.Views;
 using UnityEngine.SceneManagement;
 using UniRx;
-using TellaRel.Runtime.Backend;
 using TalreLin.Views.Spinners;
 using Cysharp.Threading.Tasks;
 using TellaRel.Events;
@@ -23,11 +21,12 @@ using Ralvania.Synchronization;
 using Ralvania.Profiles;
 using Ralvania.Profiles.Synchronization;
 using Ralvania.Profiles.Synchronization.State;
-using Ralvania.Synchronization.Exceptions;
 using TellaRel.Profiles;
 using TellaRel.Runtime.Profiles;
 using UnityEngine.Localization.Tables;
 using TellaRel.Service;
+using Zenject;
+using TalreLin.AccountServices.Profiles.Synchronization;
 
 namespace TellaRel
 {
@@ -457,9 +456,9 @@ namespace TellaRel
                 parentGateObservable
                     .Subscribe(result =>
                     {
-                        // Dismissed means the gate was passed. Every other result runs the close
+                        // AgeVerified means the gate was passed. Every other result runs the close
                         // action and leaves access not granted.
-                        if (result == ParentsGateDialogResult.Dismissed)
+                        if (result == ParentsGateDialogResult.AgeVerified)
                         {
                             parentAccessGranted = true;
                             actionOnAgeVerified?.Invoke();

@@ -79,7 +79,7 @@ namespace TellaRel
         /// <summary>
         /// Every environment other than Production uses the experimental key.
         /// </summary>
-        public string AmplitudeAPIKey => BackendEnvironment == BackendEnvironment.Production ? amplitudeProductionAPIKey : amplitudeExperimentalAPIKey;
+        public string AmplitudeAPIKey => BackendEnvironment == BackendEnvironment.production ? amplitudeProductionAPIKey : amplitudeExperimentalAPIKey;
         public bool QuickGameProfileOnFocusEnabled => quickGameProfileOnFocusEnabled;
         public List<string> QuickMenuLauncherUnaffectedScenes => quickMenuLauncherUnaffectedScenes;
         public NonConsumablesSettings NonConsumablesSettings => nonConsumablesSettings;

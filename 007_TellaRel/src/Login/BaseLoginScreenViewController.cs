@@ -4,7 +4,6 @@ using Cysharp.Threading.Tasks;
 using TellaRel.A3;
 using TellaRel.Service;
 using TellaRel.UserDialogSystem;
-using TellaRel.Profiles.Model;
 using UnityEngine;
 using UnityEngine.Networking;
 using UniRx;

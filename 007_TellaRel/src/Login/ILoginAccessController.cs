@@ -49,6 +49,11 @@ namespace TellaRel.Login
         bool SessionExpired { get; }
 
         /// <summary>
+        /// Logged in with a session that has not expired.
+        /// </summary>
+        bool LoggedInAndSessionValid();
+
+        /// <summary>
         /// Refresh the current session.
         /// Will return an Token or an Exception.
         /// </summary>

@@ -1,15 +1,12 @@
 using UnityEngine;
-using UnityEngine.Audio;
 using System.Collections;
 using System.Collections.Generic;
-using TalreLin.UniRXExtensions;
 using TellaRel.Service;
 using TellaRel.Localization;
 using TellaRel.StudentPass;
 using Ralvania.Profiles.Session;
 using UniRx;
 using UnityEngine.UI;
-using UnityEngine.UI.Extensions;
 using UnityEngine.Localization;
 using UnityEngine.ResourceManagement.Exceptions;
 using UnityEngine.SceneManagement;

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Localization.Pseudo;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 

@@ -2,7 +2,6 @@ using Cysharp.Threading.Tasks;
 using TellaRel;
 using TellaRel.DeepLink;
 using TellaRel.Login;
-using TellaRel.OAuthenticator;
 using TellaRel.Service;
 using TellaRel.UserDialogSystem;
 using Ralvania.Profiles.Session;

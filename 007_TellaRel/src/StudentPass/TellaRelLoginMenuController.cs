@@ -1,13 +1,8 @@
 using Cysharp.Threading.Tasks;
 using TalreLin.Analytics;
-using TalreLin.OAuth.Token;
-using TalreLin.UniRx.RxExtensions;
 using TellaRel.Analytics;
-using TellaRel.AppVersion;
 using TellaRel.Login;
-using TellaRel.OAuthenticator;
 using TellaRel.Service;
-using TellaRel.TimeAccessManagement.Purchases;
 using TellaRel.UserDialogSystem;
 using Ralvania.Profiles.Session;
 using System;

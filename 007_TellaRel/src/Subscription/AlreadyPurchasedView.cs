@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using TellaRel.Localization;
-using TalreLin.Common;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.UI;

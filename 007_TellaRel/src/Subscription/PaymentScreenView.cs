@@ -265,8 +265,8 @@ namespace TellaRel.Subscription
         {
             switch (freePlayType)
             {
-                case FreeplayType.OfflineFreeplay:
-                case FreeplayType.OnlineFreeplay:
+                case FreeplayType.freeplayAfterIntroFlow:
+                case FreeplayType.freeplayWithoutIntroFlow:
                     skipPaymentButton.gameObject.SetActive(true);
                     break;
                 default:
@@ -585,7 +585,7 @@ namespace TellaRel.Subscription
         {
             // The skip button fades in after 0.4 seconds when shown and fades out at once when
             // hidden; with no free play it is left alone.
-            if (freePlayType != FreeplayType.NoFreePlay)
+            if (freePlayType != FreeplayType.disabled)
             {
                 if (visible)
                 {

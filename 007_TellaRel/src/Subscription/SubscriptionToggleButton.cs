@@ -1,4 +1,3 @@
-using TellaRel.Profiles.Model.View;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;

@@ -5,12 +5,12 @@ using UnityEngine.Purchasing;
 
 namespace TellaRel.Subscription
 {
-    public class SubscriptionUtility
+    public static class SubscriptionUtility
     {
         //Helper method just for debugging. Don't leave this lying in release builds.
         public static void LogProductInfo(Product item)
         {
-            Debug.Log($"LogProductInfo {string.Join(" - ", new List<string>
+            Debug.Log($@"LogProductInfo {string.Join(" - ", new List<string>
             {
                 item.definition.id,
                 item.metadata.localizedTitle,
@@ -134,7 +134,7 @@ namespace TellaRel.Subscription
             return false;
         }
 
-        public static string PrependPrefixToPlanName(string productID)
+        public static string PrependPrefixToPlanName(this string productID)
         {
             // Ids that already start with the lowercased bundle id are returned unchanged, so
             // applying this twice does not double the prefix.

@@ -1,5 +1,4 @@
 using TellaRel.Service;
-using TellaRel.Profiles.Model.View;
 
 namespace TellaRel.Subscription
 {

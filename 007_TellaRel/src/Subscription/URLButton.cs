@@ -1,7 +1,6 @@
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using TellaRel.Profiles.Utility;
 
 namespace TellaRel.Subscription
 {

@@ -14,6 +14,8 @@ using UnityEngine.Purchasing;
 using VALROVIA.Backend.OAuth;
 using VALROVIA.RalvaniaSharedLogin;
 using VALROVIA.Persistence;
+using Ralvania.Profiles.Service;
+using Ralvania.Profiles.Storage;
 
 namespace TellaRel.Testing
 {

@@ -218,3 +218,44 @@ namespace UniRx
         });
     }
 }
+
+namespace UniRx
+{
+    public static class ObservableExtensions
+    {
+        public static IDisposable Subscribe<T>(this IObservable<T> source) => source.Subscribe(new AnonymousObserver<T>(_ => { }, null, null));
+
+        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext) => source.Subscribe(new AnonymousObserver<T>(onNext, null, null));
+
+        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError) => source.Subscribe(new AnonymousObserver<T>(onNext, onError, null));
+
+        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action onCompleted) => source.Subscribe(new AnonymousObserver<T>(onNext, null, onCompleted));
+
+        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError, Action onCompleted) => source.Subscribe(new AnonymousObserver<T>(onNext, onError, onCompleted));
+
+        /// <summary>An error nobody handles is logged, as UniRx does.</summary>
+        private sealed class AnonymousObserver<T> : IObserver<T>
+        {
+            private readonly Action<T> onNext;
+            private readonly Action<Exception> onError;
+            private readonly Action onCompleted;
+
+            public AnonymousObserver(Action<T> onNext, Action<Exception> onError, Action onCompleted)
+            {
+                this.onNext = onNext;
+                this.onError = onError;
+                this.onCompleted = onCompleted;
+            }
+
+            public void OnNext(T value) => onNext(value);
+
+            public void OnError(Exception error)
+            {
+                if (onError != null) onError(error);
+                else UnityEngine.Debug.LogException(error);
+            }
+
+            public void OnCompleted() => onCompleted?.Invoke();
+        }
+    }
+}

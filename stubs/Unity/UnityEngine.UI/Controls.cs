@@ -314,6 +314,7 @@ namespace UnityEngine.UI
     public class ScrollRect : UIBehaviour
     {
         public RectTransform content { get; set; }
+        public RectTransform viewport { get; set; }
         public Vector2 normalizedPosition { get; set; }
         public float verticalNormalizedPosition { get; set; } = 1f;
         public float horizontalNormalizedPosition { get; set; }
@@ -389,6 +390,10 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
+        public static void ForceUpdateCanvases()
+        {
+        }
+
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
     }

@@ -40,10 +40,13 @@ namespace UnityEngine
         Japanese = 22,
         Korean = 23,
         Norwegian = 25,
+        Polish = 26,
         Portuguese = 28,
         Russian = 30,
         Spanish = 34,
         Swedish = 35,
+        Turkish = 37,
+        Ukrainian = 38,
         ChineseSimplified = 40,
         ChineseTraditional = 41,
         Unknown = 42

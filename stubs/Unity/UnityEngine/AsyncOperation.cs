@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public class AsyncOperation
+    public class AsyncOperation : YieldInstruction
     {
         private Action<AsyncOperation> onCompleted;
 

@@ -9,6 +9,12 @@ namespace UnityEngine
     {
     }
 
+    /// <summary>A field the editor keeps by reference; as SerializeField, it is filled in place of the scene file.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class SerializeReference : Attribute
+    {
+    }
+
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class HideInInspector : Attribute
     {

@@ -30,7 +30,7 @@ namespace UnityEngine
 
         internal static bool IsSerialized(FieldInfo f)
             => !f.IsInitOnly && !f.IsNotSerialized && !typeof(Delegate).IsAssignableFrom(f.FieldType)
-               && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && !f.Name.Contains("k__BackingField");
+               && (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.IsDefined(typeof(SerializeReference), true)) && !f.Name.Contains("k__BackingField");
 
         internal static void Wire(object target, GameObject owner, int depth)
         {
@@ -91,7 +91,7 @@ namespace UnityEngine
         /// <summary>A [Serializable] class of the scripts, or an engine event: the editor always creates these.</summary>
         internal static bool IsPlainSerializable(Type type)
             => type.IsClass && !type.IsAbstract && !typeof(Object).IsAssignableFrom(type) && type != typeof(string)
-               && (type.IsDefined(typeof(SerializableAttribute), false) || typeof(Events.UnityEventBase).IsAssignableFrom(type))
+               && (type.IsDefined(typeof(SerializableAttribute), false) || typeof(Events.UnityEventBase).IsAssignableFrom(type) || type == typeof(Localization.LocalizedString))
                && !typeof(IEnumerable).IsAssignableFrom(type) && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
     }
 

@@ -2,17 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using TalreLin.Persistence;
-using TalreLin.UniRxExtensions;
 using Ralvania.Profiles;
 using Ralvania.Profiles.Service;
 using Ralvania.Profiles.Storage;
 using Ralvania.Profiles.Synchronization;
-using Ralvania.Profiles.View;
 using TellaRel.Profiles.View;
 using UniRx;
 using VALROVIA.Core;
 using VALROVIA.Persistence;
+using TalreLin.AccountServices.Profiles.Synchronization;
 
 namespace TellaRel.Profiles.Test
 {

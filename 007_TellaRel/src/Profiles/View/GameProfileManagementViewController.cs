@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using TalreLin.UniRxExtensions;
 using TellaRel;
 using TellaRel.UserDialogSystem;
 using Ralvania.Profiles;
 using Ralvania.Profiles.Storage;
 using Ralvania.Profiles.Synchronization;
-using Ralvania.Profiles.Utils;
 using UniRx;
 using UnityEngine;
 

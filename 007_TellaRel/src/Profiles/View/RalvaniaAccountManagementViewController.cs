@@ -1,6 +1,5 @@
 using System;
 using UnityEngine;
-using TalreLin.UniRxExtensions;
 using TellaRel;
 using TellaRel.BrowserDialog;
 using TellaRel.UserDialogSystem;

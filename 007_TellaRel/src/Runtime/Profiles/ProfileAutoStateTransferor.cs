@@ -4,6 +4,7 @@ using Ralvania.Profiles.Synchronization.State;
 using System;
 using UnityEngine;
 using Ralvania.Synchronization;
+using Zenject;
 
 namespace TellaRel.Runtime.Profiles
 {

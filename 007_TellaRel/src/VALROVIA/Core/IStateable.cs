@@ -1,0 +1,11 @@
+namespace VALROVIA.Core
+{
+    /// <summary>
+    /// Something whose state can be read and put back.
+    /// </summary>
+    public interface IStateable<T>
+    {
+        T GetState();
+        void SetState(T state);
+    }
+}

@@ -1,0 +1,16 @@
+// Stand-in for the engine's video player: it keeps its clip's URL; nothing is shown.
+namespace UnityEngine.Video
+{
+    public sealed class VideoPlayer : Behaviour
+    {
+        public delegate void EventHandler(VideoPlayer source);
+
+        public string url { get; set; }
+        public bool isPlaying { get; private set; }
+        public event EventHandler loopPointReached;
+
+        public void Play() => isPlaying = true;
+
+        public void Stop() => isPlaying = false;
+    }
+}

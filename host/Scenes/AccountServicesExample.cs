@@ -41,7 +41,7 @@ namespace TellaRel.Host
             var codeView = new GameObject("TeacherCodeView").AddComponent<TeacherCodeView>();
             var input = codeView.GetComponentInChildren<CodeInputView>();
             input.Visible = true;
-            var keys = input.transform;
+            var keys = input.transform.Find("keyContainer");
             for (var i = 0; i < 10; i++)
             {
                 var key = new GameObject("key").AddComponent<CodeInputKeyView>();

@@ -12,6 +12,7 @@ namespace TellaRel.Host
             SceneManager.Register("TestScene", NumberSentenceScenes.TestScene);
             SceneManager.Register("StoreExample", NumberSentenceScenes.StoreExample);
             SceneManager.Register("AccountServicesExample", AccountServicesExample.Build);
+            SceneManager.Register("TellaRelIntro", AppScenes.Intro);
         }
     }
 }

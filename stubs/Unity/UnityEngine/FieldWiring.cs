@@ -14,7 +14,8 @@ namespace UnityEngine
 {
     internal static class FieldWiring
     {
-        private const int MaxDepth = 4;
+        private const int MaxDepth = 6;
+        [ThreadStatic] private static int nesting;
         internal static readonly Assembly EngineAssembly = typeof(Object).Assembly;
 
         /// <summary>The serialized fields of a type, base types first, in the engine's rules.</summary>
@@ -61,10 +62,19 @@ namespace UnityEngine
             if (typeof(Component).IsAssignableFrom(type))
             {
                 if (owner == null || depth >= MaxDepth) return null;
-                var own = owner.components.FirstOrDefault(c => type.IsInstanceOfType(c) && !ReferenceEquals(c, target));
+                // Every object has a transform: a Transform field names another object.
+                var own = typeof(Transform).IsAssignableFrom(type) ? null : owner.components.FirstOrDefault(c => type.IsInstanceOfType(c) && !ReferenceEquals(c, target));
                 if (own != null) return own;
-                if (type.IsInstanceOfType(target)) return null;
-                return Child(owner, field.Name).AddComponent(type);
+                if (nesting >= MaxDepth) return null;
+                nesting++;
+                try
+                {
+                    return Child(owner, field.Name).AddComponent(type);
+                }
+                finally
+                {
+                    nesting--;
+                }
             }
             if (type == typeof(GameObject))
                 return owner == null || depth >= MaxDepth ? null : Child(owner, field.Name);

@@ -1,0 +1,109 @@
+using System;
+using TellaRel.BrowserDialog;
+using TellaRel.GameProfiles;
+using TellaRel.Login;
+using TellaRel.Profiles.View;
+using TellaRel.RateApp;
+using TellaRel.Subscription;
+using TellaRel.Testing;
+using TellaRel.UserDialogSystem;
+using UnityEngine;
+using UnityEngine.UI;
+using static TellaRel.Host.Build;
+
+namespace TellaRel.Host
+{
+    /// <summary>
+    /// The shell's scenes: their root components, with what the scene files set.
+    /// </summary>
+    public static class AppScenes
+    {
+        public static void Intro()
+        {
+            Camera();
+            var manager = Root<TellaRelManager>("TellaRelManager");
+            var dialogs = (UserDialogManager)Get(manager, "userDialogManager");
+            foreach (var (name, provider, dialog) in new[]
+            {
+                ("ParentsGateDialog", typeof(ParentsGateDialogProvider), typeof(ParentsGateDialog)),
+                ("AlertDialog", typeof(AlertDialogProvider), typeof(AlertDialog)),
+                ("ChoiceDialog", typeof(ChoiceDialogProvider), typeof(ChoiceDialog)),
+                ("CancellableAlertDialog", typeof(CancellableAlertDialogProvider), typeof(CancellableAlertDialog)),
+                ("AuthenticationBenefitsDialog", typeof(AuthenticationBenefitsDialogProvider), typeof(AuthenticationBenefitsDialog)),
+                ("AuthenticationChoicesSubscriberDialog", typeof(AuthenticationChoicesSubscriberDialogProvider), typeof(AuthenticationChoicesSubscriberDialog)),
+                ("AuthenticationChoicesNonSubscriberDialog", typeof(AuthenticationChoicesNonSubscriberDialogProvider), typeof(AuthenticationChoicesNonSubscriberDialog)),
+                ("RateAppDialog", typeof(RateAppDialogProvider), typeof(RateAppDialog)),
+                ("BrowserDialog", typeof(BrowserDialogProvider), typeof(BrowserDialog.BrowserDialog))
+            })
+            {
+                var go = Child(dialogs, name, provider).gameObject;
+                go.AddComponent(dialog);
+            }
+            Set(manager.gameObject.AddComponent<QuickGameProfileMenuLauncher>(), "tellaRelUnaffectedScenes", Asset<QuickMenuLauncherUnaffectedScenes>("QuickMenuLauncherUnaffectedScenes"));
+            Set(manager.gameObject.AddComponent<TellaRelInstaller>(), "testSettings", Asset<TestSettings>("TestSettings"));
+            IntroScreens(Root<TellaRelIntroController>("TellaRelIntroController"));
+        }
+
+        /// <summary>The five screens of the intro flow and of the scenes that reuse it.</summary>
+        public static void IntroScreens(TellaRelIntroController intro)
+        {
+            Set(intro, "loadingScreen", Screen<LoadingScreenViewController>(intro, "loadingScreen"));
+            Set(intro, "loginScreen", Screen<LoginScreenViewController>(intro, "loginScreen"));
+            var shared = (SharedLoginScreenViewController)Get(intro, "sharedLoginScreen");
+            Replace(shared, "screen", typeof(SharedLoginScreenView));
+            Set(intro, "gameProfileScreen", ProfileScreen(intro));
+            Set(intro, "subscriptionScreen", SubscriptionScreen(intro));
+        }
+
+        public static GameProfileScreenController ProfileScreen(Component parent)
+        {
+            var screen = Screen<GameProfileScreenController>(parent, "gameProfileScreen");
+            var dialogs = UnityEngine.Object.FindObjectOfType<UserDialogManager>(true);
+            var profiles = (GameProfileManagementViewController)Get(screen, "controller");
+            Point(profiles, "userDialog", dialogs);
+            var account = (RalvaniaAccountManagementViewController)Get(screen, "accountManagement");
+            Point(account, "userDialog", dialogs);
+            Point(profiles, "accountManagement", account);
+            var view = Get(account, "view");
+            Key(view, "logoutButtonLocalizedString", "logout_button");
+            Key(view, "deleteAccountButtonLocalizedString", "delete_account_button");
+            return screen;
+        }
+
+        public static SubscriptionScreenViewController SubscriptionScreen(Component parent)
+        {
+            var controller = Screen<SubscriptionScreenViewController>(parent, "subscriptionScreen");
+            var screen = (SubscriptionScreenView)Get(controller, "screen");
+            var apps = Asset<AppsIncludedInSubscription>("AppsIncludedInSubscription");
+            var payment = (PaymentScreenView)Get(screen, "paymentScreenView");
+            Set(payment, "appsIncludedInSubscription", apps);
+            Point(payment, "appsIncludedRowViewPrefab", Asset<AppsIncludedInSubscriptionRowView>("Prefabs/AppsIncludedInSubscriptionRow"));
+            Point(payment, "subscriptionButtonPrefab", Asset<SubscriptionToggleButton>("Prefabs/SubscriptionToggleButton"));
+            var scroll = (ScrollRect)Get(payment, "scrollRect");
+            scroll.viewport = Child<RectTransform>(scroll, "viewport");
+            scroll.content = Child<RectTransform>(scroll.viewport, "content");
+            var group = (ToggleGroup)Get(payment, "subscriptionPlansToggleGroup");
+            var buttons = (System.Collections.Generic.List<SubscriptionToggleButton>)Get(payment, "subscriptionButtons");
+            foreach (var name in new[] { "multiMonthPlan", "monthlyPlan" })
+            {
+                var toggle = Child<Toggle>(group, name);
+                toggle.group = group;
+                toggle.SetIsOnWithoutNotify(buttons.Count == 0);
+                var button = toggle.gameObject.AddComponent<SubscriptionToggleButton>();
+                button.Visible = true;
+                foreach (var key in new[] { "paidTrialDaysString", "paidTrialMonthsString", "daysString", "monthsString", "pricePerMonthString", "discountString", "firstYearString", "afterFirstYearString" })
+                    Key(button, key, "subscription_" + key);
+                buttons.Add(button);
+            }
+            TextKey(payment, "legalFootnoteLocalizedText", "subscription_legal_footnote");
+            TextKey(payment, "noAccessButtonLocalizedText", "subscription_no_access_button");
+            TextKey(payment, "buyAppButtonLocalizedText", "subscription_buy_app_button");
+            TextKey(payment, "frameSubsciptionTitleLocalizedText", "subscription_frame_title");
+            TextKey(payment, "frameOneTimePurchaseTitleLocalizedText", "subscription_one_time_purchase_title");
+            var purchased = (AlreadyPurchasedView)Get(screen, "alreadyPurchasedView");
+            Set(purchased, "appsIncludedInSubscription", apps);
+            Key(purchased, "instructionLocalizedString", "already_purchased_instruction");
+            return controller;
+        }
+    }
+}

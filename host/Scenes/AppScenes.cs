@@ -60,6 +60,8 @@ namespace TellaRel.Host
             var screen = Screen<GameProfileScreenController>(parent, "gameProfileScreen");
             var dialogs = UnityEngine.Object.FindObjectOfType<UserDialogManager>(true);
             var profiles = (GameProfileManagementViewController)Get(screen, "controller");
+            ((Text)Get(profiles, "titleFirstUser")).text = "Create the first profile";
+            ((Text)Get(profiles, "titleReturningUser")).text = "Who is playing?";
             Point(profiles, "userDialog", dialogs);
             var account = (RalvaniaAccountManagementViewController)Get(screen, "accountManagement");
             Point(account, "userDialog", dialogs);
@@ -104,6 +106,78 @@ namespace TellaRel.Host
             Set(purchased, "appsIncludedInSubscription", apps);
             Key(purchased, "instructionLocalizedString", "already_purchased_instruction");
             return controller;
+        }
+    }
+}
+
+namespace TellaRel.Host
+{
+    using System.Collections.Generic;
+    using TellaRel.Demo;
+    using TellaRel.Hub;
+    using TellaRel.StudentPass;
+    using UnityEngine;
+    using UnityEngine.UI;
+    using static Build;
+
+    public static class MoreScenes
+    {
+        public static void GameMenu() => IntroScreens(Root<TellaRelGameMenuController>("TellaRelGameMenuController"));
+
+        public static void SubscriptionMenu() => IntroScreens(Root<TellaRelIntroSubscriptionController>("TellaRelIntroSubscriptionController"));
+
+        public static void LoginMenu() => IntroScreens(Root<TellaRelLoginMenuController>("TellaRelLoginMenuController"));
+
+        private static void IntroScreens(TellaRelIntroController controller) => AppScenes.IntroScreens(controller);
+
+        public static void QuickGameMenu()
+        {
+            var controller = Root<TellaRelQuickGameMenuController>("TellaRelQuickGameMenuController");
+            Set(controller, "gameProfileScreen", AppScenes.ProfileScreen(controller));
+        }
+
+        public static void AppsHub()
+        {
+            Camera();
+            var hub = Root<StudentPassAppsHubButton>("StudentPassAppsHubButton");
+            Key(hub, "studentPassLocalizedString", "student_pass_button");
+            var button = hub.gameObject.AddComponent<Button>();
+            button.onClick.AddPersistentListener(hub, "OnClick");
+            var play = Root<Button>("PlayButton");
+            play.onClick.AddListener(() => Object.FindObjectOfType<TellaRelManager>().GoToGame());
+            for (var i = 0; i < 3; i++) Root<SmallStar>("SmallStar" + i);
+        }
+
+        public static void StudentPassMenu()
+        {
+            var menu = Root<RalvaniaStudentPassViewController>("RalvaniaStudentPassViewController");
+            var prefab = Asset<AppButton>("Prefabs/AppButton");
+            var prefabButton = prefab.GetComponent<Button>() ?? prefab.gameObject.AddComponent<Button>();
+            prefabButton.onClick.AddPersistentListener(prefab, "OnClick");
+            Point(menu, "appPrefab", prefab.gameObject);
+            var grid = Child<GridLayoutGroup>(Get(menu, "content") as Component, "apps");
+            var apps = (List<AppStudentPassItem>)Get(menu, "apps");
+            foreach (var (name, package, creator) in new[] { ("TellaRel", "com.tellarel.app", "TellaRel"), ("Numbers", "com.tellarel.numbers", "TellaRel") })
+            {
+                var item = new AppStudentPassItem { Name = name, Creator = creator, GridLayoutGroup = grid, Icon = new Sprite { name = name } };
+                Set(item, "androidPackageName", package);
+                Set(item, "iOSBundleId", package);
+                apps.Add(item);
+            }
+            var close = Root<Button>("CloseButton");
+            close.onClick.AddPersistentListener(menu, "CloseView");
+        }
+
+        public static void DemoGame()
+        {
+            Camera();
+            Root<DemoGame>("DemoGame");
+        }
+
+        public static void TestConfiguration()
+        {
+            var view = Root<TellaRel.Testing.TestConfigurationView>("TestConfigurationView");
+            Set(view, "testSettings", Asset<TellaRel.Testing.TestSettings>("TestSettings"));
         }
     }
 }

@@ -13,6 +13,14 @@ namespace TellaRel.Host
             SceneManager.Register("StoreExample", NumberSentenceScenes.StoreExample);
             SceneManager.Register("AccountServicesExample", AccountServicesExample.Build);
             SceneManager.Register("TellaRelIntro", AppScenes.Intro);
+            SceneManager.Register("TellaRelGameMenu", MoreScenes.GameMenu);
+            SceneManager.Register("TellaRelSubscriptionMenu", MoreScenes.SubscriptionMenu);
+            SceneManager.Register("TellaRelLoginMenu", MoreScenes.LoginMenu);
+            SceneManager.Register("TellaRelAppsHub", MoreScenes.AppsHub);
+            SceneManager.Register("RalvaniaStudentPassMenu", MoreScenes.StudentPassMenu);
+            SceneManager.Register("TellaRelQuickGameMenu", MoreScenes.QuickGameMenu);
+            SceneManager.Register("DemoGame", MoreScenes.DemoGame);
+            SceneManager.Register("TestConfiguration", MoreScenes.TestConfiguration);
         }
     }
 }

@@ -11,9 +11,31 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
+    /// <summary>
+    /// An event's listeners: those added at run time, and the persistent calls a scene or prefab
+    /// file binds (a method of an object, by name), which Instantiate carries over to the copy.
+    /// </summary>
     public abstract class UnityEventBase
     {
+        internal readonly List<(Object target, string method)> persistent = new List<(Object, string)>();
+
         public abstract int GetListenerCount();
+
+        /// <summary>Binds the event to the object's method, as the editor does.</summary>
+        public void AddPersistentListener(Object target, string methodName) => persistent.Add((target, methodName));
+
+        public int GetPersistentEventCount() => persistent.Count;
+
+        protected void InvokePersistent(params object[] args)
+        {
+            foreach (var (target, method) in persistent.ToList())
+                if (target) Runtime.Message(target, method, args);
+        }
+
+        internal void CopyPersistent(UnityEventBase from, Func<Object, Object> remap)
+        {
+            foreach (var (target, method) in from.persistent) persistent.Add((remap(target), method));
+        }
     }
 
     [Serializable]
@@ -32,6 +54,7 @@ namespace UnityEngine.Events
         public void Invoke()
         {
             foreach (var listener in listeners.ToList()) listener();
+            InvokePersistent();
         }
     }
 
@@ -51,6 +74,7 @@ namespace UnityEngine.Events
         public void Invoke(T0 arg0)
         {
             foreach (var listener in listeners.ToList()) listener(arg0);
+            InvokePersistent(arg0);
         }
     }
 }

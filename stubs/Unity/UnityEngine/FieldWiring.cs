@@ -182,6 +182,8 @@ namespace UnityEngine
                     if (t.Assembly == FieldWiring.EngineAssembly)
                     {
                         if (t == typeof(Object) || t == typeof(Component) || (t == typeof(Behaviour) && f.Name != "enabledValue")) continue;
+                        if (typeof(Events.UnityEventBase).IsAssignableFrom(f.FieldType) && f.GetValue(from) is Events.UnityEventBase events && f.GetValue(to) is Events.UnityEventBase fresh)
+                            fresh.CopyPersistent(events, o => map.TryGetValue(o, out var m) ? (Object)m : o);
                         if (typeof(Events.UnityEventBase).IsAssignableFrom(f.FieldType) || typeof(Delegate).IsAssignableFrom(f.FieldType) || f.IsInitOnly) continue;
                     }
                     else if (!FieldWiring.IsSerialized(f)) continue;
@@ -208,8 +210,10 @@ namespace UnityEngine
                     var newList = (IList)Activator.CreateInstance(value.GetType());
                     foreach (var item in list) newList.Add(Remap(item, map));
                     return newList;
-                case Events.UnityEventBase _:
-                    return Activator.CreateInstance(value.GetType());
+                case Events.UnityEventBase events:
+                    var fresh = (Events.UnityEventBase)Activator.CreateInstance(value.GetType());
+                    fresh.CopyPersistent(events, o => map.TryGetValue(o, out var m) ? (Object)m : o);
+                    return fresh;
             }
             if (FieldWiring.IsPlainSerializable(value.GetType()))
             {

@@ -60,13 +60,18 @@ namespace TellaRel.Host
             var screen = Screen<GameProfileScreenController>(parent, "gameProfileScreen");
             var dialogs = UnityEngine.Object.FindObjectOfType<UserDialogManager>(true);
             var profiles = (GameProfileManagementViewController)Get(screen, "controller");
+            var shownWithScreen = ((Component)Get(screen, "screen")).transform;
+            foreach (var part in new[] { "gameProfileListView", "gameProfileCreatorView", "titleFirstUser", "titleReturningUser" })
+                ((Component)Get(profiles, part)).transform.SetParent(shownWithScreen);
             ((Text)Get(profiles, "titleFirstUser")).text = "Create the first profile";
             ((Text)Get(profiles, "titleReturningUser")).text = "Who is playing?";
             Point(profiles, "userDialog", dialogs);
             var account = (RalvaniaAccountManagementViewController)Get(screen, "accountManagement");
+            account.transform.SetParent(shownWithScreen);
             Point(account, "userDialog", dialogs);
             Point(profiles, "accountManagement", account);
-            var view = Get(account, "view");
+            var view = (valrovia.ViewSystem.View)Get(account, "view");
+            view.Visible = true;
             Key(view, "logoutButtonLocalizedString", "logout_button");
             Key(view, "deleteAccountButtonLocalizedString", "delete_account_button");
             return screen;

@@ -169,6 +169,7 @@ namespace TellaRel.Host
                 Set(item, "iOSBundleId", package);
                 apps.Add(item);
             }
+            TextKey(menu, "headerText", "student_pass_header");
             var close = Root<Button>("CloseButton");
             close.onClick.AddPersistentListener(menu, "CloseView");
         }

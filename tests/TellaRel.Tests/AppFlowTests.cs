@@ -151,6 +151,18 @@ namespace TellaRel.Tests
         }
 
         [Fact]
+        public void AFreePlayerWhoSkipsSigningInPlaysAndMeetsTheAppsHubPastTheThreshold()
+        {
+            for (var session = 1; session <= 4; session++)
+            {
+                app.Start("free");
+                app.Do("click skipPaymentButton", "click noButton", "click skipButton", "wait 3");
+                Assert.Equal(SessionData.AccessType.FreePlayAfterIntroFlow, app.Manager.Session.Data.accessType);
+                Shows(session <= 3 ? "[scene DemoGame]" : "[scene TellaRelAppsHub]");
+            }
+        }
+
+        [Fact]
         public void AnOfflineStartWaitsForTheConnection()
         {
             Application.internetReachability = NetworkReachability.NotReachable;

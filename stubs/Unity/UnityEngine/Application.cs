@@ -136,16 +136,18 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>The device hands the app a deep link.</summary>
+        /// <summary>The device hands the app a deep link, on the main thread, under its context.</summary>
         public static void ActivateDeepLink(string url)
         {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(EngineLoop.Context);
             absoluteURL = url;
             deepLinkActivated?.Invoke(url);
         }
 
-        /// <summary>The device pauses or resumes the app.</summary>
+        /// <summary>The device pauses or resumes the app; the messages come on the main thread, under its context.</summary>
         public static void SetPaused(bool paused)
         {
+            System.Threading.SynchronizationContext.SetSynchronizationContext(EngineLoop.Context);
             isFocused = !paused;
             Runtime.Broadcast("OnApplicationFocus", !paused);
             focusChanged?.Invoke(!paused);

@@ -51,12 +51,20 @@ namespace TellaRel.Tests
 
         public string Screen => TextPlayer.Show();
 
-        /// <summary>The last start's objects go as its process would: scene objects first, then those kept across loads.</summary>
+        /// <summary>
+        /// The last start's objects go as its process would: scene objects first, then those kept
+        /// across loads; the profile played is no longer played, so its synchronizers
+        /// no longer answer the device.
+        /// </summary>
         private static void Close()
         {
             foreach (var old in Enumerable.Range(0, SceneManager.sceneCount).SelectMany(i => SceneManager.GetSceneAt(i).GetRootGameObjects()).ToList())
                 UnityEngine.Object.DestroyImmediate(old);
-            foreach (var old in UnityEngine.Object.FindObjectsOfType<TellaRelManager>()) UnityEngine.Object.DestroyImmediate(old.gameObject);
+            foreach (var old in UnityEngine.Object.FindObjectsOfType<TellaRelManager>())
+            {
+                old.ProfileSessionManager?.GetCurrent()?.TearDown();
+                UnityEngine.Object.DestroyImmediate(old.gameObject);
+            }
             foreach (var old in UnityEngine.Object.FindObjectsOfType<DemoGameManager>()) UnityEngine.Object.DestroyImmediate(old.gameObject);
         }
 

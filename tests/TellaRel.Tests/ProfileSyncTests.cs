@@ -21,6 +21,37 @@ using Commit = TellaRel.Synchronization.Commit;
 
 namespace TellaRel.Tests
 {
+    /// <summary>A game's state for one profile, in memory.</summary>
+    internal class GameState : IProfileStateManager
+    {
+        private readonly List<IObserver<ICommit>> observers = new List<IObserver<ICommit>>();
+        public ICommit State;
+
+        public IDisposable Subscribe(IObserver<ICommit> observer)
+        {
+            observers.Add(observer);
+            return new Unsubscriber<ICommit>(observers, observer);
+        }
+
+        public ICommit GetState() => State;
+
+        public void SetState(ICommit state) => State = state;
+
+        public void Initialize()
+        {
+        }
+
+        public void UpdateState(ICommit commit)
+        {
+            State = commit;
+            foreach (var observer in observers.ToList()) observer.OnNext(commit);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
     public class ProfileSyncTests : IClassFixture<BackendFixture>
     {
         private readonly BackendFixture backend;
@@ -29,37 +60,6 @@ namespace TellaRel.Tests
         {
             this.backend = backend;
             Application.persistentDataPath = backend.DataFolder;
-        }
-
-        /// <summary>A game's state for one profile, in memory.</summary>
-        private class GameState : IProfileStateManager
-        {
-            private readonly List<IObserver<ICommit>> observers = new List<IObserver<ICommit>>();
-            public ICommit State;
-
-            public IDisposable Subscribe(IObserver<ICommit> observer)
-            {
-                observers.Add(observer);
-                return new Unsubscriber<ICommit>(observers, observer);
-            }
-
-            public ICommit GetState() => State;
-
-            public void SetState(ICommit state) => State = state;
-
-            public void Initialize()
-            {
-            }
-
-            public void UpdateState(ICommit commit)
-            {
-                State = commit;
-                foreach (var observer in observers.ToList()) observer.OnNext(commit);
-            }
-
-            public void Dispose()
-            {
-            }
         }
 
         private class Factory<TParam, TValue> : IFactory<TParam, TValue>

@@ -19,32 +19,11 @@ namespace TellaRel.Tests
 {
     public class ShellRulesTests
     {
-        private class State : IProfileStateManager
-        {
-            public ICommit Commit;
-
-            public IDisposable Subscribe(IObserver<ICommit> observer) => null;
-
-            public ICommit GetState() => Commit;
-
-            public void SetState(ICommit state) => Commit = state;
-
-            public void Initialize()
-            {
-            }
-
-            public void UpdateState(ICommit commit) => Commit = commit;
-
-            public void Dispose()
-            {
-            }
-        }
-
         private class States : IFactory<IProfile, IProfileStateManager>
         {
-            public readonly Dictionary<string, State> ById = new Dictionary<string, State>();
+            public readonly Dictionary<string, GameState> ById = new Dictionary<string, GameState>();
 
-            public IProfileStateManager Create(IProfile profile) => ById.TryGetValue(profile.Id, out var s) ? s : ById[profile.Id] = new State();
+            public IProfileStateManager Create(IProfile profile) => ById.TryGetValue(profile.Id, out var s) ? s : ById[profile.Id] = new GameState();
         }
 
         private static ICommit Progress(long timestamp) => new Commit(new byte[] { (byte)timestamp }, new Dictionary<string, string> { { Commit.TimestampKey, timestamp.ToString() } });
@@ -56,13 +35,13 @@ namespace TellaRel.Tests
             states.Create(new Profile()).SetState(Progress(20));
             states.Create(new Profile("mia", "Mia")).SetState(Progress(10));
             new ProfileAutoStateTransferor(states).TryAutoStateTransfer(new Profile("mia", "Mia"));
-            Assert.Equal("20", states.ById["mia"].Commit.Metadata[Commit.TimestampKey]);
-            Assert.Null(states.ById[Profile.AutoId].Commit);
+            Assert.Equal("20", states.ById["mia"].State.Metadata[Commit.TimestampKey]);
+            Assert.Null(states.ById[Profile.AutoId].State);
 
             states.Create(new Profile()).SetState(Progress(5));
             new ProfileAutoStateTransferor(states).TryAutoStateTransfer(new Profile("mia", "Mia"));
-            Assert.Equal("20", states.ById["mia"].Commit.Metadata[Commit.TimestampKey]);
-            Assert.Null(states.ById[Profile.AutoId].Commit);
+            Assert.Equal("20", states.ById["mia"].State.Metadata[Commit.TimestampKey]);
+            Assert.Null(states.ById[Profile.AutoId].State);
         }
 
         [Fact]

@@ -178,6 +178,8 @@ namespace TellaRel.Tests
             {
                 app.Start("offline");
                 Shows("not connected to the internet");
+                app.Do("click AlertDialog/button");
+                Shows("not connected to the internet");
             }
             finally
             {

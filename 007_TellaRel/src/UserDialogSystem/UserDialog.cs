@@ -9,8 +9,8 @@ namespace TellaRel.UserDialogSystem
 {
     /// <summary>
     /// A dialog shown for one request at a time: it shows when the request is subscribed, answers
-    /// through the observer, and hides when it has answered or the request is disposed. Escape
-    /// reaches OnRequestEscaped.
+    /// through the observer, and hides when it has answered or the request is disposed, unless a
+    /// newer request has shown it since. Escape reaches OnRequestEscaped.
     /// </summary>
     public abstract class UserDialog<T> : View, IUserDialog<T>
     {
@@ -20,15 +20,19 @@ namespace TellaRel.UserDialogSystem
 
         public bool Cancellable => cancellable;
 
+        private object currentRequest;
+
         public IObservable<T> DisplayRequest(Dictionary<string, object> parameters)
         {
             return Observable.Create<T>(observer =>
             {
+                var request = currentRequest = new object();
                 IsWaitingForUser = true;
                 SetVisible(true);
-                OnRequestSubscribed(new Answer(this, observer), parameters ?? new Dictionary<string, object>());
+                OnRequestSubscribed(new Answer(this, request, observer), parameters ?? new Dictionary<string, object>());
                 return Disposable.Create(() =>
                 {
+                    if (currentRequest != request) return;
                     Close();
                     OnRequestDisposed();
                 });
@@ -58,15 +62,17 @@ namespace TellaRel.UserDialogSystem
 
         public void Dispose() => Close();
 
-        /// <summary>Hides the dialog once it has answered.</summary>
+        /// <summary>Hides the dialog once it has answered, if it still shows this request.</summary>
         private sealed class Answer : IObserver<T>
         {
             private readonly UserDialog<T> dialog;
+            private readonly object request;
             private readonly IObserver<T> observer;
 
-            public Answer(UserDialog<T> dialog, IObserver<T> observer)
+            public Answer(UserDialog<T> dialog, object request, IObserver<T> observer)
             {
                 this.dialog = dialog;
+                this.request = request;
                 this.observer = observer;
             }
 
@@ -74,13 +80,13 @@ namespace TellaRel.UserDialogSystem
 
             public void OnError(Exception error)
             {
-                dialog.Close();
+                if (dialog.currentRequest == request) dialog.Close();
                 observer.OnError(error);
             }
 
             public void OnCompleted()
             {
-                dialog.Close();
+                if (dialog.currentRequest == request) dialog.Close();
                 observer.OnCompleted();
             }
         }

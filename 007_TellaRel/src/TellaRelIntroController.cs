@@ -576,15 +576,7 @@ namespace TellaRel
             }
             else if (manager.Session.Data.accessType == SessionData.AccessType.FreePlayAfterIntroFlow || manager.Session.Data.accessType == SessionData.AccessType.FreePlayWithoutIntroFlow)
             {
-                // A free player who skipped signing in plays on; one who signed in is offered the subscription.
-                if (manager.Session.Data.IsStubUser)
-                {
-                    GoToGameOrAppsHub();
-                }
-                else
-                {
-                    GoToSubscription();
-                }
+                GoToSubscription();
             }
             else
             {

@@ -159,14 +159,14 @@ namespace TellaRel.Tests
         }
 
         [Fact]
-        public void AFreePlayerWhoSkipsSigningInPlaysAndMeetsTheAppsHubPastTheThreshold()
+        public void AFreePlayerWhoSkipsPaymentPlaysAndMeetsTheAppsHubPastTheThreshold()
         {
             for (var session = 1; session <= 4; session++)
             {
                 app.Start("free");
-                app.Do("click skipPaymentButton", "click noButton", "click skipButton", "wait 3");
-                Assert.Equal(SessionData.AccessType.FreePlayAfterIntroFlow, app.Manager.Session.Data.accessType);
+                app.Do("click skipPaymentButton", "wait 3");
                 Shows(session <= 3 ? "[scene DemoGame]" : "[scene TellaRelAppsHub]");
+                if (session == 1) Assert.Equal("auto", app.Manager.ProfileSessionManager.GetCurrent().Profile.Id);
             }
         }
 

@@ -258,8 +258,8 @@ namespace TellaRel.Subscription
         }
 
         /// <summary>
-        /// The skip button is offered only during offline or online free play; every other
-        /// free-play type hides it.
+        /// The skip button is offered only for freeplayAfterIntroFlow and freeplayWithoutIntroFlow;
+        /// disabled hides it.
         /// </summary>
         void DetermineSkipPaymentsVisibility()
         {

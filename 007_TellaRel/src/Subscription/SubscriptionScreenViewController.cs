@@ -68,7 +68,7 @@ namespace TellaRel.Subscription
             Analytics.LogEvent("Free Play Info Popup", new System.Collections.Generic.Dictionary<string, object>{
                 {"Shown", true}
             });
-            if(Manager.Settings.FreeplayType == FreeplayType.freeplayAfterIntroFlow)
+            if(Manager.Session.Data.accessType == SessionData.AccessType.FreePlayAfterIntroFlow)
             {
                 Manager.ShowFreeplayInfoPopup(
                     () =>

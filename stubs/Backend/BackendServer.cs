@@ -63,6 +63,7 @@ namespace TellaRel.Backend.Stub
             seed = JObject.Parse(File.ReadAllText(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json")));
             foreach (JObject account in seed["accounts"]) accounts[(string)account["uuid"]] = (JObject)account.DeepClone();
             groups = seed["groups"].Select(g => (JObject)g.DeepClone()).ToList();
+            foreach (var owned in (JObject)seed["profiles"]) profiles[owned.Key] = owned.Value.Select(p => (JObject)p.DeepClone()).ToList();
             TokenLifetimeSeconds = (int)seed["tokenLifetimeSeconds"];
             SignInAccount = (string)seed["signInAccount"];
             Port = port;

@@ -43,17 +43,18 @@ namespace TellaRel.Tests
         {
             var settings = ScriptableObject.CreateInstance<BackendSettings>();
             JsonUtility.FromJsonOverwrite(("{'backendEnvironment':0,'loginEndPoint':'U/oauth/authorize?lang=en','apiEndPoint':'U/api','cloudStorageEndPoint':'U/storage',"
-                                           + "'profileServiceEndPoint':'U/profiles','userBackendEndPoint':'U','ralvaniaEventEndpoint':'U/api/events',"
+                                           + "'profileServiceEndPoint':'U/profiles','userBackendEndPoint':'U/','ralvaniaEventEndpoint':'U/api/events',"
                                            + "'oAuthSettings':{'tokenEndpoint':'U/oauth/token','logoutEndpoint':'U/oauth/logout','clientId':'tellarel-mobile','redirectUri':'tellarel://oauth/callback'}}")
                 .Replace('\'', '"').Replace("U/", Url + "/"), settings);
             settings.OAuthSettings.authorizationEndpoint = settings.LoginEndPoint;
             return settings;
         }
 
-        /// <summary>A controller signed in through the browser redirect, as the login screen does.</summary>
-        public (LoginAccessController, BackendSettings, Session) SignIn()
+        /// <summary>A controller signed in through the browser redirect, as the login screen does; the seeded subscriber unless another login is named.</summary>
+        public (LoginAccessController, BackendSettings, Session) SignIn(string login = null)
         {
             var settings = Settings();
+            if (login != null) settings.OAuthSettings.authorizationEndpoint += "&login_hint=" + login;
             var oauth = new OAuthRxManager();
             oauth.BaseManager.OverrideSettings(settings.OAuthSettings);
             var session = new Session(new DataPersistence("test-" + Guid.NewGuid().ToString("N")));

@@ -14,6 +14,8 @@ using Ralvania.Synchronization;
 using TalreLin.AccountServices.Profiles.Synchronization;
 using TellaRel.Login;
 using UnityEngine;
+using UserBackend.Student;
+using VALROVIA.Backend.UserBackend;
 using VALROVIA.Persistence;
 using Xunit;
 using Zenject;
@@ -140,6 +142,27 @@ namespace TellaRel.Tests
             manager.Synchronize(leo).Result();
             Assert.Equal(SynchronizationState.Synchronized, synchronizers.GetOrCreate(leo).State);
             Assert.Equal("score 2", Encoding.UTF8.GetString(otherDevice.Get("com.tellarel.app/state").Result().Data));
+        }
+
+        [Fact]
+        public void TheUserBackendSynchronizerPullsANicknameChangedOnTheBackendAndPushesALocalRename()
+        {
+            var (controller, settings, _) = backend.SignIn("teacher");
+            var client = new UserBackendClient(settings.UserBackendEndPoint, () => controller);
+            var students = new StudentService(client);
+            var mia = new Profile("p1", "Mia");
+            var teacher = new TellaRel.Host.AccountServicesExample.TeacherAccount();
+            var synchronizer = new ProfileUserBackendSynchronizer(mia, new ProfileManager(new[] { mia }), teacher, teacher, students, new GroupService(client), null);
+
+            students.UpdateStudent(new UserStudentInfo("p1", "Mia B.")).Result();
+            synchronizer.Synchronize().Result();
+            Assert.Equal("Mia B.", mia.Nickname);
+            Assert.Equal("Class 2B", Assert.Single(mia.GetGroups()).Name);
+
+            mia.Nickname = "Mimi";
+            synchronizer.Synchronize().Result();
+            Assert.Equal("Mimi", students.GetStudent("p1").Result().UserName);
+            Assert.Equal(SynchronizationState.Synchronized, synchronizer.State);
         }
 
         [Fact]

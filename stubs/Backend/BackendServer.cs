@@ -97,16 +97,6 @@ namespace TellaRel.Backend.Stub
             listener.Close();
         }
 
-        /// <summary>A free loopback port.</summary>
-        public static int FreePort()
-        {
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         private sealed class HttpError : Exception
         {
             public readonly int Status;
@@ -415,13 +405,6 @@ namespace TellaRel.Backend.Stub
 
         private static object Describe(string path, StoredFile file)
             => new { path, identifier = file.Identifier, metadata = file.Metadata, size = file.Data.Length, updated = file.Updated.ToString("o") };
-
-        /// <summary>Writes a file as another device would, for tests.</summary>
-        public void WriteFile(string user, string path, byte[] data, JObject metadata)
-        {
-            lock (gate)
-                files[user + "/" + path] = new StoredFile { Data = data, Metadata = metadata, Identifier = "v" + (++version), Updated = DateTime.UtcNow };
-        }
 
         // ---- profiles, students, groups ----
 

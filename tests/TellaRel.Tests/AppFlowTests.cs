@@ -22,11 +22,12 @@ namespace TellaRel.Tests
 
         public AppFixture()
         {
-            Server = new BackendServer(BackendServer.FreePort());
+            Server = new BackendServer(BackendFixture.FreePort());
             Server.Start();
             var url = "http://127.0.0.1:" + Server.Port;
-            var settings = Resources.Load<BackendSettings>("BackendSettings");
-            JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "BackendSettings.json")).Replace("http://127.0.0.1:5757", url), settings);
+            Directory.CreateDirectory(Path.Combine(root, "Resources"));
+            File.WriteAllText(Path.Combine(root, "Resources", "BackendSettings.json"), File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "BackendSettings.json")).Replace("http://127.0.0.1:5757", url));
+            Resources.Roots.Insert(0, Path.Combine(root, "Resources"));
             SceneTable.Register();
             Application.logMessageReceived += (message, _, _) => Log.Add(message);
         }
@@ -47,7 +48,7 @@ namespace TellaRel.Tests
             foreach (var command in commands) Frames(Math.Max(TextPlayer.Execute(command), 0.3));
         }
 
-        public void Frames(double seconds) => EngineLoop.RunUntil(() => false, seconds);
+        public void Frames(double seconds) => Engine.RunUntil(() => false, seconds);
 
         public string Screen => TextPlayer.Show();
 
@@ -58,7 +59,7 @@ namespace TellaRel.Tests
         /// </summary>
         private static void Close()
         {
-            foreach (var old in Enumerable.Range(0, SceneManager.sceneCount).SelectMany(i => SceneManager.GetSceneAt(i).GetRootGameObjects()).ToList())
+            foreach (var old in SceneManager.GetAllScenes().SelectMany(s => s.GetRootGameObjects()).ToList())
                 UnityEngine.Object.DestroyImmediate(old);
             foreach (var old in UnityEngine.Object.FindObjectsOfType<TellaRelManager>())
             {
@@ -71,6 +72,7 @@ namespace TellaRel.Tests
         public void Dispose()
         {
             Close();
+            Resources.Roots.Remove(Path.Combine(root, "Resources"));
             Server.Dispose();
         }
     }

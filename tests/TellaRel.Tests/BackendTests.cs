@@ -30,10 +30,20 @@ namespace TellaRel.Tests
         public readonly string Url;
         public readonly string DataFolder = Path.Combine(Path.GetTempPath(), "backend-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>A free loopback port.</summary>
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
         public BackendFixture()
         {
             Application.persistentDataPath = DataFolder;
-            var port = BackendServer.FreePort();
+            var port = FreePort();
             Server = new BackendServer(port);
             Server.Start();
             Url = "http://127.0.0.1:" + port;
@@ -41,11 +51,10 @@ namespace TellaRel.Tests
 
         public BackendSettings Settings()
         {
-            var settings = ScriptableObject.CreateInstance<BackendSettings>();
-            JsonUtility.FromJsonOverwrite(("{'backendEnvironment':0,'loginEndPoint':'U/oauth/authorize?lang=en','apiEndPoint':'U/api','cloudStorageEndPoint':'U/storage',"
+            var settings = JsonUtility.FromJson<BackendSettings>(("{'backendEnvironment':0,'loginEndPoint':'U/oauth/authorize?lang=en','apiEndPoint':'U/api','cloudStorageEndPoint':'U/storage',"
                                            + "'profileServiceEndPoint':'U/profiles','userBackendEndPoint':'U/','ralvaniaEventEndpoint':'U/api/events',"
                                            + "'oAuthSettings':{'tokenEndpoint':'U/oauth/token','logoutEndpoint':'U/oauth/logout','clientId':'tellarel-mobile','redirectUri':'tellarel://oauth/callback'}}")
-                .Replace('\'', '"').Replace("U/", Url + "/"), settings);
+                .Replace('\'', '"').Replace("U/", Url + "/"));
             settings.OAuthSettings.authorizationEndpoint = settings.LoginEndPoint;
             return settings;
         }
@@ -62,7 +71,7 @@ namespace TellaRel.Tests
             AuthorizationToken token = null;
             controller.OnSuccessfulAuthentication += t => token = t;
             controller.AttemptAuthenticate();
-            if (!EngineLoop.RunUntil(() => token != null)) throw new TimeoutException("no sign-in");
+            if (!Engine.RunUntil(() => token != null)) throw new TimeoutException("no sign-in");
             controller.SetTokenAndUser(token);
             return (controller, settings, session);
         }

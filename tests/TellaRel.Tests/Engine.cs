@@ -19,10 +19,23 @@ namespace TellaRel.Tests
 
         public void Run(Func<bool> until, double seconds = 10)
         {
-            if (!EngineLoop.RunUntil(until, seconds)) throw new TimeoutException("condition not reached");
+            if (!RunUntil(until, seconds)) throw new TimeoutException("condition not reached");
         }
 
-        public void Frames(double seconds) => EngineLoop.RunUntil(() => false, seconds);
+        public void Frames(double seconds) => RunUntil(() => false, seconds);
+
+        /// <summary>Runs frames until the condition holds or the time runs out; true if it held.</summary>
+        public static bool RunUntil(Func<bool> condition, double seconds = 10)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end) return false;
+                EngineLoop.RunFrame();
+                System.Threading.Thread.Sleep(2);
+            }
+            return true;
+        }
 
         public void Dispose() => Application.ScreenOutput = previous;
     }
@@ -40,9 +53,13 @@ namespace TellaRel.Tests
         /// <summary>Pumps the main loop until the task ends; gives its result or throws its fault.</summary>
         public static T Result<T>(this Task<T> task, double seconds = 10)
         {
-            if (!UnityEngine.EngineLoop.RunUntil(() => task.IsCompleted, seconds)) throw new TimeoutException("task not completed");
+            if (!Engine.RunUntil(() => task.IsCompleted, seconds)) throw new TimeoutException("task not completed");
             return task.GetAwaiter().GetResult();
         }
+
+        public static async Task AsTask(this UniTask task) => await task;
+
+        public static async Task<T> AsTask<T>(this UniTask<T> task) => await task;
 
         public static T Result<T>(this UniTask<T> task, double seconds = 10) => task.AsTask().Result(seconds);
 

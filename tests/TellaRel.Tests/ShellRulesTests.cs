@@ -51,8 +51,7 @@ namespace TellaRel.Tests
             Assert.Equal(prefix + "plan", "plan".PrependPrefixToPlanName());
             Assert.Equal(prefix + "plan", (prefix + "plan").PrependPrefixToPlanName());
 
-            var settings = new NonConsumablesSettings();
-            JsonUtility.FromJsonOverwrite("{\"defaultProductId\":\"forever\",\"localizedNonConsumables\":[{\"productId\":\"" + prefix + "forever_eur\",\"productType\":0,\"isoCurrencyCodes\":[\"EUR\"]}]}", settings);
+            var settings = JsonUtility.FromJson<NonConsumablesSettings>("{\"defaultProductId\":\"forever\",\"localizedNonConsumables\":[{\"productId\":\"" + prefix + "forever_eur\",\"productType\":0,\"isoCurrencyCodes\":[\"EUR\"]}]}");
             IapProduct Plan(string code, string currency) => new IapProduct { planCode = prefix + code, productType = IAPProductType.NonConsumable, isoCurrencyCode = currency };
             var filter = new IAPLocalizationFilter(settings);
             Assert.Equal(prefix + "forever_eur", filter.ExtractLocalizedNonConsumableOrFallbackToDefault(new[] { Plan("forever_eur", "EUR"), Plan("forever", "EUR") }).Single().planCode);

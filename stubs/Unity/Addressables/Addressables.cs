@@ -43,15 +43,6 @@ namespace UnityEngine.AddressableAssets
 
         public static AsyncOperationHandle<T> LoadAssetAsync<T>(IResourceLocation location) => AsyncOperationHandle<T>.Completing(Load<T>(location), null);
 
-        public static AsyncOperationHandle<T> LoadAssetAsync<T>(object key)
-        {
-            if (key is IResourceLocation location) return LoadAssetAsync<T>(location);
-            var locations = LoadResourceLocationsAsync(key).Result;
-            return locations.Count == 0
-                ? AsyncOperationHandle<T>.Completing(default, new InvalidKeyException(key))
-                : LoadAssetAsync<T>(locations[0]);
-        }
-
         private static T Load<T>(IResourceLocation location)
         {
             var file = location.InternalId;
@@ -67,21 +58,9 @@ namespace UnityEngine.AddressableAssets
         {
         }
 
-        public static void Release<T>(AsyncOperationHandle<T> handle) => handle.Release();
-
-        public static void Release(AsyncOperationHandle handle)
+        public static void Release<T>(AsyncOperationHandle<T> handle)
         {
         }
-    }
-
-    public class InvalidKeyException : Exception
-    {
-        public InvalidKeyException(object key) : base("No Location found for Key=" + key)
-        {
-            Key = key;
-        }
-
-        public object Key { get; }
     }
 
     internal class ResourceLocation : IResourceLocation
@@ -125,11 +104,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         Failed
     }
 
-    public struct AsyncOperationHandle
-    {
-        public bool IsDone => true;
-    }
-
     /// <summary>A load that completes on the next frame; awaitable, and a coroutine can yield it.</summary>
     public struct AsyncOperationHandle<TObject> : IEnumerator
     {
@@ -146,28 +120,18 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             public TObject result;
             public Exception exception;
             public bool done;
-            public bool released;
-            public event Action<AsyncOperationHandle<TObject>> completed;
 
-            public void Finish(AsyncOperationHandle<TObject> handle)
+            public void Finish()
             {
-                if (done) return;
                 done = true;
                 source.SetResult(result);
-                completed?.Invoke(handle);
-            }
-
-            public void Subscribe(Action<AsyncOperationHandle<TObject>> action, AsyncOperationHandle<TObject> handle)
-            {
-                if (done) action(handle);
-                else completed += action;
             }
         }
 
         internal static AsyncOperationHandle<TObject> Completing(TObject result, Exception exception)
         {
             var handle = new AsyncOperationHandle<TObject>(new Operation { result = result, exception = exception });
-            EngineLoop.NextFrame(() => handle.operation.Finish(handle));
+            EngineLoop.NextFrame(handle.operation.Finish);
             return handle;
         }
 
@@ -176,25 +140,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public TObject Result => operation.result;
         public Exception OperationException => operation?.exception;
         public Task<TObject> Task => operation.source.Task;
-        public float PercentComplete => IsDone ? 1f : 0f;
-        public bool IsValid() => operation != null && !operation.released;
-
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add => operation.Subscribe(value, this);
-            remove => operation.completed -= value;
-        }
-
-        internal void Release()
-        {
-            if (operation != null) operation.released = true;
-        }
-
-        public TObject WaitForCompletion()
-        {
-            if (!IsDone) operation.Finish(this);
-            return Result;
-        }
 
         object IEnumerator.Current => null;
 
@@ -203,7 +148,5 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         void IEnumerator.Reset()
         {
         }
-
-        public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> handle) => default;
     }
 }

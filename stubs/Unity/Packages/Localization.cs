@@ -22,7 +22,6 @@ namespace UnityEngine.Localization
         }
 
         public string Code { get; }
-        public CultureInfo CultureInfo => new CultureInfo(Code);
         public override string ToString() => Code;
     }
 
@@ -42,7 +41,6 @@ namespace UnityEngine.Localization
     public interface ILocalesProvider
     {
         List<Locale> Locales { get; }
-        Locale GetLocale(LocaleIdentifier id);
         Locale GetLocale(string code);
         Locale GetLocale(SystemLanguage systemLanguage);
     }
@@ -69,20 +67,9 @@ namespace UnityEngine.Localization
 
         private ChangeHandler changed;
 
-        public LocalizedString()
-        {
-        }
-
-        public LocalizedString(TableReference table, TableEntryReference entry)
-        {
-            TableReference = table;
-            TableEntryReference = entry;
-        }
-
         public TableReference TableReference { get; set; }
         public TableEntryReference TableEntryReference { get; set; }
         public IList<object> Arguments { get; set; }
-        public bool IsEmpty => string.IsNullOrEmpty(TableEntryReference.Key);
 
         public event ChangeHandler StringChanged
         {
@@ -191,8 +178,6 @@ namespace UnityEngine.Localization.Settings
         private class LocalesProvider : ILocalesProvider
         {
             public List<Locale> Locales { get; } = new List<Locale>();
-
-            public Locale GetLocale(LocaleIdentifier id) => GetLocale(id.Code);
 
             public Locale GetLocale(string code) => Locales.FirstOrDefault(l => string.Equals(l.Identifier.Code, code, StringComparison.OrdinalIgnoreCase));
 

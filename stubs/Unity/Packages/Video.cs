@@ -6,11 +6,6 @@ namespace UnityEngine.Video
         public delegate void EventHandler(VideoPlayer source);
 
         public string url { get; set; }
-        public bool isPlaying { get; private set; }
         public event EventHandler loopPointReached;
-
-        public void Play() => isPlaying = true;
-
-        public void Stop() => isPlaying = false;
     }
 }

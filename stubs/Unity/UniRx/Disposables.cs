@@ -102,80 +102,6 @@ namespace UniRx
         }
     }
 
-    public sealed class SerialDisposable : IDisposable
-    {
-        private IDisposable current;
-        private bool disposed;
-
-        public IDisposable Disposable
-        {
-            get => current;
-            set
-            {
-                var old = current;
-                current = value;
-                old?.Dispose();
-                if (disposed) value?.Dispose();
-            }
-        }
-
-        public void Dispose()
-        {
-            disposed = true;
-            current?.Dispose();
-        }
-    }
-
-    public interface ISubject<T> : IObserver<T>, IObservable<T>
-    {
-    }
-
-    public sealed class Subject<T> : ISubject<T>, IDisposable
-    {
-        private readonly List<IObserver<T>> observers = new List<IObserver<T>>();
-        private Exception error;
-        private bool stopped;
-
-        public bool HasObservers => observers.Count > 0;
-
-        public void OnNext(T value)
-        {
-            if (stopped) return;
-            foreach (var observer in observers.ToList()) observer.OnNext(value);
-        }
-
-        public void OnError(Exception e)
-        {
-            if (stopped) return;
-            stopped = true;
-            error = e;
-            foreach (var observer in observers.ToList()) observer.OnError(e);
-            observers.Clear();
-        }
-
-        public void OnCompleted()
-        {
-            if (stopped) return;
-            stopped = true;
-            foreach (var observer in observers.ToList()) observer.OnCompleted();
-            observers.Clear();
-        }
-
-        public IDisposable Subscribe(IObserver<T> observer)
-        {
-            if (stopped)
-            {
-                if (error != null) observer.OnError(error);
-                else observer.OnCompleted();
-                return Disposable.Empty;
-            }
-            observers.Add(observer);
-            return Disposable.Create(() => observers.Remove(observer));
-        }
-
-        public void Dispose() => observers.Clear();
-    }
-
     public static class DisposableExtensions
     {
         /// <summary>Disposes the subscription when the component's object is destroyed.</summary>
@@ -187,17 +113,6 @@ namespace UniRx
                 return disposable;
             }
             Runtime.OnDestroyed(component.gameObject, disposable.Dispose);
-            return disposable;
-        }
-
-        public static T AddTo<T>(this T disposable, GameObject gameObject) where T : IDisposable
-        {
-            if (!gameObject)
-            {
-                disposable.Dispose();
-                return disposable;
-            }
-            Runtime.OnDestroyed(gameObject, disposable.Dispose);
             return disposable;
         }
 
@@ -223,28 +138,23 @@ namespace UniRx
 {
     public static class ObservableExtensions
     {
-        public static IDisposable Subscribe<T>(this IObservable<T> source) => source.Subscribe(new AnonymousObserver<T>(_ => { }, null, null));
+        public static IDisposable Subscribe<T>(this IObservable<T> source) => source.Subscribe(new AnonymousObserver<T>(_ => { }, null));
 
-        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext) => source.Subscribe(new AnonymousObserver<T>(onNext, null, null));
+        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext) => source.Subscribe(new AnonymousObserver<T>(onNext, null));
 
-        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError) => source.Subscribe(new AnonymousObserver<T>(onNext, onError, null));
+        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError) => source.Subscribe(new AnonymousObserver<T>(onNext, onError));
 
-        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action onCompleted) => source.Subscribe(new AnonymousObserver<T>(onNext, null, onCompleted));
-
-        public static IDisposable Subscribe<T>(this IObservable<T> source, Action<T> onNext, Action<Exception> onError, Action onCompleted) => source.Subscribe(new AnonymousObserver<T>(onNext, onError, onCompleted));
 
         /// <summary>An error nobody handles is logged, as UniRx does.</summary>
         private sealed class AnonymousObserver<T> : IObserver<T>
         {
             private readonly Action<T> onNext;
             private readonly Action<Exception> onError;
-            private readonly Action onCompleted;
 
-            public AnonymousObserver(Action<T> onNext, Action<Exception> onError, Action onCompleted)
+            public AnonymousObserver(Action<T> onNext, Action<Exception> onError)
             {
                 this.onNext = onNext;
                 this.onError = onError;
-                this.onCompleted = onCompleted;
             }
 
             public void OnNext(T value) => onNext(value);
@@ -255,7 +165,9 @@ namespace UniRx
                 else UnityEngine.Debug.LogException(error);
             }
 
-            public void OnCompleted() => onCompleted?.Invoke();
+            public void OnCompleted()
+            {
+            }
         }
     }
 }

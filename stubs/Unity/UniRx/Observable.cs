@@ -38,23 +38,9 @@ namespace UniRx
 
         public static IObservable<T> Throw<T>(Exception error) => Rx.Throw<T>(error, ImmediateScheduler.Instance);
 
-        public static IObservable<T> Empty<T>() => Rx.Empty<T>(ImmediateScheduler.Instance);
-
-        public static IObservable<T> Never<T>() => Rx.Never<T>();
-
         public static IObservable<T> Defer<T>(Func<IObservable<T>> factory) => Rx.Defer(factory);
 
         public static IObservable<long> Timer(TimeSpan dueTime) => Rx.Timer(dueTime, Scheduler.MainThread);
-
-        public static IObservable<long> Interval(TimeSpan period) => Rx.Interval(period, Scheduler.MainThread);
-
-        /// <summary>The frame count, at each frame.</summary>
-        public static IObservable<long> EveryUpdate() => Rx.Create<long>(observer =>
-        {
-            Action onFrame = () => observer.OnNext(EngineLoop.FrameCount);
-            EngineLoop.Update += onFrame;
-            return System.Reactive.Disposables.Disposable.Create(() => EngineLoop.Update -= onFrame);
-        });
 
         public static IObservable<bool> EveryApplicationPause() => Rx.Create<bool>(observer =>
         {
@@ -110,36 +96,14 @@ namespace UniRx
 
         public static IObservable<TResult> SelectMany<T, TResult>(this IObservable<T> source, Func<T, IObservable<TResult>> selector) => Rx.SelectMany(source, selector);
 
-        public static IObservable<TResult> SelectMany<T, TResult>(this IObservable<T> source, IObservable<TResult> other) => Rx.SelectMany(source, _ => other);
-
-        public static IObservable<T> First<T>(this IObservable<T> source) => Rx.Take(source, 1).Concat(Rx.Defer(() => Rx.Empty<T>()));
-
-        public static IObservable<T> Take<T>(this IObservable<T> source, int count) => Rx.Take(source, count);
-
-        public static IObservable<T> Skip<T>(this IObservable<T> source, int count) => Rx.Skip(source, count);
-
         public static IObservable<T> Retry<T>(this IObservable<T> source, int retryCount) => Rx.Retry(source, retryCount);
 
         public static IObservable<T> Catch<T, TException>(this IObservable<T> source, Func<TException, IObservable<T>> errorHandler) where TException : Exception
             => Rx.Catch(source, errorHandler);
 
-        public static IObservable<T> Concat<T>(this IObservable<T> first, IObservable<T> second) => Rx.Concat(first, second);
-
-        public static IObservable<T> Delay<T>(this IObservable<T> source, TimeSpan dueTime) => Rx.Delay(source, dueTime, Scheduler.MainThread);
-
         public static IObservable<T> Do<T>(this IObservable<T> source, Action<T> onNext) => Rx.Do(source, onNext);
 
         public static IObservable<T> DoOnError<T>(this IObservable<T> source, Action<Exception> onError) => Rx.Do(source, _ => { }, onError);
-
-        public static IObservable<T> Finally<T>(this IObservable<T> source, Action finallyAction) => Rx.Finally(source, finallyAction);
-
-        public static IObservable<T> ObserveOnMainThread<T>(this IObservable<T> source) => Rx.ObserveOn(source, Scheduler.MainThread);
-
-        public static IObservable<T[]> WhenAll<T>(params IObservable<T>[] sources) => Rx.Select(Rx.Zip(System.Linq.Enumerable.Select(sources, s => Rx.LastAsync(s))), list => System.Linq.Enumerable.ToArray(list));
-
-        public static IObservable<T[]> WhenAll<T>(IEnumerable<IObservable<T>> sources) => WhenAll(System.Linq.Enumerable.ToArray(sources));
-
-        public static IObservable<Unit> AsUnitObservable<T>(this IObservable<T> source) => Rx.Select(source, _ => Unit.Default);
     }
 
     /// <summary>The hidden object that runs UniRx coroutines, as UniRx's MainThreadDispatcher.</summary>

@@ -17,14 +17,6 @@ namespace UniRx
             Text = request.downloadHandler?.text;
         }
 
-        public WebRequestErrorException(long statusCode, string text, string rawErrorMessage = null) : base(rawErrorMessage ?? "HTTP/1.1 " + statusCode)
-        {
-            StatusCode = statusCode;
-            Text = text;
-            RawErrorMessage = rawErrorMessage ?? "HTTP/1.1 " + statusCode;
-            HasResponse = statusCode > 0;
-        }
-
         public string RawErrorMessage { get; }
         public bool HasResponse { get; }
         public string Text { get; }

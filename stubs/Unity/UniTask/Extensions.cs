@@ -57,8 +57,6 @@ namespace Cysharp.Threading.Tasks
 
         public static TaskAwaiter<T> GetAwaiter<T>(this AsyncOperationHandle<T> handle) => handle.Task.GetAwaiter();
 
-        public static UniTask<T> ToUniTask<T>(this AsyncOperationHandle<T> handle) => new UniTask<T>(handle.Task);
-
         /// <summary>Runs the coroutine on the script and completes when it ends.</summary>
         public static UniTask ToUniTask(this IEnumerator enumerator, MonoBehaviour coroutineRunner)
         {
@@ -72,22 +70,12 @@ namespace Cysharp.Threading.Tasks
             return new UniTask(source.Task);
         }
 
-        public static TaskAwaiter GetAwaiter(this IEnumerator enumerator) => enumerator.ToUniTask(UniRx.Dispatcher.Instance).GetAwaiter();
-
         /// <summary>A token cancelled when the object is destroyed.</summary>
         public static CancellationToken GetCancellationTokenOnDestroy(this Component component)
         {
             var source = new CancellationTokenSource();
             if (!component) source.Cancel();
             else Runtime.OnDestroyed(component.gameObject, source.Cancel);
-            return source.Token;
-        }
-
-        public static CancellationToken GetCancellationTokenOnDestroy(this GameObject gameObject)
-        {
-            var source = new CancellationTokenSource();
-            if (!gameObject) source.Cancel();
-            else Runtime.OnDestroyed(gameObject, source.Cancel);
             return source.Token;
         }
     }

@@ -50,8 +50,6 @@ namespace Cysharp.Threading.Tasks
 
         public static UniTask WhenAll(IEnumerable<UniTask> tasks) => new UniTask(Task.WhenAll(tasks.Select(t => t.AsTask())));
 
-        public static UniTask WhenAll(params UniTask[] tasks) => WhenAll((IEnumerable<UniTask>)tasks);
-
         public static UniTask<T[]> WhenAll<T>(IEnumerable<UniTask<T>> tasks) => new UniTask<T[]>(Task.WhenAll(tasks.Select(t => t.AsTask())));
 
         public static async UniTask<(T1, T2)> WhenAll<T1, T2>(UniTask<T1> task1, UniTask<T2> task2)
@@ -113,29 +111,9 @@ namespace Cysharp.Threading.Tasks
             this.task = task;
         }
 
-        public UniTask(T result)
-        {
-            task = Task.FromResult(result);
-        }
-
         internal Task<T> AsTask() => task ?? Task.FromResult(default(T));
 
         public TaskAwaiter<T> GetAwaiter() => AsTask().GetAwaiter();
-
-        public static implicit operator UniTask(UniTask<T> task) => new UniTask(task.AsTask());
-
-        /// <summary>(true, default) when the task was cancelled, instead of throwing.</summary>
-        public async UniTask<(bool IsCanceled, T Result)> SuppressCancellationThrow()
-        {
-            try
-            {
-                return (false, await AsTask());
-            }
-            catch (OperationCanceledException)
-            {
-                return (true, default);
-            }
-        }
     }
 
     [AsyncMethodBuilder(typeof(AsyncUniTaskVoidMethodBuilder))]
@@ -152,14 +130,6 @@ namespace Cysharp.Threading.Tasks
         public static void Forget(this UniTask task) => Observe(task.AsTask());
 
         public static void Forget<T>(this UniTask<T> task) => Observe(task.AsTask());
-
-        public static UniTask AsUniTask(this Task task) => new UniTask(task);
-
-        public static UniTask<T> AsUniTask<T>(this Task<T> task) => new UniTask<T>(task);
-
-        public static Task AsTask(this UniTask task) => task.AsTask();
-
-        public static Task<T> AsTask<T>(this UniTask<T> task) => task.AsTask();
 
         private static async void Observe(Task task)
         {
@@ -187,8 +157,6 @@ namespace Cysharp.Threading.Tasks
         public UniTask<T> Task => new UniTask<T>(source.Task);
 
         public bool TrySetResult(T result) => source.TrySetResult(result);
-
-        public bool TrySetException(System.Exception exception) => source.TrySetException(exception);
 
         public bool TrySetCanceled(System.Threading.CancellationToken cancellationToken = default) => source.TrySetCanceled(cancellationToken);
     }

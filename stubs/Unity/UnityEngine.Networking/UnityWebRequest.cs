@@ -13,9 +13,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbDELETE = "DELETE";
 
         private static readonly HttpClient client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true });
         private readonly Dictionary<string, string> requestHeaders = new Dictionary<string, string>();
@@ -28,15 +25,6 @@ namespace UnityEngine.Networking
             ConnectionError,
             ProtocolError,
             DataProcessingError
-        }
-
-        public UnityWebRequest()
-        {
-        }
-
-        public UnityWebRequest(string url)
-        {
-            this.url = url;
         }
 
         public UnityWebRequest(Uri uri)
@@ -59,7 +47,6 @@ namespace UnityEngine.Networking
         }
 
         public string url { get; set; }
-        public Uri uri => new Uri(url);
         public string method { get; set; } = kHttpVerbGET;
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
@@ -68,47 +55,8 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public Result result { get; private set; }
         public bool isDone { get; private set; }
-        public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
-        public float downloadProgress => isDone ? 1f : 0f;
-        public float uploadProgress => isDone ? 1f : 0f;
-
-        public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-
-        public static UnityWebRequest Delete(string uri) => new UnityWebRequest(uri, kHttpVerbDELETE, new DownloadHandlerBuffer(), null);
-
-        public static UnityWebRequest Put(string uri, string bodyData) => Put(uri, Encoding.UTF8.GetBytes(bodyData));
-
-        public static UnityWebRequest Put(string uri, byte[] bodyData)
-            => new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-
-        public static UnityWebRequest Post(string uri, string postData)
-        {
-            var request = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(Encoding.UTF8.GetBytes(Uri.EscapeDataString(postData ?? ""))));
-            request.uploadHandler.contentType = "application/x-www-form-urlencoded";
-            return request;
-        }
-
-        public static UnityWebRequest Post(string uri, WWWForm formData)
-        {
-            var request = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), new UploadHandlerRaw(formData.data));
-            request.uploadHandler.contentType = "application/x-www-form-urlencoded";
-            return request;
-        }
-
-        public static UnityWebRequest Post(string uri, Dictionary<string, string> formFields)
-        {
-            var form = new WWWForm();
-            foreach (var pair in formFields) form.AddField(pair.Key, pair.Value);
-            return Post(uri, form);
-        }
 
         public void SetRequestHeader(string name, string value) => requestHeaders[name] = value;
-
-        public string GetRequestHeader(string name) => requestHeaders.TryGetValue(name, out var value) ? value : null;
-
-        public string GetResponseHeader(string name)
-            => responseHeaders != null && responseHeaders.TryGetValue(name, out var value) ? value : null;
 
         public Dictionary<string, string> GetResponseHeaders() => responseHeaders;
 
@@ -169,10 +117,6 @@ namespace UnityEngine.Networking
             }
         }
 
-        public void Abort()
-        {
-        }
-
         public void Dispose()
         {
         }
@@ -202,10 +146,6 @@ namespace UnityEngine.Networking
             Write("--" + b + "--\r\n");
             return stream.ToArray();
         }
-
-        public static string EscapeURL(string s) => Uri.EscapeDataString(s);
-
-        public static string UnEscapeURL(string s) => Uri.UnescapeDataString(s);
     }
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
@@ -272,10 +212,6 @@ namespace UnityEngine.Networking
             this.uri = uri;
         }
 
-        public DownloadHandlerAudioClip(string url, AudioType audioType) : this(new Uri(url), audioType)
-        {
-        }
-
         public AudioClip audioClip => clip;
 
         internal override void Receive(byte[] bytes, UnityWebRequest request)
@@ -323,17 +259,5 @@ namespace UnityEngine.Networking
         public byte[] sectionData { get; }
         public string fileName { get; }
         public string contentType { get; }
-    }
-}
-
-namespace UnityEngine
-{
-    public class WWWForm
-    {
-        private readonly List<string> fields = new List<string>();
-
-        public void AddField(string fieldName, string value) => fields.Add(Uri.EscapeDataString(fieldName) + "=" + Uri.EscapeDataString(value ?? ""));
-
-        public byte[] data => Encoding.UTF8.GetBytes(string.Join("&", fields));
     }
 }

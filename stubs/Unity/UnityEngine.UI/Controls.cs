@@ -11,7 +11,6 @@ namespace UnityEngine.UI
     public class Graphic : UIBehaviour
     {
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
     }
 
     public class MaskableGraphic : Graphic
@@ -22,40 +21,16 @@ namespace UnityEngine.UI
     {
         public string text { get; set; } = string.Empty;
         public int fontSize { get; set; } = 14;
-        public bool resizeTextForBestFit { get; set; }
-        public Font font { get; set; }
-    }
-
-    public class Font : Object
-    {
-    }
-
-    public enum FillMethod
-    {
-        Horizontal,
-        Vertical,
-        Radial90,
-        Radial180,
-        Radial360
     }
 
     public class Image : MaskableGraphic
     {
         public Sprite sprite { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public bool preserveAspect { get; set; }
-        public FillMethod fillMethod { get; set; }
-    }
-
-    public class RawImage : MaskableGraphic
-    {
-        public Texture texture { get; set; }
     }
 
     public class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
-        public Graphic targetGraphic { get; set; }
 
         public virtual void Select() => EventSystem.current.selected = gameObject;
 
@@ -131,42 +106,11 @@ namespace UnityEngine.UI
 
         public bool allowSwitchOff { get; set; }
 
-        public bool AnyTogglesOn() => toggles.Any(t => t.isOn);
-
         public IEnumerable<Toggle> ActiveToggles() => toggles.Where(t => t.isOn);
-
-        public void SetAllTogglesOff(bool sendCallback = true)
-        {
-            var previous = allowSwitchOff;
-            allowSwitchOff = true;
-            foreach (var toggle in toggles)
-                if (sendCallback) toggle.isOn = false;
-                else toggle.SetIsOnWithoutNotify(false);
-            allowSwitchOff = previous;
-        }
-
-        public void RegisterToggle(Toggle toggle)
-        {
-            if (!toggles.Contains(toggle)) toggles.Add(toggle);
-        }
     }
 
     public class InputField : Selectable
     {
-        public enum ContentType
-        {
-            Standard,
-            Autocorrected,
-            IntegerNumber,
-            DecimalNumber,
-            Alphanumeric,
-            Name,
-            EmailAddress,
-            Password,
-            Pin,
-            Custom
-        }
-
         [Serializable]
         public class SubmitEvent : UnityEvent<string>
         {
@@ -182,10 +126,6 @@ namespace UnityEngine.UI
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public int characterLimit { get; set; }
-        public ContentType contentType { get; set; }
-        public bool shouldHideMobileInput { get; set; }
-        public Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
         public TouchScreenKeyboard touchScreenKeyboard { get; private set; }
         public TouchScreenKeyboardType keyboardType { get; set; }
         public bool isFocused { get; private set; }
@@ -207,15 +147,11 @@ namespace UnityEngine.UI
             }
         }
 
-        public void SetTextWithoutNotify(string input) => value = input ?? string.Empty;
-
         public void ActivateInputField()
         {
             isFocused = true;
             touchScreenKeyboard = TouchScreenKeyboard.Open(value);
         }
-
-        public void DeactivateInputField() => isFocused = false;
 
         /// <summary>The user types the text and ends the edit, as the text player's "type" does.</summary>
         public void Type(string input)
@@ -233,17 +169,12 @@ namespace UnityEngine.UI
         [Serializable]
         public class OptionData
         {
-            public OptionData()
-            {
-            }
-
             public OptionData(string text)
             {
                 this.text = text;
             }
 
             public string text { get; set; }
-            public Sprite image { get; set; }
         }
 
         [Serializable]
@@ -271,53 +202,12 @@ namespace UnityEngine.UI
         public void SetValueWithoutNotify(int input) => index = options.Count == 0 ? 0 : Mathf.Clamp(input, 0, options.Count - 1);
 
         public void AddOptions(List<string> newOptions) => options.AddRange(newOptions.Select(o => new OptionData(o)));
-
-        public void AddOptions(List<OptionData> newOptions) => options.AddRange(newOptions);
-
-        public void ClearOptions()
-        {
-            options.Clear();
-            index = 0;
-        }
-
-        public void RefreshShownValue()
-        {
-        }
-    }
-
-    public class Slider : Selectable
-    {
-        [Serializable]
-        public class SliderEvent : UnityEvent<float>
-        {
-        }
-
-        private float current;
-
-        public float minValue { get; set; }
-        public float maxValue { get; set; } = 1f;
-        public SliderEvent onValueChanged { get; set; } = new SliderEvent();
-
-        public float value
-        {
-            get => current;
-            set
-            {
-                var v = Mathf.Clamp(value, minValue, maxValue);
-                if (v == current) return;
-                current = v;
-                onValueChanged.Invoke(v);
-            }
-        }
     }
 
     public class ScrollRect : UIBehaviour
     {
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public Vector2 normalizedPosition { get; set; }
-        public float verticalNormalizedPosition { get; set; } = 1f;
-        public float horizontalNormalizedPosition { get; set; }
     }
 
     public class CanvasGroup : Behaviour
@@ -334,47 +224,14 @@ namespace UnityEngine.UI
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Constraint
-        {
-            Flexible,
-            FixedColumnCount,
-            FixedRowCount
-        }
-
-        public Vector2 cellSize { get; set; } = new Vector2(100, 100);
-        public Vector2 spacing { get; set; }
-        public Constraint constraint { get; set; }
-        public int constraintCount { get; set; } = 2;
     }
 
     public class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
-        public float spacing { get; set; }
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
     {
-    }
-
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup
-    {
-    }
-
-    public class LayoutElement : UIBehaviour
-    {
-        public float preferredWidth { get; set; } = -1;
-        public float preferredHeight { get; set; } = -1;
-    }
-
-    public static class LayoutRebuilder
-    {
-        public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
-        {
-        }
-
-        public static void MarkLayoutForRebuild(RectTransform rect)
-        {
-        }
     }
 }
 
@@ -382,10 +239,7 @@ namespace UnityEngine
 {
     public class RectOffset
     {
-        public int left;
-        public int right;
         public int top;
-        public int bottom;
     }
 
     public sealed class Canvas : Behaviour
@@ -393,9 +247,6 @@ namespace UnityEngine
         public static void ForceUpdateCanvases()
         {
         }
-
-        public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
     }
 
     public enum TouchScreenKeyboardType
@@ -422,7 +273,6 @@ namespace UnityEngine
         }
 
         public static bool visible { get; private set; }
-        public static bool isSupported => Application.isMobilePlatform;
         public string text { get; set; }
         public bool active { get; set; } = true;
         public Status status { get; set; } = Status.Visible;
@@ -452,10 +302,6 @@ namespace UnityEngine.EventSystems
         }
 
         internal GameObject selected;
-
-        public GameObject currentSelectedGameObject => selected;
-
-        public void SetSelectedGameObject(GameObject selected) => this.selected = selected;
     }
 
     public class BaseEventData
@@ -467,21 +313,11 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData : BaseEventData
     {
-        public enum InputButton
-        {
-            Left,
-            Right,
-            Middle
-        }
-
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)
         {
         }
 
-        public Vector2 position { get; set; }
-        public InputButton button { get; set; }
         public GameObject pointerPress { get; set; }
-        public int clickCount { get; set; } = 1;
     }
 
     public interface IEventSystemHandler
@@ -501,15 +337,5 @@ namespace UnityEngine.EventSystems
     public interface IEndDragHandler : IEventSystemHandler
     {
         void OnEndDrag(PointerEventData eventData);
-    }
-
-    public interface IPointerDownHandler : IEventSystemHandler
-    {
-        void OnPointerDown(PointerEventData eventData);
-    }
-
-    public interface IPointerUpHandler : IEventSystemHandler
-    {
-        void OnPointerUp(PointerEventData eventData);
     }
 }

@@ -17,10 +17,6 @@ namespace UnityEngine
         {
         }
 
-        public T Call<T>(string methodName, params object[] args) => Empty<T>();
-
-        public T Get<T>(string fieldName) => Empty<T>();
-
         public T GetStatic<T>(string fieldName) => Empty<T>();
 
         public void SetStatic<T>(string fieldName, T value)
@@ -28,10 +24,6 @@ namespace UnityEngine
         }
 
         public T CallStatic<T>(string methodName, params object[] args) => Empty<T>();
-
-        public void CallStatic(string methodName, params object[] args)
-        {
-        }
 
         private T Empty<T>() => typeof(T) == typeof(AndroidJavaObject) ? (T)(object)new AndroidJavaObject(ClassName) : default;
 

@@ -73,24 +73,16 @@ namespace UnityEngine
 
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.Android;
         public static bool isEditor => platform == RuntimePlatform.OSXEditor || platform == RuntimePlatform.WindowsEditor || platform == RuntimePlatform.LinuxEditor;
-        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
-        public static bool isPlaying => true;
         public static bool isFocused { get; private set; } = true;
-        public static bool runInBackground { get; set; }
-        public static int targetFrameRate { get; set; } = -1;
 
         /// <summary>The URL the app was launched with; "" when none.</summary>
         public static string absoluteURL { get; set; } = string.Empty;
         public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
         public static string persistentDataPath { get; set; } = Path.Combine(Path.GetTempPath(), "tellarel-data");
-        public static string temporaryCachePath => Path.Combine(persistentDataPath, "cache");
-        public static string dataPath => AppContext.BaseDirectory;
         public static string streamingAssetsPath => Path.Combine(AppContext.BaseDirectory, "StreamingAssets");
         public static string version { get; set; } = "1.0.0";
         public static string identifier { get; set; } = "com.tellarel.app";
         public static string productName { get; set; } = "TellaRel";
-        public static string companyName { get; set; } = "TellaRel";
-        public static string unityVersion => "2021.3.0f1";
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
 
         public static event Action<string> deepLinkActivated;

@@ -9,10 +9,6 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
 
-        public float progress => isDone ? 1f : 0f;
-
-        public bool allowSceneActivation { get; set; } = true;
-
         public event Action<AsyncOperation> completed
         {
             add

@@ -32,37 +32,9 @@ namespace UnityEngine
         }
     }
 
-    public sealed class TooltipAttribute : PropertyAttribute
-    {
-        public TooltipAttribute(string tooltip)
-        {
-        }
-    }
-
     public sealed class SpaceAttribute : PropertyAttribute
     {
         public SpaceAttribute(float height = 8)
-        {
-        }
-    }
-
-    public sealed class RangeAttribute : PropertyAttribute
-    {
-        public RangeAttribute(float min, float max)
-        {
-        }
-    }
-
-    public sealed class TextAreaAttribute : PropertyAttribute
-    {
-        public TextAreaAttribute(int minLines = 3, int maxLines = 3)
-        {
-        }
-    }
-
-    public sealed class MultilineAttribute : PropertyAttribute
-    {
-        public MultilineAttribute(int lines = 3)
         {
         }
     }
@@ -84,42 +56,6 @@ namespace UnityEngine
         }
 
         public Type[] Types { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ExecuteInEditMode : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ExecuteAlways : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class AddComponentMenu : Attribute
-    {
-        public AddComponentMenu(string menuName, int order = 0)
-        {
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class ContextMenu : Attribute
-    {
-        public ContextMenu(string itemName)
-        {
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
-    {
     }
 }
 

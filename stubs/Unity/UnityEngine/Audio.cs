@@ -28,38 +28,20 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        private float startedAt;
-
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool mute { get; set; }
-        public bool playOnAwake { get; set; } = true;
         private bool isPlayingValue;
-
-        public bool isPlaying => isPlayingValue && clip != null && (loop || Time.realtimeSinceStartup - startedAt < clip.length);
-
-        public float time => isPlaying ? Time.realtimeSinceStartup - startedAt : 0f;
 
         public void Play()
         {
             if (clip == null) return;
-            startedAt = Time.realtimeSinceStartup;
             isPlayingValue = true;
             lock (Application.ScreenOutput)
                 Application.ScreenOutput.WriteLine("Audio: plays '" + clip.name + "' (" + clip.length.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " s)");
         }
 
         public void PlayDelayed(float delay) => Runtime.Schedule(() => true, Play);
-
-        public void PlayOneShot(AudioClip oneShot, float volumeScale = 1f)
-        {
-            var previous = clip;
-            clip = oneShot;
-            Play();
-            clip = previous ?? oneShot;
-        }
 
         public void Stop()
         {
@@ -68,8 +50,6 @@ namespace UnityEngine
                     Application.ScreenOutput.WriteLine("Audio: stops '" + clip.name + "'");
             isPlayingValue = false;
         }
-
-        public void Pause() => isPlayingValue = false;
 
         /// <summary>Plays the clip from a new object at the position, removed when the clip ends.</summary>
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position)
@@ -84,29 +64,15 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Keeps the triggers and parameters it is given; nothing is animated.</summary>
+    /// <summary>Takes the triggers and parameters it is given; nothing is animated.</summary>
     public sealed class Animator : Behaviour
     {
-        private readonly System.Collections.Generic.Dictionary<string, object> parameters = new System.Collections.Generic.Dictionary<string, object>();
-
-        public string LastTrigger { get; private set; }
-
         public void SetTrigger(string name)
         {
-            LastTrigger = name;
-            parameters[name] = true;
         }
 
-        public void ResetTrigger(string name) => parameters.Remove(name);
-
-        public void SetBool(string name, bool value) => parameters[name] = value;
-
-        public bool GetBool(string name) => parameters.TryGetValue(name, out var v) && v is bool b && b;
-
-        public void SetFloat(string name, float value) => parameters[name] = value;
-
-        public void SetInteger(string name, int value) => parameters[name] = value;
-
-        public void Play(string stateName) => LastTrigger = stateName;
+        public void SetBool(string name, bool value)
+        {
+        }
     }
 }

@@ -12,13 +12,8 @@ namespace UnityEngine
         private static float lastFrame;
 
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
         public static float time => realtimeSinceStartup;
-        public static float unscaledTime => realtimeSinceStartup;
         public static float deltaTime { get; private set; }
-        public static float unscaledDeltaTime => deltaTime;
-        public static float timeScale { get; set; } = 1f;
-        public static int frameCount => EngineLoop.FrameCount;
 
         internal static void BeginFrame()
         {
@@ -48,8 +43,6 @@ namespace UnityEngine
         public static bool autorotateToPortraitUpsideDown { get; set; } = true;
         public static bool autorotateToLandscapeLeft { get; set; } = true;
         public static bool autorotateToLandscapeRight { get; set; } = true;
-        public static bool fullScreen { get; set; } = true;
-        public static int sleepTimeout { get; set; }
     }
 
     public enum KeyCode
@@ -90,20 +83,11 @@ namespace UnityEngine
 
         public static bool GetKeyUp(KeyCode key) => pressed.Contains(key);
         public static bool GetKeyDown(KeyCode key) => pressed.Contains(key);
-        public static bool GetKey(KeyCode key) => pressed.Contains(key);
-        public static bool anyKeyDown => pressed.Count > 0;
-        public static int touchCount => 0;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static Vector3 mousePosition => Vector3.zero;
     }
 
     public sealed class Camera : Behaviour
     {
         /// <summary>The first live camera tagged MainCamera.</summary>
         public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
-
-        public Color backgroundColor { get; set; }
-        public float orthographicSize { get; set; } = 5f;
-        public float aspect => (float)Screen.width / Screen.height;
     }
 }

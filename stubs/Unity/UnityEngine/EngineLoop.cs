@@ -20,7 +20,6 @@ namespace UnityEngine
         private static readonly object gate = new object();
         private static List<Action> posted = new List<Action>();
         private static List<Action> nextFrame = new List<Action>();
-        private static readonly AutoResetEvent wake = new AutoResetEvent(false);
 
         public static readonly SynchronizationContext Context = new MainContext();
 
@@ -41,7 +40,6 @@ namespace UnityEngine
         public static void Post(Action action)
         {
             lock (gate) posted.Add(action);
-            wake.Set();
         }
 
         /// <summary>Runs the action at the start of the next frame.</summary>
@@ -49,9 +47,6 @@ namespace UnityEngine
         {
             lock (gate) nextFrame.Add(action);
         }
-
-        /// <summary>Called by the frame loop at each frame, between its own steps.</summary>
-        public static event Action Update;
 
         /// <summary>One frame: the actions waiting for it, the frame's updates, then posted work.</summary>
         public static void RunFrame()
@@ -67,7 +62,6 @@ namespace UnityEngine
             }
             foreach (var action in due) Run(action);
             Runtime.Frame();
-            Update?.Invoke();
             Runtime.LateFrame();
             Drain();
         }
@@ -87,19 +81,6 @@ namespace UnityEngine
                 }
                 foreach (var action in work) Run(action);
             }
-        }
-
-        /// <summary>Pumps frames until the condition holds or the time runs out; true if it held.</summary>
-        public static bool RunUntil(Func<bool> condition, double seconds = 10)
-        {
-            var end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) return false;
-                RunFrame();
-                wake.WaitOne(5);
-            }
-            return true;
         }
 
         private static void Run(Action action)

@@ -9,8 +9,6 @@ namespace UnityEngine.Events
 
     public delegate void UnityAction<T0>(T0 arg0);
 
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-
     /// <summary>
     /// An event's listeners: those added at run time, and the persistent calls a scene or prefab
     /// file binds (a method of an object, by name), which Instantiate carries over to the copy.
@@ -19,12 +17,8 @@ namespace UnityEngine.Events
     {
         internal readonly List<(Object target, string method)> persistent = new List<(Object, string)>();
 
-        public abstract int GetListenerCount();
-
         /// <summary>Binds the event to the object's method, as the editor does.</summary>
         public void AddPersistentListener(Object target, string methodName) => persistent.Add((target, methodName));
-
-        public int GetPersistentEventCount() => persistent.Count;
 
         protected void InvokePersistent(params object[] args)
         {
@@ -49,8 +43,6 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => listeners.Clear();
 
-        public override int GetListenerCount() => listeners.Count;
-
         public void Invoke()
         {
             foreach (var listener in listeners.ToList()) listener();
@@ -66,10 +58,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
 
         public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-
-        public void RemoveAllListeners() => listeners.Clear();
-
-        public override int GetListenerCount() => listeners.Count;
 
         public void Invoke(T0 arg0)
         {

@@ -42,8 +42,6 @@ namespace UnityEngine
 
         public string tag { get; set; } = "Untagged";
 
-        public int layer { get; set; }
-
         public bool activeSelf => active;
 
         public bool activeInHierarchy => active && !isAsset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -86,28 +84,12 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.FirstOrDefault(c => type.IsInstanceOfType(c) && !c.IsDestroyed);
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => components.Where(c => c is T && !c.IsDestroyed).Cast<T>().ToArray();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
             => Descendants(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-
-        public T GetComponentInParent<T>()
-        {
-            for (var t = transform; t != null; t = t.parent)
-            {
-                var found = t.gameObject.GetComponent<T>();
-                if (found != null) return found;
-            }
-            return default;
-        }
 
         internal IEnumerable<GameObject> Descendants(bool includeInactive)
         {
@@ -125,8 +107,6 @@ namespace UnityEngine
             sceneValue = target;
             target.Add(this);
         }
-
-        public static GameObject Find(string name) => Runtime.LiveComponents(false).OfType<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
     }
 
     public class Component : Object
@@ -157,17 +137,11 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
 
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
-
-        public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
     public class Behaviour : Component
@@ -204,18 +178,8 @@ namespace UnityEngine
 
         public void StopCoroutine(IEnumerator routine) => Runtime.StopCoroutine(this, routine);
 
-        public void StopAllCoroutines() => Runtime.StopCoroutines(this);
-
         /// <summary>Calls the named method of this script after the delay, as the engine does.</summary>
         public void Invoke(string methodName, float time) => Runtime.Invoke(this, methodName, time);
-
-        public void CancelInvoke() => Runtime.CancelInvoke(this, null);
-
-        public void CancelInvoke(string methodName) => Runtime.CancelInvoke(this, methodName);
-
-        public bool IsInvoking(string methodName) => Runtime.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -248,56 +212,4 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float end;
-
-        public WaitForSecondsRealtime(float time)
-        {
-            end = Time.realtimeSinceStartup + time;
-        }
-
-        public override bool keepWaiting => Time.realtimeSinceStartup < end;
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-
-        public object Current => null;
-
-        public bool MoveNext() => keepWaiting;
-
-        public void Reset()
-        {
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        public override bool keepWaiting => predicate();
-    }
 }

@@ -38,9 +38,6 @@ namespace UnityEngine
                 throw new ArgumentException("JSON parse error: " + e.Message, e);
             }
         }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-            => JsonConvert.PopulateObject(json, objectToOverwrite, Settings);
     }
 
     internal class EngineContractResolver : DefaultContractResolver

@@ -25,8 +25,6 @@ namespace UnityEngine
 
         internal virtual void MarkDestroyed() => destroyed = true;
 
-        public int GetInstanceID() => instanceId;
-
         public static implicit operator bool(Object obj) => !ReferenceEquals(obj, null) && !obj.destroyed;
 
         public static bool operator ==(Object a, Object b)

@@ -32,13 +32,6 @@ namespace UnityEngine
             return loaded;
         }
 
-        public static ResourceRequest LoadAsync<T>(string path) where T : Object
-        {
-            var request = new ResourceRequest { asset = Load<T>(path) };
-            EngineLoop.NextFrame(request.Complete);
-            return request;
-        }
-
         internal static string FindFile(string path, params string[] extensions)
         {
             foreach (var root in Roots)
@@ -154,11 +147,6 @@ namespace UnityEngine
         }
     }
 
-    public class ResourceRequest : AsyncOperation
-    {
-        public Object asset { get; internal set; }
-    }
-
     public class TextAsset : Object
     {
         public TextAsset(string text)
@@ -167,33 +155,18 @@ namespace UnityEngine
         }
 
         public string text { get; }
-
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
     }
 
     /// <summary>Blank placeholder art.</summary>
     public class Texture : Object
     {
-        public int width { get; set; } = 1;
-        public int height { get; set; } = 1;
     }
 
     public class Texture2D : Texture
     {
-        public Texture2D()
-        {
-        }
-
-        public Texture2D(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-        }
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; } = new Texture2D();
-        public Rect rect => new Rect(0, 0, texture.width, texture.height);
     }
 }

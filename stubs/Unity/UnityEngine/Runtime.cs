@@ -228,8 +228,6 @@ namespace UnityEngine
                     return true;
                 case WaitForSeconds _:
                     return Time.realtimeSinceStartup >= resumeAt[co];
-                case CustomYieldInstruction custom:
-                    return !custom.keepWaiting;
                 case Coroutine other:
                     return other.done;
                 case AsyncOperation operation:
@@ -265,7 +263,7 @@ namespace UnityEngine
                     continue;
                 }
                 var yielded = top.Current;
-                if (yielded is IEnumerator nested && !(yielded is CustomYieldInstruction))
+                if (yielded is IEnumerator nested)
                 {
                     co.stack.Push(nested);
                     continue;
@@ -282,8 +280,6 @@ namespace UnityEngine
         internal static void Invoke(MonoBehaviour owner, string name, float time) => invokes.Add((owner, name, Time.realtimeSinceStartup + time));
 
         internal static void CancelInvoke(MonoBehaviour owner, string name) => invokes.RemoveAll(i => i.owner == owner && (name == null || i.name == name));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string name) => invokes.Any(i => i.owner == owner && i.name == name);
 
         private static void RunInvokes()
         {

@@ -16,12 +16,6 @@ namespace UnityEngine.SceneManagement
     {
         public LoadSceneMode loadSceneMode;
         public LocalPhysicsMode localPhysicsMode;
-
-        public LoadSceneParameters(LoadSceneMode mode)
-        {
-            loadSceneMode = mode;
-            localPhysicsMode = LocalPhysicsMode.None;
-        }
     }
 
     public enum UnloadSceneOptions

@@ -27,10 +27,6 @@ namespace UnityEngine.SceneManagement
         public string name => data?.name;
         public bool isLoaded => data != null && data.loaded;
         public int handle => data?.handle ?? 0;
-        public int buildIndex => data == null ? -1 : SceneManager.BuildIndex(data.name);
-        public int rootCount => data?.roots.Count ?? 0;
-
-        public bool IsValid() => data != null;
 
         public GameObject[] GetRootGameObjects() => data?.roots.Where(g => !g.IsDestroyed).ToArray() ?? new GameObject[0];
 
@@ -50,7 +46,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         private static readonly Dictionary<string, Action> builders = new Dictionary<string, Action>();
-        private static readonly List<string> buildOrder = new List<string>();
         private static readonly List<SceneData> scenes = new List<SceneData>();
         private static SceneData active;
 
@@ -70,35 +65,16 @@ namespace UnityEngine.SceneManagement
         public static void Register(string sceneName, Action builder)
         {
             builders[sceneName] = builder;
-            if (!buildOrder.Contains(sceneName)) buildOrder.Add(sceneName);
         }
-
-        internal static int BuildIndex(string sceneName) => buildOrder.IndexOf(sceneName);
 
         internal static IEnumerable<Scene> LoadedScenes()
             => scenes.Where(s => s.loaded).Select(s => new Scene(s)).Append(DontDestroyOnLoadScene).ToList();
 
-        public static int sceneCount => scenes.Count(s => s.loaded);
-
         public static Scene GetActiveScene() => new Scene(active);
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            var previous = active;
-            active = scene.data;
-            activeSceneChanged?.Invoke(new Scene(previous), scene);
-            return true;
-        }
-
-        public static Scene GetSceneAt(int index) => new Scene(scenes.Where(s => s.loaded).ElementAt(index));
 
         public static Scene GetSceneByName(string name) => new Scene(scenes.FirstOrDefault(s => s.loaded && s.name == name));
 
-        [Obsolete]
         public static Scene[] GetAllScenes() => scenes.Where(s => s.loaded).Select(s => new Scene(s)).ToArray();
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(sceneName, mode);
 
         /// <summary>Loads the scene on the next frame.</summary>
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
@@ -116,8 +92,6 @@ namespace UnityEngine.SceneManagement
             });
             return operation;
         }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
 
         private static void Load(string sceneName, LoadSceneMode mode)
         {
@@ -157,8 +131,6 @@ namespace UnityEngine.SceneManagement
             });
             return operation;
         }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName, UnloadSceneOptions options) => UnloadSceneAsync(sceneName);
 
         private static void Unload(SceneData data)
         {

@@ -14,24 +14,11 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 localEulerAngles { get; set; }
-        public Quaternion localRotation { get; set; } = Quaternion.identity;
 
         public Vector3 position
         {
             get => parentValue == null ? localPosition : parentValue.position + localPosition;
             set => localPosition = parentValue == null ? value : value - parentValue.position;
-        }
-
-        public Quaternion rotation
-        {
-            get => localRotation;
-            set => localRotation = value;
-        }
-
-        public Vector3 eulerAngles
-        {
-            get => localEulerAngles;
-            set => localEulerAngles = value;
         }
 
         public Transform parent
@@ -40,11 +27,7 @@ namespace UnityEngine
             set => SetParent(value);
         }
 
-        public Transform root => parentValue == null ? this : parentValue.root;
-
         public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -78,10 +61,6 @@ namespace UnityEngine
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-
         /// <summary>A child by name, or by a '/'-separated path of names.</summary>
         public Transform Find(string path)
         {
@@ -94,13 +73,6 @@ namespace UnityEngine
             return current;
         }
 
-        public bool IsChildOf(Transform other)
-        {
-            for (var t = this; t != null; t = t.parentValue)
-                if (t == other) return true;
-            return false;
-        }
-
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 
@@ -111,8 +83,6 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 offsetMin { get; set; }
-        public Vector2 offsetMax { get; set; }
 
         public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
 

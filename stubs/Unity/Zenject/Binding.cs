@@ -18,32 +18,17 @@ namespace Zenject
         public Type ConcreteType;
         public object Instance;
         public bool HasInstance;
-        public Func<InjectContext, object> Method;
         public bool Single;
         public bool NonLazy;
         public Type[] InjectedInto;
         public List<object> Arguments = new List<object>();
 
-        public object Get(Type contract)
+        public object Get()
         {
             if (HasInstance) return Instance;
-            if (Method != null)
-                return Single ? container.GetSingleton(this, () => Method(new InjectContext(container, contract))) : Method(new InjectContext(container, contract));
             if (ConcreteType == null) ConcreteType = Contracts[0];
             return Single ? container.GetSingleton(this, () => container.Create(this)) : container.Create(this);
         }
-    }
-
-    public class InjectContext
-    {
-        public InjectContext(DiContainer container, Type memberType)
-        {
-            Container = container;
-            MemberType = memberType;
-        }
-
-        public DiContainer Container { get; }
-        public Type MemberType { get; }
     }
 
     public class ConditionCopyNonLazyBinder
@@ -94,14 +79,6 @@ namespace Zenject
             binding.Single = true;
             return this;
         }
-
-        public ArgConditionCopyNonLazyBinder AsTransient()
-        {
-            binding.Single = false;
-            return this;
-        }
-
-        public ArgConditionCopyNonLazyBinder AsCached() => AsSingle();
     }
 
     public class FromBinderNonGeneric : ScopeConcreteIdArgConditionCopyNonLazyBinder
@@ -114,12 +91,6 @@ namespace Zenject
         {
             binding.Instance = instance;
             binding.HasInstance = true;
-            return this;
-        }
-
-        public ScopeConcreteIdArgConditionCopyNonLazyBinder FromMethod(Func<InjectContext, object> method)
-        {
-            binding.Method = method;
             return this;
         }
     }
@@ -136,18 +107,6 @@ namespace Zenject
             binding.HasInstance = true;
             return this;
         }
-
-        public ScopeConcreteIdArgConditionCopyNonLazyBinder FromMethod(Func<InjectContext, TContract> method)
-        {
-            binding.Method = ctx => method(ctx);
-            return this;
-        }
-
-        public ScopeConcreteIdArgConditionCopyNonLazyBinder FromMethod(Func<TContract> method)
-        {
-            binding.Method = _ => method();
-            return this;
-        }
     }
 
     public class ConcreteBinderGeneric<TContract> : FromBinderGeneric<TContract>
@@ -160,12 +119,6 @@ namespace Zenject
         {
             binding.ConcreteType = typeof(TConcrete);
             return new FromBinderGeneric<TConcrete>(binding);
-        }
-
-        public FromBinderNonGeneric To(Type concrete)
-        {
-            binding.ConcreteType = concrete;
-            return new FromBinderNonGeneric(binding);
         }
     }
 

@@ -82,12 +82,5 @@ namespace Zenject
 
     public class SceneContextRegistry
     {
-        private readonly List<SceneContext> contexts = new List<SceneContext>();
-
-        public IEnumerable<SceneContext> SceneContexts => contexts;
-
-        public void Add(SceneContext context) => contexts.Add(context);
-
-        public void Remove(SceneContext context) => contexts.Remove(context);
     }
 }

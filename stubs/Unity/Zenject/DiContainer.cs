@@ -78,17 +78,13 @@ namespace Zenject
             return value;
         }
 
-        public TContract TryResolve<TContract>() where TContract : class => TryResolve(typeof(TContract), null, out var value) ? (TContract)value : null;
-
         public List<TContract> ResolveAll<TContract>() => ResolveAll(typeof(TContract), null).Cast<TContract>().ToList();
-
-        public IList ResolveAll(Type contract) => ResolveAll(contract, null);
 
         internal IList ResolveAll(Type contract, Type injectedInto)
         {
             var list = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(contract));
             foreach (var binding in Matching(contract, injectedInto).ToList())
-                list.Add(binding.Get(contract));
+                list.Add(binding.Get());
             if (list.Count == 0 && ParentContainer != null)
                 return ParentContainer.ResolveAll(contract, injectedInto);
             return list;
@@ -104,7 +100,7 @@ namespace Zenject
             var binding = Matching(contract, injectedInto).FirstOrDefault();
             if (binding != null)
             {
-                value = binding.Get(contract);
+                value = binding.Get();
                 return true;
             }
             if (ParentContainer != null)
@@ -207,7 +203,7 @@ namespace Zenject
         public void ResolveRoots()
         {
             foreach (var binding in bindings.Where(b => b.NonLazy).ToList())
-                binding.Get(binding.Contracts[0]);
+                binding.Get();
         }
 
         internal object GetSingleton(Binding binding, Func<object> create)

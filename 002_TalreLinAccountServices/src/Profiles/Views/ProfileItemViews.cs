@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Ralvania.Profiles;
 using UnityEngine;
 using UnityEngine.UI;
@@ -11,15 +10,11 @@ namespace TalreLin.AccountServices.Profiles.Views
     [CreateAssetMenu(fileName = "ProfileAvatarBundle", menuName = "TalreLin/Account Services/Profiles/ProfileAvatarBundle")]
     public class ProfileAvatarBundle : ScriptableObject
     {
-        [SerializeField] private List<Sprite> avatars = new List<Sprite>();
-
-        public IReadOnlyList<Sprite> Avatars => avatars;
     }
 
     [Serializable]
     public class ProfileImportSettings
     {
-        public bool importFromCloud = true;
     }
 
     public class ProfileAvatarView : View
@@ -48,7 +43,6 @@ namespace TalreLin.AccountServices.Profiles.Views
     public class ProfileListItemView : View
     {
         [SerializeField] private ProfileNameView nameView;
-        [SerializeField] private ProfileAvatarView avatarView;
 
         public void Refresh(IProfile profile)
         {

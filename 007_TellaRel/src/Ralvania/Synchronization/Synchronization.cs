@@ -81,7 +81,6 @@ namespace Ralvania.Synchronization
     public abstract class SynchronizerBase<T> : ISynchronizer<T>, IInitializable
     {
         private readonly List<IDisposable> registrations = new List<IDisposable>();
-        private readonly List<Action<SynchronizationState>> listeners = new List<Action<SynchronizationState>>();
         private SynchronizationState state = SynchronizationState.Unknown;
         private UniTask? running;
         private int requestId;
@@ -247,8 +246,6 @@ namespace Ralvania.Synchronization
             foreach (var child in children.OfType<IInitializable>()) child.Initialize();
             base.Initialize();
         }
-
-        public IEnumerable<ISynchronizer<T>> Children => children;
 
         public override SynchronizationState State
         {

@@ -19,9 +19,6 @@ namespace VALROVIA.Backend.OAuth
         public string issued_at;
 
         public string AccessToken => access_token;
-        public string RefreshToken => refresh_token;
-        public string IdToken => id_token;
-        public string DeviceSecret => device_secret;
 
         public DateTime IssuedAt
         {

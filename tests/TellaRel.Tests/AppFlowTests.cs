@@ -18,6 +18,7 @@ namespace TellaRel.Tests
     {
         public readonly BackendServer Server;
         private readonly string root = Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid().ToString("N"));
+        private string TestResources => Path.Combine(root, "Resources");
         public readonly List<string> Log = new List<string>();
 
         public AppFixture()
@@ -25,9 +26,9 @@ namespace TellaRel.Tests
             Server = new BackendServer(BackendFixture.FreePort());
             Server.Start();
             var url = "http://127.0.0.1:" + Server.Port;
-            Directory.CreateDirectory(Path.Combine(root, "Resources"));
-            File.WriteAllText(Path.Combine(root, "Resources", "BackendSettings.json"), File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "BackendSettings.json")).Replace("http://127.0.0.1:5757", url));
-            Resources.Roots.Insert(0, Path.Combine(root, "Resources"));
+            Directory.CreateDirectory(TestResources);
+            File.WriteAllText(Path.Combine(TestResources, "BackendSettings.json"), File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "BackendSettings.json")).Replace("http://127.0.0.1:5757", url));
+            Resources.Roots.Insert(0, TestResources);
             SceneTable.Register();
             Application.logMessageReceived += (message, _, _) => Log.Add(message);
         }
@@ -72,7 +73,7 @@ namespace TellaRel.Tests
         public void Dispose()
         {
             Close();
-            Resources.Roots.Remove(Path.Combine(root, "Resources"));
+            Resources.Roots.Remove(TestResources);
             Server.Dispose();
         }
     }

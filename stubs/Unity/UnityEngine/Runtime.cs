@@ -279,7 +279,7 @@ namespace UnityEngine
 
         internal static void Invoke(MonoBehaviour owner, string name, float time) => invokes.Add((owner, name, Time.realtimeSinceStartup + time));
 
-        internal static void CancelInvoke(MonoBehaviour owner, string name) => invokes.RemoveAll(i => i.owner == owner && (name == null || i.name == name));
+        internal static void CancelInvokes(MonoBehaviour owner) => invokes.RemoveAll(i => i.owner == owner);
 
         private static void RunInvokes()
         {
@@ -369,7 +369,7 @@ namespace UnityEngine
             if (b is MonoBehaviour mb)
             {
                 StopCoroutines(mb);
-                CancelInvoke(mb, null);
+                CancelInvokes(mb);
             }
             behaviours.Remove(b);
             startQueue.Remove(b);

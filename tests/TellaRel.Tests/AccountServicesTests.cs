@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Cysharp.Threading.Tasks;
+using TalreLin.AccountServices.Profiles.Views;
 using TalreLin.AccountServices.Storage;
 using TalreLin.AccountServices.TeacherAccess;
 using TalreLin.AccountServices.TeacherAccess.Views;
@@ -37,7 +39,10 @@ namespace TellaRel.Tests
             view.SetVisible(false);
             Assert.True(wrong.Result());
 
+            var stale = controller.RequestAccess().SuppressCancellationThrow().AsTask();
+            EngineLoop.RunFrame();
             var right = controller.RequestAccess().SuppressCancellationThrow().AsTask();
+            Assert.True(stale.Result());
             EngineLoop.RunFrame();
             input.text = "4321";
             Assert.False(right.Result());
@@ -55,19 +60,44 @@ namespace TellaRel.Tests
             container.Bind<IFullDataStorage>().FromInstance(storage);
             var runner = new ContainerRunner(container);
             runner.Initialize();
+            var otherFile = file + ".other";
+            var other = new FileBaseStorageWithId(new JsonObjectFileStorer(otherFile), "other");
+            var manager = container.Resolve<DataStorageManager>();
+            manager.Add(other, "progress");
             storage.SetString("level", "3");
+            other.SetString("stars", "5");
             Assert.False(File.Exists(file));
 
             Application.SetPaused(true);
             Application.SetPaused(false);
             Assert.Contains("\"level\": \"3\"", File.ReadAllText(file));
-            Assert.False(container.Resolve<DataStorageManager>().IsDirty("save"));
+            Assert.Contains("\"stars\": \"5\"", File.ReadAllText(otherFile));
+            Assert.False(manager.IsDirty("save"));
+
+            other.SetString("stars", "6");
+            manager.Remove("progress");
+            Assert.Contains("\"stars\": \"6\"", File.ReadAllText(otherFile));
+            Assert.False(manager.Contains(other));
 
             var reloaded = new FileBaseStorageWithId(new JsonObjectFileStorer(file), "save");
             reloaded.Load();
             Assert.Equal("3", reloaded.GetString("level"));
             runner.Dispose();
             File.Delete(file);
+            File.Delete(otherFile);
+        }
+
+        [Fact]
+        public void RemovingAProfileBeforeTheSelectedOneKeepsTheSelection()
+        {
+            var selector = new GameObject("ProfileSelectorView").AddComponent<ProfileSelectorView>();
+            selector.Populate(new[] { "ana", "leo", "mia", "zoe" }.Select(id => new ProfileViewData { id = id, name = id }));
+            selector.SelectProfile("mia");
+            selector.RemoveProfile("ana");
+            Assert.Equal("mia", selector.ProfileId);
+            selector.RemoveProfile("mia");
+            Assert.Equal("leo", selector.ProfileId);
+            UnityEngine.Object.Destroy(selector.gameObject);
         }
     }
 }

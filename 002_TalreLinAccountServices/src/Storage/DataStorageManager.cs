@@ -94,6 +94,10 @@ namespace TalreLin.AccountServices.Storage
          this.subscriptions.Dispose();
          // The final save honours the enabled flags but ignores persistOnQuit.
          this.PersistChanges();
+         foreach (var dataStorageState in this.storageStateMap.Values)
+         {
+            dataStorageState.storage.OnDataChanged -= this.OnDataModelChanged;
+         }
          this.storageStateMap.Clear();
       }
 
@@ -203,9 +207,9 @@ namespace TalreLin.AccountServices.Storage
 
       public void Remove(IFullDataStorage dataStorage)
       {
-         // The lookup uses ToString, so it must match the id the storage was added under.
-         var key = dataStorage.ToString();
-         if (this.storageStateMap.TryGetValue(key, out DataStorageState dataStorageState))
+         // The entry is found by reference, whatever id the storage was added under.
+         var dataStorageState = this.storageStateMap.Values.FirstOrDefault(state => state.storage == dataStorage);
+         if (dataStorageState != null)
          {
             this.DebugLog($"Removing storage {dataStorage}, changed {dataStorageState.changed}, persist on removal {this.settings.persistOnRemoval}");
             // A disabled storage loses its unsaved changes on removal.
@@ -215,7 +219,7 @@ namespace TalreLin.AccountServices.Storage
             }
 
             dataStorage.OnDataChanged -= this.OnDataModelChanged;
-            this.storageStateMap.Remove(key);
+            this.storageStateMap.Remove(dataStorageState.id);
          }
       }
 
@@ -226,8 +230,6 @@ namespace TalreLin.AccountServices.Storage
             return;
          }
 
-         // Goes through the storage's ToString rather than id, which only matches when the two are
-         // equal.
          this.Remove(dataStorageState.storage);
       }
 
@@ -288,7 +290,8 @@ namespace TalreLin.AccountServices.Storage
       {
          this.DebugLog($"Storage Changed {dataStorage})");
          // Changes from storages that are not registered are dropped without raising the event.
-         if (this.storageStateMap.TryGetValue(dataStorage.ToString(), out DataStorageState dataStorageState))
+         var dataStorageState = this.storageStateMap.Values.FirstOrDefault(state => state.storage == dataStorage);
+         if (dataStorageState != null)
          {
             dataStorageState.changed = true;
             this.onDataModelChanged?.Invoke(dataStorageState.id, dataStorage);

@@ -12,6 +12,7 @@ namespace TalreLin.AccountServices.Storage
    {
       private readonly DataStorageManager dataStorageManager;
       private readonly IFullDataStorage dataStorage;
+      private bool added;
 
       public DataStorageManagerAdderAndRemover(DataStorageManager dataStorageManager, IFullDataStorage dataStorage)
       {
@@ -26,13 +27,18 @@ namespace TalreLin.AccountServices.Storage
          if (!this.dataStorageManager.Contains(this.dataStorage))
          {
             this.dataStorageManager.InitializeAndAdd(this.dataStorage, this.dataStorage.ToString());
+            this.added = true;
          }
       }
 
       public void Dispose()
       {
-         // Removing may save pending changes, depending on persistOnRemoval.
-         this.dataStorageManager.Remove(this.dataStorage.ToString());
+         // Only a storage this object added is removed; removing may save pending changes,
+         // depending on persistOnRemoval.
+         if (this.added)
+         {
+            this.dataStorageManager.Remove(this.dataStorage.ToString());
+         }
       }
 
       public void LateDispose()

@@ -24,8 +24,7 @@ namespace TalreLin.AccountServices.TeacherAccess
 
       public void Tick()
       {
-         // Space cancels only the linked source, not the wait itself, which listens to the
-         // caller's token.
+         // Space cancels the linked source, which ends the current request's wait.
          if (Input.GetKeyDown(KeyCode.Space) && this.cancellationTokenSource != null)
          {
             this.cancellationTokenSource.Cancel();
@@ -57,18 +56,20 @@ namespace TalreLin.AccountServices.TeacherAccess
             return;
          }
 
-         // A newer request cancels the source of any earlier one before replacing it.
+         // A newer request cancels the source of any earlier one before replacing it; the earlier
+         // request then disposes its own source.
          this.cancellationTokenSource?.Cancel();
-         this.cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-         this.teacherCodeView.Clear();
-         await this.teacherCodeView.SetVisibleAsync(true).ToUniTask(this.teacherCodeView);
-         // Waits until the keypad is hidden, the typed code matches, or Space is released in the
-         // editor; only a matching code counts as success.
-         await UniTask.WaitUntil(
-            () => !this.teacherCodeView.Visible || teacherMode.CheckCode(this.teacherCodeView.Code) ||
-                  (Application.isEditor && Input.GetKeyUp(KeyCode.Space)), cancellationToken: cancellationToken);
+         var source = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+         this.cancellationTokenSource = source;
          try
          {
+            this.teacherCodeView.Clear();
+            await this.teacherCodeView.SetVisibleAsync(true).ToUniTask(this.teacherCodeView);
+            // Waits until the keypad is hidden, the typed code matches, or Space is released in the
+            // editor; only a matching code counts as success.
+            await UniTask.WaitUntil(
+               () => !this.teacherCodeView.Visible || teacherMode.CheckCode(this.teacherCodeView.Code) ||
+                     (Application.isEditor && Input.GetKeyUp(KeyCode.Space)), cancellationToken: source.Token);
             if (teacherMode.CheckCode(this.teacherCodeView.Code))
             {
                await this.teacherCodeView.SetVisibleAsync(false).ToUniTask(this.teacherCodeView);
@@ -81,10 +82,13 @@ namespace TalreLin.AccountServices.TeacherAccess
          }
          finally
          {
-            // Runs on success and failure alike, so Tick and Dispose never touch a disposed
-            // source.
-            this.cancellationTokenSource?.Dispose();
-            this.cancellationTokenSource = null;
+            // Runs on success, failure and cancellation alike; a newer request's source is left
+            // to that request, so Tick and Dispose never touch a disposed source.
+            source.Dispose();
+            if (this.cancellationTokenSource == source)
+            {
+               this.cancellationTokenSource = null;
+            }
          }
       }
    }

@@ -53,8 +53,10 @@ public class ProfileUserBackendSynchronizer : SynchronizerBase<IProfile> {
 	}
 
 	private void OnUpdated(IProfile profile) {
-		// Any internal update marks a push, including updates made by Pull itself.
-		needsPush = true;
+		// Updates made by Pull itself bring the backend's values and are not pushed back.
+		if (!syncing) {
+			needsPush = true;
+		}
 	}
 
 	protected override async UniTask<SynchronizationState> SynchronizeState(SynchronizationState state, int requestId,

@@ -79,13 +79,16 @@ public class ProfileSelectorView : View {
 
     public void RemoveProfile(string id) {
         // Checked before removal, because once the entry is gone its index can no longer be found.
-        var selected = profileIndex == GetProfileIndex(id);
+        var removedIndex = GetProfileIndex(id);
+        var selected = profileIndex == removedIndex;
 
         profiles.RemoveAll(p => p.id == id);
-        // Removing the selected profile moves the selection to the first one; otherwise Refresh
-        // only clamps the index.
+        // Removing the selected profile moves the selection to the first one; removing one before
+        // it shifts the index so the same profile stays selected.
         if (selected && profiles.Count > 0) {
             SelectProfile(0);
+        } else if (removedIndex >= 0 && removedIndex < profileIndex) {
+            profileIndex--;
         }
 
         Refresh();

@@ -21,9 +21,9 @@ namespace VALROVIA.Glocalization
                 string path = this.LocalizationBundlePath;
                 // This turns an asset path into a Resources.Load path. For example,
                 // "Assets/Game/Resources/Lang/en.json" becomes "Lang/en". The path must contain
-                // "/Resources/". Replace removes every occurrence of the extension text, not only
-                // the trailing one.
-                return path.Substring(path.IndexOf("/Resources/") + "/Resources/".Length).Replace(Path.GetExtension(path), "");
+                // "/Resources/". Only the trailing extension is removed; a path without one is kept
+                // as it is.
+                return Path.ChangeExtension(path.Substring(path.IndexOf("/Resources/") + "/Resources/".Length), null);
             }
         }
 

@@ -68,8 +68,8 @@ namespace VALROVIA.Glocalization
             {
                 foreach (LocalizationBundleEntry entry in module.LocalizationBundleEntries)
                 {
-                    // Nothing in this class ever adds to localizationBundleMap, so every call
-                    // loads or parses again instead of reusing a bundle.
+                    // A bundle loaded or parsed once is kept in localizationBundleMap and reused
+                    // until its module is unloaded.
                     if (this.localizationBundleMap.ContainsKey(entry))
                     {
                         bundles.Add(this.localizationBundleMap[entry]);
@@ -84,19 +84,21 @@ namespace VALROVIA.Glocalization
                             {
                                 throw new System.InvalidOperationException("The bundle with path " + entry.LocalizationBundleResourcePath + " was not found");
                             }
+                            this.localizationBundleMap[entry] = bundle;
                             bundles.Add(bundle);
                         }
                         else if (entry.LocalizationBundleMode == LocalizationBundleMode.External)
                         {
-                            string path = entry.LocalizationBundleResourcePath;
-                            // The extension is compared without its dot. For example, ".json"
-                            // becomes "json" to match ExternalBundleExtension.
-                            string extension = Path.GetExtension(entry.LocalizationBundlePath).Replace(".", "");
+                            string path = entry.LocalizationBundlePath;
 
                             if (string.IsNullOrEmpty(path))
                             {
                                 throw new System.InvalidOperationException("The path for bundle in module " + module.name + " is null or empty");
                             }
+
+                            // The extension is compared without its dot. For example, ".json"
+                            // becomes "json" to match ExternalBundleExtension.
+                            string extension = Path.GetExtension(path).Replace(".", "");
 
                             // A parser must match both the file extension and the short type name.
                             // The first match in registration order is used.
@@ -106,7 +108,8 @@ namespace VALROVIA.Glocalization
                                 throw new InvalidOperationException("No compatible parser for external localization bundle: '" + entry.LocalizationBundlePath + "'");
                             }
 
-                            ILocalizationBundle bundle = parser.Parse(entry.LocalizationBundleResourcePath);
+                            ILocalizationBundle bundle = parser.Parse(path);
+                            this.localizationBundleMap[entry] = bundle;
                             bundles.Add(bundle);
                         }
                     }
@@ -140,7 +143,7 @@ namespace VALROVIA.Glocalization
         }
         public void UnloadLocalizationModules()
         {
-            this.UnloadLocalizationModules(this.locale);
+            this.UnloadLocalizationModules(this.localeUI);
         }
 
         public void RegisterModuleProvider(ILocalizationModuleProvider moduleProvider)

@@ -99,25 +99,25 @@ namespace VALROVIA.Glocalization
             if (!this.IsInitialized) { this.InitializeSelf(container); }
             if (!this.IsInitialized)
             {
-                if (path != null) { throw new InvalidOperationException("The field path is invalid: " + path); }
+                if (path != null) { throw new InvalidOperationException("The field path is invalid: " + path + this.name); }
                 else { throw new InvalidOperationException("The field with name " + this.name + " cannot be found in Localizable object " + container); }
             }
 
             if (this.IsEnumerable)
             {
                 object obj = this.GetValue();
+                int index = 0;
                 foreach (object inner in obj as IEnumerable)
                 {
                     ILocalizable innerLocalizable = inner as ILocalizable;
-                    int index = 0;
                     foreach (LocalizedField innerField in innerLocalizable.LocalizedFields)
                     {
                         // With no root path, path stays null or empty at every depth, so the error
-                        // message falls back to naming the field. index restarts at 0 for every
-                        // element.
-                        innerField.InitializeHierarchy(innerLocalizable, string.IsNullOrEmpty(path) ? path : (path + this.name + "." + innerField.name + ".[" + index + "]."));
-                        index++;
+                        // message falls back to naming the field. A path is the prefix before a
+                        // field's own name, and index counts the elements.
+                        innerField.InitializeHierarchy(innerLocalizable, string.IsNullOrEmpty(path) ? path : (path + this.name + ".[" + index + "]."));
                     }
+                    index++;
                 }
             }
 
@@ -127,7 +127,7 @@ namespace VALROVIA.Glocalization
                 // A null ILocalizable value makes this throw.
                 foreach (LocalizedField field in localizable.LocalizedFields)
                 {
-                    field.InitializeHierarchy(localizable, string.IsNullOrEmpty(path) ? path : (path + this.name + "." + field.name));
+                    field.InitializeHierarchy(localizable, string.IsNullOrEmpty(path) ? path : (path + this.name + "."));
                 }
             }
         }

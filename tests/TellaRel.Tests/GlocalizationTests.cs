@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Newtonsoft.Json;
 using UnityEngine;
 using VALROVIA.Glocalization;
 using Xunit;
@@ -80,12 +81,13 @@ namespace TellaRel.Tests
 
         private Glocale Locale(string culture) => Resources.Load<Glocale>(Path.GetFileName(root) + "/" + culture);
 
-        private static (LocalizationManager, Words) Manager(LocaleManagementPolicy policy)
+        private static (LocalizationManager, Words) Manager(LocaleManagementPolicy policy, ILocalizationBundleParser parser = null)
         {
             var words = new Words();
             var container = new DiContainer();
             container.BindInstance(ScriptableObject.CreateInstance<LocaleSettings>());
             container.Bind<ILocalizationTypeManager>().FromInstance(words);
+            if (parser != null) container.Bind<ILocalizationBundleParser>().FromInstance(parser);
             container.Bind<LocalizationModuleManager>().AsSingle();
             container.BindInterfacesAndSelfTo<LocalizationManager>().AsSingle();
             new ContainerRunner(container).Initialize();
@@ -107,6 +109,40 @@ namespace TellaRel.Tests
             Assert.Equal(englishKept, manager.IsLocaleLoaded(Locale("en")));
             Assert.Equal(englishKept, manager.ContainsKey("en-GB-word", Locale("en-GB")));
             Assert.True(manager.IsLocaleLoaded(Locale("fr")));
+        }
+
+        private class WordFileParser : ILocalizationBundleParser<string>
+        {
+            public readonly List<string> Parsed = new List<string>();
+
+            public string ExternalBundleExtension => "txt";
+
+            public Type LocalizationType => typeof(string);
+
+            public ILocalizationBundle Parse(string path)
+            {
+                Parsed.Add(path);
+                var bundle = ScriptableObject.CreateInstance<WordBundle>();
+                bundle.words = File.ReadAllLines(path).ToList();
+                return bundle;
+            }
+        }
+
+        [Fact]
+        public void AnExternalBundleIsParsedOnceFromItsFile()
+        {
+            var id = Path.GetFileName(root);
+            var file = Path.Combine(root, "words-de.txt");
+            File.WriteAllText(file, "de-word");
+            File.WriteAllText(Path.Combine(root, id, "de.json"), "{\"$type\":\"Glocale\",\"cultureName\":\"de\",\"localizationModules\":[\"" + id + "/module-de\"]}");
+            File.WriteAllText(Path.Combine(root, id, "module-de.json"), "{\"$type\":\"LocalizationModule\",\"localizationBundleEntries\":[{\"localizationBundleMode\":1,\"localizationBundlePath\":" + JsonConvert.ToString(file) + ",\"localizationTypeName\":\"String\"}]}");
+            var parser = new WordFileParser();
+            var (manager, words) = Manager(LocaleManagementPolicy.AutoCascade, parser);
+            manager.OnLocaleSet(Locale("de"), Locale("de"));
+            Assert.Equal("DE-WORD", manager.Get<string>("de-word", Locale("de")));
+            manager.OnLocaleSet(Locale("fr"), Locale("fr"));
+            Assert.Equal(new[] { "add de", "remove de", "add fr" }, words.Calls);
+            Assert.Equal(new[] { file }, parser.Parsed);
         }
 
         [Fact]

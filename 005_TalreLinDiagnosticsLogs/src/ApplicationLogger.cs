@@ -54,15 +54,15 @@ namespace TalreLin.Diagnostics.Logs
             if (!defer)
                 return;
 
-            // Cleared before the yield, so messages arriving during the extra frame go straight to
-            // the appenders and reach them ahead of older buffered ones.
-            defer = false;
-
             // Wait until the next frame so anyone who has subscribed to log messages in this frame can catch up
             if (settings.deferExtraFrame)
             {
                 await UniTask.Yield();
             }
+
+            // Cleared after the yield, so messages arriving during the extra frame are buffered
+            // behind the older ones.
+            defer = false;
 
             // Runs with defer already false, so OnLogMessageReceived forwards these instead of
             // re-buffering them.

@@ -60,8 +60,8 @@ namespace TalreLin.Diagnostics.Logs
                 // Lazily initialize, in case initialized before the application finished loading
                 Initialize();
                 
-                // Stack traces are kept only for types ordered after Warning in LogType.
-                var stackTrace = stacktrace.Length > 0 && type > LogType.Warning ? ("\nStackTrace: " + stacktrace) : string.Empty;
+                // Stack traces are kept only for errors, asserts and exceptions.
+                var stackTrace = stacktrace.Length > 0 && type is LogType.Error or LogType.Assert or LogType.Exception ? ("\nStackTrace: " + stacktrace) : string.Empty;
                 var text = $"[{ToStringUTC(DateTime.Now)}] {type}: {message}{stackTrace}";
                 // Size is checked before writing, so the file can exceed MaxSize by one line; only
                 // one previous file is kept.

@@ -56,11 +56,11 @@ namespace TellaRel.Tests
             Assert.Equal(new[] { "Log: first", "Warning: second", "Error: third", "Exception: InvalidOperationException: fourth" },
                 lines.Select(l => l.Substring(l.IndexOf(']') + 2).TrimEnd('\r')));
             Assert.All(lines, l => Assert.Matches(@"^\[\d{4}-\d\d-\d\dT\d\d:\d\d:\d\d(\.\d{1,3})?Z\]", l));
-            // Stack traces are kept for Log and Exception, which the engine orders after Warning.
-            Assert.Contains("first\nStackTrace: ", text);
+            // Stack traces are kept for errors and exceptions only.
+            Assert.Contains("third\nStackTrace: ", text);
             Assert.Contains("fourth\nStackTrace: ", text);
+            Assert.DoesNotContain("first\nStackTrace", text);
             Assert.DoesNotContain("second\nStackTrace", text);
-            Assert.DoesNotContain("third\nStackTrace", text);
         }
 
         [Fact]

@@ -208,17 +208,16 @@ namespace VALROVIA.NumberSentenceToSpeech
             }
 
             if (Array.IndexOf(sharedSfxFiles, numberInfo.Name) != -1) {
-                // This path is built under the language folder, although the shared index was read
-                // from the language independent folder.
-                numberInfo.Path = resourcesDir + "/int/" + numberInfo.Name;
+                // Shared effects live in the language independent folder their index was read from.
+                numberInfo.Path = "Sound/Numbers/int/" + numberInfo.Name;
                 return true;
             }
 
             // we have to try first with the language region to get the right accent file. if that does not exist, we fall back to the regular one
             string fileName;
 
-            // Only WIN and LIAISON reach the switch, so its TIME case is never taken here.
-            if (numberInfo.Option == Option.WIN || numberInfo.Option == Option.LIAISON) {
+            // WIN, LIAISON and TIME words look in their own index first.
+            if (numberInfo.Option == Option.WIN || numberInfo.Option == Option.LIAISON || numberInfo.Option == Option.TIME) {
                 string[] indexToUse;
                 switch (numberInfo.Option) {
                     case Option.WIN:

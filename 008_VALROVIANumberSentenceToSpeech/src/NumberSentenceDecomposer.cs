@@ -61,15 +61,14 @@ namespace VALROVIA.NumberSentenceToSpeech
         
         private NumberSentenceToSpeechConfig.SupportedLanguage SelectConfigForLanguage(string selectedTwoLetterISOLanguageName)
         {
-            // Set before the lookup, so the language code changes even when this method then
-            // throws.
-            twoLetterISOLanguageName = selectedTwoLetterISOLanguageName;
-            var retVal = config.SupportedLanguages.FirstOrDefault(x => x.LanguageCode == twoLetterISOLanguageName);
+            var retVal = config.SupportedLanguages.FirstOrDefault(x => x.LanguageCode == selectedTwoLetterISOLanguageName);
             if (retVal == null)
             {
-                throw new LanguageSupportException("no support for language:" + twoLetterISOLanguageName + ". Check NumberSentenceToSpeechConfig for supported languages");
+                throw new LanguageSupportException("no support for language:" + selectedTwoLetterISOLanguageName + ". Check NumberSentenceToSpeechConfig for supported languages");
             }
 
+            // Set only once the language is found, so a refused language leaves the code as it was.
+            twoLetterISOLanguageName = selectedTwoLetterISOLanguageName;
             return retVal;
         }
 
@@ -388,7 +387,7 @@ namespace VALROVIA.NumberSentenceToSpeech
                     retVal.Add(numberInfo100);
                 }
             }
-            else if (digit_100 == 0 && numberToPlay >= 1000 && digit_1000 != 0)
+            else if (digit_100 == 0 && numberToPlay >= 1000 && digit_1000 != 0 && numberToPlay % 100 != 0)
             {
                 var bai = new NumberInfo("0", Option.LIAISON);
                 if (audioClipProvider.HasAudioClipForNumber(bai, currentLanguageConfig))
@@ -429,7 +428,7 @@ namespace VALROVIA.NumberSentenceToSpeech
                 else if (uc != System.Globalization.UnicodeCategory.SpaceSeparator)
                 {
                     // ignore character and turn into upper
-                    stringBuilder.Append((char) ((c + 'A' - 'a')));
+                    stringBuilder.Append(char.ToUpperInvariant(c));
                 }
             }
 

@@ -126,8 +126,6 @@ namespace VALROVIA.NumberSentenceToSpeech
             await UniTask.WaitUntil(() =>
             {
                 UpdateSentencePlayback();
-                // IsPlayingSentence ignores the Id and checks only the most recently added
-                // sentence.
                 return !IsPlayingSentence(sentencePlaybackData.Id);
             }, PlayerLoopTiming.Update, sentencePlaybackData.PlaybackCancellationTokenSource.Token);
             return sentencePlaybackData.Id;
@@ -173,8 +171,8 @@ namespace VALROVIA.NumberSentenceToSpeech
             {
                 return false;
             }
-            return sentencesCurrentlyPlaying.Count > 0 &&
-                   !sentencesCurrentlyPlaying[sentencesCurrentlyPlaying.Count - 1].IsCurrentWordPlaybackComplete();
+            var sentence = sentencesCurrentlyPlaying.Find(s => s.Id == sentenceID);
+            return sentence != null && !sentence.IsCurrentWordPlaybackComplete();
         }
 
         public int CountRemainingWordsToPlayInSentence(int sentenceID)

@@ -14,13 +14,14 @@ namespace VALROVIA.NumberSentenceToSpeech
                 // MainCamera.
                 mainCamera = Camera.main.transform;
             }
-            // Each call creates a new GameObject under the camera, and this class never destroys
-            // it.
+            // Each call creates a new GameObject under the camera, destroyed once its clip has
+            // played.
             var go =  new GameObject();
             go.transform.SetParent(mainCamera);
             var audioSource = go.AddComponent<AudioSource>();
             audioSource.clip = audioClip;
             audioSource.Play();
+            Object.Destroy(go, audioClip != null ? audioClip.length : 0f);
             return audioSource;
         }
     }

@@ -58,6 +58,7 @@ namespace TellaRel.Tests
         [InlineData("fr", "12000", Option.BASE, "fr/BASE/12|fr/BASE/1000 MILLIER")]
         [InlineData("fr", "305045", Option.BASE, "fr/LIAISON/300 LIAISON|fr/LIAISON/5 LIAISON|fr/LIAISON/1000 MILLIER LIAISON|fr/BASE/45")]
         [InlineData("fr", "ELEVEN", Option.BASE, "fr/MATH/PLUS")]
+        [InlineData("en", "7", Option.TIME, "en/BASE/7")]
         public void NumbersDecomposeIntoTheLanguagesClips(string culture, string word, Option option, string expected)
         {
             using var engine = new Engine();
@@ -82,6 +83,13 @@ namespace TellaRel.Tests
             engine.Run(() => !player.IsPlayingSentence(second));
             engine.Frames(0.2);
             Assert.Equal(new[] { "en/LIAISON/1000 LIAISON", "en/BASE/5" }, Played(engine));
+
+            var third = player.PlayNumber(5);
+            engine.Frames(0.05);
+            var fourth = player.PlayNumberSentence(new List<string> { "1234", "PLUS", "1" });
+            engine.Run(() => !player.IsPlayingSentence(third));
+            Assert.True(player.IsPlayingSentence(fourth));
+            player.AbortAllSentencesPlayback();
         }
 
         [Fact]

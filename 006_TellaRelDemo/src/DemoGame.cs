@@ -244,18 +244,11 @@ namespace TellaRel.Demo
             Score++;
 
             var parentRectTransform = incrementScore.transform.parent as RectTransform;
-            // Moves the button to a random spot measured from the bottom-left world corner of its
-            // parent.
-            var point = GetBottomLeftCorner(parentRectTransform) - new Vector3 (UnityEngine.Random.Range(0f, parentRectTransform.rect.x), UnityEngine.Random.Range(0f, parentRectTransform.rect.y), 0);
-            incrementScore.GetComponent<RectTransform>().anchoredPosition = point;
-        }
-
-        private static Vector3 GetBottomLeftCorner(RectTransform rectTransform)
-        {
-            var worldCorners = new Vector3[4];
-            rectTransform.GetWorldCorners(worldCorners);
-
-            return worldCorners[0];
+            // Moves the button to a random spot inside its parent, measured from the parent's
+            // bottom-left corner in the parent's own space.
+            var parentRect = parentRectTransform.rect;
+            var point = new Vector3 (parentRect.xMin + UnityEngine.Random.Range(0f, parentRect.width), parentRect.yMin + UnityEngine.Random.Range(0f, parentRect.height), 0);
+            incrementScore.transform.localPosition = point;
         }
 
         private void OnDestroy()
@@ -268,6 +261,7 @@ namespace TellaRel.Demo
             changeProfileButton.onClick.RemoveListener(OnChangeProfileButtonHandler);
             quickChangeProfileButton.onClick.RemoveListener(ChangeProfileHandler);
             appsHubButton.onClick.RemoveListener(OnAppsHubButtonHandler);
+            studentPassButton.onClick.RemoveListener(OnStudentPassButtonHandler);
             rateAppButton.onClick.RemoveListener(OnRateAppButtonHandler);
             subscriptionMenuButton.onClick.RemoveListener(OnSubscriptionMenuButtonHandler);
             generateConflictButton.onClick.RemoveListener(OnGenerateConflictHandler);

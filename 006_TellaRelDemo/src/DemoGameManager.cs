@@ -226,9 +226,10 @@ namespace TellaRel.Demo
                 };
                 
                 await cloudStorage.Update(request, cloudResourcePath);
-            } catch (Exception)
+            } catch (Exception e)
             {
                 Debug.Log("Something went wrong");
+                Debug.LogException(e);
             }
             finally
             {
@@ -246,10 +247,15 @@ namespace TellaRel.Demo
             ralvania.Spinner.SetVisible(true, this);
             
             // Deletes every profile in parallel and waits for all of them before hiding the
-            // spinner.
-            await UniTask.WhenAll(ralvania.ProfileManager.Select(p => ralvania.ProfileManager.SynchronizedDelete(p)));
-
-            ralvania.Spinner.SetVisible(false, this);
+            // spinner, which is hidden even when a deletion fails.
+            try
+            {
+                await UniTask.WhenAll(ralvania.ProfileManager.Select(p => ralvania.ProfileManager.SynchronizedDelete(p)));
+            }
+            finally
+            {
+                ralvania.Spinner.SetVisible(false, this);
+            }
         }
     }
 }

@@ -140,6 +140,11 @@ namespace TellaRel.Tests
             app.Do("type inputField 1980", "wait 2", "type nickname Mia", "click validateButton", "wait 2", "click incrementScore", "click incrementScore", "wait 1");
             Shows("scoreText \"score 2, version 0\"");
             Shows("syncText \"Synchronized\"");
+            var button = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().First(b => b.name == "incrementScore").transform;
+            var area = ((RectTransform)button.parent).rect;
+            Assert.NotEqual(Vector3.zero, button.localPosition);
+            Assert.InRange(button.localPosition.x, area.xMin, area.xMax);
+            Assert.InRange(button.localPosition.y, area.yMin, area.yMax);
             app.Manager.RalvaniaEventManager.TriggerMilestoneEvent("two_points");
             app.Frames(1);
             Assert.Contains(app.Server.Events, e => (string)e["event_properties"]["milestone_name"] == "two_points");
@@ -147,6 +152,15 @@ namespace TellaRel.Tests
             app.Start("subscriber");
             app.Frames(3);
             Shows("scoreText \"score 2, version 0\"");
+
+            // The profile is deleted elsewhere first, so deleting it here fails.
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", app.Manager.Session.Data.token.AccessToken);
+                Assert.True(http.DeleteAsync("http://127.0.0.1:" + app.Server.Port + "/profiles/" + app.Manager.ProfileManager.Current.Id).Result.IsSuccessStatusCode);
+            }
+            app.Do("click deleteAllProfilesButton", "wait 1");
+            Assert.False(app.Manager.Spinner.Visible);
         }
 
         [Fact]

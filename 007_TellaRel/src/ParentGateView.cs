@@ -176,6 +176,15 @@ namespace TellaRel
 			ShuffleShapes();
 
 			ParentGateButton button = buttons.GetRandomElement();
+			// The previous round's labels stop filling in the arguments.
+			if (colorChoice != null)
+			{
+				colorChoice.label.StringChanged -= RefreshColorChoice;
+			}
+			if (shapeChoice != null)
+			{
+				shapeChoice.label.StringChanged -= RefreshShapeChoice;
+			}
 			// First throws if a tile's colour or shape is missing from the lists; with fewer
 			// choices than tiles, the modulo assignment repeats values, so several tiles can
 			// match.

@@ -122,7 +122,7 @@ namespace TellaRel
 
 		private void PassedAgeValidation()
 		{
-			analytics.LogEvent("Parent Gate Passed Age Validation");
+			analytics?.LogEvent("Parent Gate Passed Age Validation");
 
 			if (inputField.touchScreenKeyboard != null)
 			{
@@ -137,13 +137,13 @@ namespace TellaRel
 
 		private void FailedValidation()
 		{
-			analytics.LogEvent("Parent Gate Failed Age Validation");
+			analytics?.LogEvent("Parent Gate Failed Age Validation");
 			animator.SetTrigger("shakeInputField");
 		}
 
 		private void HandleClose()
 		{
-			analytics.LogEvent("Parent Gate Closed Without Verifying Age");
+			analytics?.LogEvent("Parent Gate Closed Without Verifying Age");
 
 			observer.OnNext(ParentsGateDialogResult.CloseWithoutVerifyingAge);
 			observer.OnCompleted();

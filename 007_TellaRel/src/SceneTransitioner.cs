@@ -83,17 +83,24 @@ namespace TellaRel
         async UniTask TransitionTask()
         {
             // Links the caller's token with this object's destroy token, so either one stops the
-            // delays.
-            var cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationToken, this.GetCancellationTokenOnDestroy());
-            spinnerScreen.SetVisible(true);
-            await UniTask.Delay(350, cancellationToken: cancellationToken.Token);
-            // A cancelled task still moves on to the pause and hide steps, although those delays
-            // then end at once on the same token.
-            await task(cancellationToken.Token, progress).SuppressCancellationThrow();
-            await UniTask.Delay(TimeSpan.FromSeconds(pause), cancellationToken: cancellationToken.Token);
-            spinnerScreen.SetVisible(false);
-            await UniTask.Delay(300, cancellationToken: cancellationToken.Token);
-            Destroy(gameObject);
+            // delays; the object goes when the transition ends, cancelled or not.
+            using var cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(this.cancellationToken, this.GetCancellationTokenOnDestroy());
+            try
+            {
+                spinnerScreen.SetVisible(true);
+                await UniTask.Delay(350, cancellationToken: cancellationToken.Token);
+                await task(cancellationToken.Token, progress).SuppressCancellationThrow();
+                await UniTask.Delay(TimeSpan.FromSeconds(pause), cancellationToken: cancellationToken.Token);
+                spinnerScreen.SetVisible(false);
+                await UniTask.Delay(300, cancellationToken: cancellationToken.Token);
+            }
+            finally
+            {
+                if (this)
+                {
+                    Destroy(gameObject);
+                }
+            }
         }
     }
 }

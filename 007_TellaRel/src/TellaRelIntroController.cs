@@ -279,6 +279,16 @@ namespace TellaRel
         
         private async UniTask LoginWithStubUserFromSharedLogin(SharedLoginUser stubUser)
         {
+            // A failed exchange arrives in the error callback after Subscribe has returned, so it
+            // is shown there as well as in the catch below.
+            void OnFailed(Exception e)
+            {
+                Debug.LogException(e);
+                DisplayErrorDialogAndRetry(manager.LocalizeText("generic_error_unexpected_title"),
+                    manager.LocalizeText("generic_error_unexpected_message") + "\n[LoginWithStubUserFromSharedLogin]", 
+                    () => LoginWithStubUserFromSharedLogin(stubUser).Forget());
+            }
+
             try
             {
                 manager.Service.SharedLoginTokenExchange(stubUser.oauth.id_token,
@@ -289,14 +299,11 @@ namespace TellaRel
                         manager.LoginAccessController.SetTokenAndUser(newToken);      
                         CheckHasAccess();                        
                         
-                    }, (Exception e) => throw new Exception("SharedLoginTokenExchange failed:" + e)).AddTo(this);
+                    }, (Exception e) => OnFailed(new Exception("SharedLoginTokenExchange failed:" + e))).AddTo(this);
             }
             catch (Exception e)
             {
-                Debug.LogException(e);
-                DisplayErrorDialogAndRetry(manager.LocalizeText("generic_error_unexpected_title"),
-                    manager.LocalizeText("generic_error_unexpected_message") + "\n[LoginWithStubUserFromSharedLogin]", 
-                    () => LoginWithStubUserFromSharedLogin(stubUser).Forget());
+                OnFailed(e);
             }
         }
 

@@ -89,16 +89,14 @@ namespace TellaRel
 
         private string xRalvaniaTracking = null;
         /// <summary>
-        /// Built on first read, then cached. Reading it appends the platform, version, name and
-        /// device-type pairs to the serialized list; in the editor that list is the asset's own
-        /// data.
+        /// Built on first read, then cached: the serialized pairs followed by the platform,
+        /// version, name and device-type pairs, which are not added to the serialized list.
         /// </summary>
         public string XRalvaniaTracking
         {
             get
             {
-                // An empty result is not cached, so it would be rebuilt and the pairs appended
-                // again on the next read.
+                // An empty result is not cached, so it would be rebuilt on the next read.
                 if (!string.IsNullOrEmpty(xRalvaniaTracking))
                 {
                     return xRalvaniaTracking;
@@ -109,15 +107,16 @@ namespace TellaRel
                 var platform = Application.platform == RuntimePlatform.Android ? "Android" :
                                      Application.platform == RuntimePlatform.IPhonePlayer ? "iOS" :
                                      "Editor";
-                xRalvaniaTrackingParameters.Add(new SerializableKeyValueStringPair() { Key = "Platform", Value = platform });
-                xRalvaniaTrackingParameters.Add(new SerializableKeyValueStringPair() { Key = "AppVersion", Value = Application.version });
-                xRalvaniaTrackingParameters.Add(new SerializableKeyValueStringPair() { Key = "AppName", Value = ralvaniaAppName });
-                xRalvaniaTrackingParameters.Add(new SerializableKeyValueStringPair() { Key = "DeviceType", Value = GetDeviceType() });
+                var trackingParameters = new List<SerializableKeyValueStringPair>(xRalvaniaTrackingParameters);
+                trackingParameters.Add(new SerializableKeyValueStringPair() { Key = "Platform", Value = platform });
+                trackingParameters.Add(new SerializableKeyValueStringPair() { Key = "AppVersion", Value = Application.version });
+                trackingParameters.Add(new SerializableKeyValueStringPair() { Key = "AppName", Value = ralvaniaAppName });
+                trackingParameters.Add(new SerializableKeyValueStringPair() { Key = "DeviceType", Value = GetDeviceType() });
 
 
 
                 // Pairs become "Key/Value" joined by ';', such as "Platform/iOS;AppVersion/1.0".
-                xRalvaniaTracking = string.Join(";", xRalvaniaTrackingParameters.Select(x => x.Key + "/" + x.Value));
+                xRalvaniaTracking = string.Join(";", trackingParameters.Select(x => x.Key + "/" + x.Value));
                 return xRalvaniaTracking;
             }
         }
@@ -132,8 +131,8 @@ namespace TellaRel
         }
 
         /// <summary>
-        /// Screen.dpi can be 0 when unknown. The division then gives infinity or NaN, and the
-        /// tablet check decides on those values.
+        /// Screen.dpi can be 0 when unknown. The division then gives infinity or NaN, so the
+        /// tablet check asks for a known dpi first.
         /// </summary>
         static float DeviceDiagonalSizeInInches()
         {
@@ -158,7 +157,7 @@ namespace TellaRel
             float aspectRatio = maxDimension / minDimension;
 
             //Check that we are using a tablet-ish dimension
-            bool isWideScreen = DeviceDiagonalSizeInInches() > 6.5f && aspectRatio < 2;
+            bool isWideScreen = Screen.dpi > 0 && DeviceDiagonalSizeInInches() > 6.5f && aspectRatio < 2;
             if (isWideScreen) {
                 return "tablet";
             }

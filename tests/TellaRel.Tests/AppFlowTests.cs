@@ -5,6 +5,7 @@ using System.Linq;
 using TellaRel.Backend;
 using TellaRel.Backend.Stub;
 using TellaRel.Demo;
+using TellaRel.Events;
 using TellaRel.Host;
 using UnityEngine;
 using UnityEngine.Purchasing;
@@ -56,7 +57,7 @@ namespace TellaRel.Tests
         /// <summary>
         /// The last start's objects go as its process would: scene objects first, then those kept
         /// across loads; the profile played is no longer played, so its synchronizers
-        /// no longer answer the device.
+        /// no longer answer the device, nor its deep-link listeners the links.
         /// </summary>
         private static void Close()
         {
@@ -65,6 +66,7 @@ namespace TellaRel.Tests
             foreach (var old in UnityEngine.Object.FindObjectsOfType<TellaRelManager>())
             {
                 old.ProfileSessionManager?.GetCurrent()?.TearDown();
+                old.DeepLinkManager?.Dispose();
                 UnityEngine.Object.DestroyImmediate(old.gameObject);
             }
             foreach (var old in UnityEngine.Object.FindObjectsOfType<DemoGameManager>()) UnityEngine.Object.DestroyImmediate(old.gameObject);
@@ -146,8 +148,23 @@ namespace TellaRel.Tests
             Assert.InRange(button.localPosition.x, area.xMin, area.xMax);
             Assert.InRange(button.localPosition.y, area.yMin, area.yMax);
             app.Manager.RalvaniaEventManager.TriggerMilestoneEvent("two_points");
+            app.Manager.RalvaniaEventManager.TriggerMilestoneEvent("second");
             app.Frames(1);
             Assert.Contains(app.Server.Events, e => (string)e["event_properties"]["milestone_name"] == "two_points");
+
+            // A milestone the server could not take stays queued until a later start sends it; a
+            // queue file cut short is started afresh.
+            var endpoint = app.Manager.BackendSettings.RalvaniaEventEndpoint;
+            var queue = Path.Combine(Application.persistentDataPath, "queuedRalvaniaEvents.json");
+            new RalvaniaEventManager(app.Manager, "http://127.0.0.1:" + BackendFixture.FreePort() + "/api/events").TriggerMilestoneEvent("kept");
+            app.Frames(1);
+            Assert.Contains("kept", File.ReadAllText(queue));
+            new RalvaniaEventManager(app.Manager, endpoint);
+            app.Frames(1);
+            File.WriteAllText(queue, "[{");
+            new RalvaniaEventManager(app.Manager, endpoint).TriggerMilestoneEvent("after");
+            app.Frames(1);
+            Assert.Equal(new[] { "two_points", "second", "kept", "after" }, app.Server.Events.Select(e => (string)e["event_properties"]["milestone_name"]));
 
             app.Start("subscriber");
             app.Frames(3);
@@ -167,6 +184,8 @@ namespace TellaRel.Tests
         public void AStudentPassLinkIsRedeemedAndAnUnknownOneIsRefused()
         {
             app.Start("pass");
+            app.Do("link com.tellarel.app://studentpasses/?userId=" + app.Manager.Session.GetUserId());
+            Assert.DoesNotContain(app.Log, l => l.Contains("NullReferenceException"));
             app.Do("link com.tellarel.app://studentpasses/4f6c2a10-0000-4000-8000-0000000000a1/enroll?token=NO-SUCH", "wait 1");
             Shows("Error #4041");
             app.Do("click AlertDialog/button", "link com.tellarel.app://studentpasses/4f6c2a10-0000-4000-8000-0000000000a1/enroll?token=CLASS-2026", "wait 3");

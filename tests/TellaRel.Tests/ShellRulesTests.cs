@@ -4,6 +4,7 @@ using System.Linq;
 using Ralvania.Profiles;
 using Ralvania.Profiles.Synchronization.State;
 using Ralvania.Synchronization;
+using TellaRel;
 using TellaRel.DeepLink;
 using TellaRel.Runtime.Profiles;
 using TellaRel.Service;
@@ -112,6 +113,17 @@ namespace TellaRel.Tests
             Application.ActivateDeepLink("com.tellarel.app://after");
             Application.absoluteURL = previous;
             Assert.Equal(new[] { "launch com.tellarel.app://start", "link com.tellarel.app://next" }, listener.Heard);
+        }
+
+        [Fact]
+        public void ACancelledTransitionTakesItsSpinnerAway()
+        {
+            using var cancel = new System.Threading.CancellationTokenSource();
+            SceneTransitioner.Start((token, progress) => Cysharp.Threading.Tasks.UniTask.Delay(5000, cancellationToken: token), cancel.Token);
+            Engine.RunUntil(() => false, 0.5);
+            Assert.True(UnityEngine.Object.FindObjectOfType<SceneTransitioner>());
+            cancel.Cancel();
+            Assert.True(Engine.RunUntil(() => !UnityEngine.Object.FindObjectOfType<SceneTransitioner>(), 2));
         }
 
         [Fact]

@@ -17,6 +17,7 @@ namespace TellaRel.Events
         private TellaRelManager tellaRelManager;
         private string endpoint;
         private ConcurrentQueue<RalvaniaUserEvent> unsentEvents;
+        private bool sending;
         private string pathToQueuedRalvaniaEvents => Path.Combine(Application.persistentDataPath, "queuedRalvaniaEvents.json");
 
         private ConcurrentQueue<RalvaniaUserEvent> UnsentEvents
@@ -89,20 +90,35 @@ namespace TellaRel.Events
 
         private async UniTaskVoid TrySendUnsentEvents()
         {
-            while (UnsentEvents.Count > 0)
+            // One send loop at a time, so the head event is sent and dequeued once; a loop that
+            // is running picks up events queued meanwhile.
+            if (sending)
             {
-                if (UnsentEvents.TryPeek(out RalvaniaUserEvent nextEvent))
+                return;
+            }
+
+            sending = true;
+            try
+            {
+                while (UnsentEvents.Count > 0)
                 {
-                    var successUploading = await SendEvent(nextEvent);
-
-                    if (!successUploading)
+                    if (UnsentEvents.TryPeek(out RalvaniaUserEvent nextEvent))
                     {
-                        break;
-                    }
+                        var successUploading = await SendEvent(nextEvent);
 
-                    UnsentEvents.TryDequeue(out _);
-                    SaveUnsentEvents();
+                        if (!successUploading)
+                        {
+                            break;
+                        }
+
+                        UnsentEvents.TryDequeue(out _);
+                        SaveUnsentEvents();
+                    }
                 }
+            }
+            finally
+            {
+                sending = false;
             }
         }
 
@@ -138,6 +154,8 @@ namespace TellaRel.Events
             catch (Exception e)
             {
                 Debug.LogException(new Exception("LoadUnsentEvents decoding json:"+json+"  Exception:"+e));
+                // An unreadable queue starts empty, so new events can still be queued and sent.
+                unsentEvents = new ConcurrentQueue<RalvaniaUserEvent>();
             }
         }
 
@@ -153,6 +171,8 @@ namespace TellaRel.Events
                 {
                     Debug.LogException(e);
                     Debug.LogException(new WebRequestErrorException(request));
+                    // The event stays queued and is sent again on the next try.
+                    return false;
                 }
             }
             return true;

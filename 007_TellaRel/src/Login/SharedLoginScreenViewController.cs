@@ -52,6 +52,9 @@ namespace TellaRel.Login
             }
 
             sharedUsers = new List<SharedLoginUser>(sharedUsersList.users);
+            // Each launch walks the fresh list from its start; accounts already offered are
+            // still skipped.
+            userIndex = 0;
 
             Analytics.LogEvent("Reach Shared Login");
             ShowNextUserIfAvailable();

@@ -236,6 +236,7 @@ namespace TellaRel.StudentPass
                     EnableIconsForIncludedApps(studentPassCoupon.featureCoupon);
                 }, e =>
                 {
+                    loading = false;
                     OnErrorLoadingStudentPassData();
                 })
                 .AddTo(this);

@@ -116,7 +116,7 @@ namespace TellaRel.StudentPass
             }
             else
             {
-                onProceedWithCurrentUser();
+                onProceedWithCurrentUser?.Invoke();
             }
         }
 
@@ -321,6 +321,8 @@ namespace TellaRel.StudentPass
             catch (Exception ex)
             {
                 Debug.LogException(ex);
+                // Hidden while the user chooses; skipping shows it again through TrySignIn.
+                tellaRelManager.Spinner.gameObject.SetActive(false);
                 OnMandatorySynchronizationFailed(onCancel, onSignInComplete);
                 return;
             }
@@ -377,6 +379,17 @@ namespace TellaRel.StudentPass
         {
             Debug.Log("LoginWithUserFromSharedLogin");
 
+            void OnFailed(Exception error)
+            {
+                Debug.LogException(error);
+                tellaRelManager.Spinner.gameObject.SetActive(false);
+
+                DisplayErrorDialogAndRetry(tellaRelManager.LocalizeText("generic_error_unexpected_title"),
+                    tellaRelManager.LocalizeText("generic_error_unexpected_message") + "\n[LoginWithStubUserFromSharedLogin]",
+                    () => LoginWithUserFromSharedLogin(sharedLoginUser, onCancel, onSignInComplete),
+                    onCancel);
+            }
+
             try
             {
                 tellaRelManager.Service.SharedLoginTokenExchange(
@@ -391,18 +404,13 @@ namespace TellaRel.StudentPass
                     e =>
                     {
                         // Runs after Subscribe has returned, so the catch below does not see this
-                        // exception.
-                        throw new Exception(nameof(tellaRelManager.Service.SharedLoginTokenExchange) + " failed:" + e);
+                        // exception; it is shown here in the same way.
+                        OnFailed(new Exception(nameof(tellaRelManager.Service.SharedLoginTokenExchange) + " failed:" + e));
                     });
             }
             catch (Exception error)
             {
-                Debug.LogException(error);
-
-                DisplayErrorDialogAndRetry(tellaRelManager.LocalizeText("generic_error_unexpected_title"),
-                    tellaRelManager.LocalizeText("generic_error_unexpected_message") + "\n[LoginWithStubUserFromSharedLogin]",
-                    () => LoginWithUserFromSharedLogin(sharedLoginUser, onCancel, onSignInComplete),
-                    onCancel);
+                OnFailed(error);
             }
         }
 

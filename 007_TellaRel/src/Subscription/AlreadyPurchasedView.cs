@@ -58,6 +58,7 @@ namespace TellaRel.Subscription
             };
             // StringChanged fires again when the locale changes, so the text stays translated;
             // RefreshString makes it fill in now with the arguments set above.
+            instructionLocalizedString.StringChanged -= RefreshInstruction;
             instructionLocalizedString.StringChanged += RefreshInstruction;
             instructionLocalizedString.RefreshString();
             
@@ -120,6 +121,7 @@ namespace TellaRel.Subscription
             reinstallInstructionsButton.onClick.RemoveListener(OnReinstallInstructionsButtonClick);
             contactSupportButton.onClick.RemoveListener(OnContactSupportButtonClick);
             backButton.onClick.RemoveListener(OnBackButtonClick);
+            instructionLocalizedString.StringChanged -= RefreshInstruction;
             
             // The sprite is unloaded after the icon no longer needs it.
             Resources.UnloadAsset(loadedSprite);

@@ -251,8 +251,8 @@ namespace TellaRel.Subscription
             viewObject.Initialize(appData);
 
             viewObject.transform.SetParent(whatsIncluded);
-            // The index is taken from the row's own child count, not from the parent's.
-            viewObject.transform.SetSiblingIndex(viewObject.transform.childCount - 1);
+            // The row goes last among the panel's children.
+            viewObject.transform.SetSiblingIndex(whatsIncluded.childCount - 1);
             viewObject.transform.localScale = Vector3.one;
             viewObject.transform.localPosition = Vector3.zero;
         }

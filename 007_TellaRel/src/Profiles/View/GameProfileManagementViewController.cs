@@ -105,11 +105,10 @@ namespace TellaRel.Profiles.View
 			{
 				try
 				{
-					var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, this.GetCancellationTokenOnDestroy());
+					using var cancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, this.GetCancellationTokenOnDestroy());
 					// A failed or cancelled sync still falls through to show whatever profiles are
 					// stored locally.
 					await Manager.Synchronize(cancellationTokenSource.Token);
-					cancellationTokenSource.Dispose();
 					OnGameProfilesInitialized(Manager);
 				}
 				catch (Exception e)
@@ -126,8 +125,7 @@ namespace TellaRel.Profiles.View
 
 		private void OnDestroy()
 		{
-			// Handlers are added on every load, so this removes only one copy if Refresh ran more
-			// than once.
+			// Each load replaces its handlers, so one removal takes them off.
 			gameProfileListView.OnGameProfileCreationRequest -= OnGameProfileCreationRequest;
 			gameProfileListView.OnGameProfileClicked -= OnGameProfileClicked;
 		}
@@ -149,6 +147,9 @@ namespace TellaRel.Profiles.View
 			}
 
 			gameProfileListView.Profiles = profiles.Take(profileViewCapacity).Select(GetViewData).ToList();
+			// Removed first, so a second load does not launch a profile twice.
+			gameProfileListView.OnGameProfileCreationRequest -= OnGameProfileCreationRequest;
+			gameProfileListView.OnGameProfileClicked -= OnGameProfileClicked;
 			gameProfileListView.OnGameProfileCreationRequest += OnGameProfileCreationRequest;
 			gameProfileListView.OnGameProfileClicked += OnGameProfileClicked;
 			// Each load adds another subscription; all of them live until this object is
@@ -238,13 +239,13 @@ namespace TellaRel.Profiles.View
 				.Subscribe(_ =>
 				{
 					// If some profile already exists, the dialog only closes; otherwise the
-					// creator comes back so one can be made.
+					// creator comes back, with its handlers, so one can be made.
 					if (Manager.Any())
 					{
 						return;
 					}
 					gameProfileListView.SetVisible(false);
-					gameProfileCreatorView.SetVisible(true);
+					SetProfileCreatorActive(true);
 				})
 				.AddTo(this);
 		}

@@ -44,6 +44,11 @@ namespace TellaRel.Profiles.View
 
 		public void InitializeButtons(string email, int numberOfRegisteredProfiles, bool logoutEnabled, bool deleteAccountEnabled)
 		{
+			// Removing the old handlers first stops repeat calls from stacking them, and keeps a
+			// later text refresh from showing buttons that have no profiles behind them.
+			logoutButtonLocalizedString.StringChanged -= RefreshLogoutButton;
+			deleteAccountButtonLocalizedString.StringChanged -= RefreshDeleteAccountButton;
+
 			// With no profiles both buttons stay hidden whatever the settings say.
 			if (numberOfRegisteredProfiles == 0)
 			{
@@ -52,10 +57,6 @@ namespace TellaRel.Profiles.View
 			}
 			else
 			{
-				// Removing the old handlers first stops repeat calls from stacking them.
-				logoutButtonLocalizedString.StringChanged -= RefreshLogoutButton;
-				deleteAccountButtonLocalizedString.StringChanged -= RefreshDeleteAccountButton;
-			
 				if (logoutEnabled)
 				{
 					// The email is passed as the format argument of the localized button text.

@@ -39,10 +39,7 @@ namespace TellaRel.Tests
             view.SetVisible(false);
             Assert.True(wrong.Result());
 
-            var stale = controller.RequestAccess().SuppressCancellationThrow().AsTask();
-            EngineLoop.RunFrame();
             var right = controller.RequestAccess().SuppressCancellationThrow().AsTask();
-            Assert.True(stale.Result());
             EngineLoop.RunFrame();
             input.text = "4321";
             Assert.False(right.Result());

@@ -176,7 +176,8 @@ namespace TellaRel
 			ShuffleShapes();
 
 			ParentGateButton button = buttons.GetRandomElement();
-			// The previous round's labels stop filling in the arguments.
+			// The previous round's labels stop filling in the arguments, which keeps exactly one
+			// handler per label across rounds.
 			if (colorChoice != null)
 			{
 				colorChoice.label.StringChanged -= RefreshColorChoice;
@@ -191,12 +192,9 @@ namespace TellaRel
 			colorChoice = colors.First(c => c.color == button.Color);
 			shapeChoice = shapes.First(s => s.shape == button.Shape);
 
-			// Removing before adding keeps exactly one handler per label across rounds.
-			colorChoice.label.StringChanged -= RefreshColorChoice;
 			colorChoice.label.StringChanged += RefreshColorChoice;
 			colorChoice.label.RefreshString();
 
-			shapeChoice.label.StringChanged -= RefreshShapeChoice;
 			shapeChoice.label.StringChanged += RefreshShapeChoice;
 			shapeChoice.label.RefreshString();		
 		}

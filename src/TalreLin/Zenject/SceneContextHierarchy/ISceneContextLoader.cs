@@ -4,8 +4,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Zenject;
 using Object = UnityEngine.Object;
-#if ZENJECT_ASYNC_INITIALIZATION
-#endif
 
 namespace TalreLin.Zenject.SceneContextHierarchy
 {

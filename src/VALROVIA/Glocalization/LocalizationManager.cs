@@ -33,7 +33,7 @@ namespace VALROVIA.Glocalization
             this.localizationModuleManager = localizationModuleManager;
 
             foreach (ILocalizationTypeManager manager in localizationTypeManagers) {
-                // Managers injected here are registered before Initialize runs, so Initialized is
+                // Managers injected here are registered before any locale is set, so IsLocaleSet is
                 // still false and none of them is sent OnLocaleSet yet.
                 RegisterLocalizationManagerNonGeneric(manager);
             }
@@ -97,7 +97,7 @@ namespace VALROVIA.Glocalization
 
             // A manager registered after a locale is already set is told about that locale at
             // once, so it does not wait for the next locale change.
-            if (this.Initialized)
+            if (this.IsLocaleSet)
             {
                 localizationManager.OnLocaleSet(this.locale, this.localeUI);
             }
@@ -157,7 +157,6 @@ namespace VALROVIA.Glocalization
         public void LoadLocalizations(Glocale locale)
         {
             IEnumerable<ILocalizationBundle> bundles = localizationModuleManager.LoadLocalizationModules(locale);
-            int cptBundle = 0;
             foreach(ILocalizationBundle bundle in bundles)
             {
                 if (this.localizationTypeManagerAddBundleMap.ContainsKey(bundle.LocalizationType))
@@ -166,7 +165,6 @@ namespace VALROVIA.Glocalization
                     // The locale is passed with the bundle, so a manager can keep entries from
                     // parent and dialect locales apart.
                     method.Invoke(this.GetLocalizationManager(bundle.LocalizationType), new object[] { bundle, locale });
-                    ++cptBundle;
                 }
                 else
                 {
@@ -312,7 +310,7 @@ namespace VALROVIA.Glocalization
         }
 
         // Initializable interface
-        private bool Initialized { get { return this.locale != null; } }
+        private bool IsLocaleSet { get { return this.locale != null; } }
         private bool deferredInitialization = false;
         private bool initialized = false;
         /// <summary>

@@ -20,7 +20,7 @@ namespace VALROVIA.Glocalization
         /// <summary>
         /// Always converts to an empty string, whatever the module contains.
         /// </summary>
-        public static implicit operator string(LocalizationModule locale)
+        public static implicit operator string(LocalizationModule module)
         {
             return "";
         }

@@ -22,9 +22,9 @@ namespace VALROVIA.Glocalization
         private Glocale locale;
         private Glocale localeUI;
 
-        public LocalizationModuleManager(IEnumerable<ILocalizationModuleProvider> localizationModules, IEnumerable<ILocalizationBundleParser> localizationBundleParsers)
+        public LocalizationModuleManager(IEnumerable<ILocalizationModuleProvider> localizationModuleProviders, IEnumerable<ILocalizationBundleParser> localizationBundleParsers)
         {
-            foreach (ILocalizationModuleProvider provider in localizationModules) { RegisterModuleProvider(provider); }
+            foreach (ILocalizationModuleProvider provider in localizationModuleProviders) { RegisterModuleProvider(provider); }
             foreach (ILocalizationBundleParser parser in localizationBundleParsers) { RegisterBundleParserNonGeneric(parser); }
         }
 
@@ -78,7 +78,6 @@ namespace VALROVIA.Glocalization
                     {
                         if (entry.LocalizationBundleMode == LocalizationBundleMode.Internal)
                         {
-                            string path = entry.LocalizationBundleResourcePath;
                             ILocalizationBundle bundle = Resources.Load(entry.LocalizationBundleResourcePath) as ILocalizationBundle;
                             if (bundle == null)
                             {

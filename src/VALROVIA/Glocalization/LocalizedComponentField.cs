@@ -89,8 +89,7 @@ namespace VALROVIA.Glocalization
                 foreach (object inner in obj as IEnumerable)
                 {
                     ILocalizable innerLocalizable = inner as ILocalizable;
-                    int index = 0;
-                    foreach (LocalizedField innerField in innerLocalizable.LocalizedFields) { innerField.InitializeHierarchy(innerLocalizable); index++; }
+                    foreach (LocalizedField innerField in innerLocalizable.LocalizedFields) { innerField.InitializeHierarchy(innerLocalizable); }
                 }
             }
 

@@ -145,7 +145,7 @@ namespace TellaRel.Demo
             resetDataButton.onClick.AddListener(OnResetDataButtonHandler);
             incrementScore.onClick.AddListener(OnIncrementScoreButtonHandler);
             changeProfileButton.onClick.AddListener(OnChangeProfileButtonHandler);
-            quickChangeProfileButton.onClick.AddListener(ChangeProfileHandler);
+            quickChangeProfileButton.onClick.AddListener(OnQuickChangeProfileButtonHandler);
             appsHubButton.onClick.AddListener(OnAppsHubButtonHandler);
             studentPassButton.onClick.AddListener(OnStudentPassButtonHandler);
             rateAppButton.onClick.AddListener(OnRateAppButtonHandler);
@@ -191,7 +191,7 @@ namespace TellaRel.Demo
             NotifyObservers();
         }
 
-        private void ChangeProfileHandler()
+        private void OnQuickChangeProfileButtonHandler()
         { 
             onQuickProfileSelectionRequest?.Invoke();
         }
@@ -259,7 +259,7 @@ namespace TellaRel.Demo
             resetDataButton.onClick.RemoveListener(OnResetDataButtonHandler);
             incrementScore.onClick.RemoveListener(OnIncrementScoreButtonHandler);
             changeProfileButton.onClick.RemoveListener(OnChangeProfileButtonHandler);
-            quickChangeProfileButton.onClick.RemoveListener(ChangeProfileHandler);
+            quickChangeProfileButton.onClick.RemoveListener(OnQuickChangeProfileButtonHandler);
             appsHubButton.onClick.RemoveListener(OnAppsHubButtonHandler);
             studentPassButton.onClick.RemoveListener(OnStudentPassButtonHandler);
             rateAppButton.onClick.RemoveListener(OnRateAppButtonHandler);

@@ -102,22 +102,22 @@ namespace TellaRel.Demo
         
         public class Factory : IFactory<IProfile, IProfileStateManager>
         {
-            private readonly IProfileSessionManager profileContextManager;
+            private readonly IProfileSessionManager profileSessionManager;
             private readonly DemoGameManager gameManager;
             
-            public Factory(IProfileSessionManager profileContextManager, DemoGameManager gameManager)
+            public Factory(IProfileSessionManager profileSessionManager, DemoGameManager gameManager)
             {
-                this.profileContextManager = profileContextManager;
+                this.profileSessionManager = profileSessionManager;
                 this.gameManager = gameManager;
             }
 
             public IProfileStateManager Create(IProfile profile)
             {
-                return new DemoProfileStateManager(profileContextManager.GetOrCreate(profile), gameManager);
+                return new DemoProfileStateManager(profileSessionManager.GetOrCreate(profile), gameManager);
             }
         }
 
-        private readonly IProfileSession profile;
+        private readonly IProfileSession profileSession;
         
         private readonly DemoGameManager gameManager;
         
@@ -125,9 +125,9 @@ namespace TellaRel.Demo
         
         private DemoProfileStateManager.Commit commit;
 
-        public DemoProfileStateManager(IProfileSession profile, DemoGameManager gameManager)
+        public DemoProfileStateManager(IProfileSession profileSession, DemoGameManager gameManager)
         {
-            this.profile = profile;
+            this.profileSession = profileSession;
             this.gameManager = gameManager;
             Initialize();
         }
@@ -170,9 +170,9 @@ namespace TellaRel.Demo
         {
             // Restoring is refused while the profile is playing, so a restore cannot overwrite the
             // live game state.
-            if (profile.IsPlaying())
+            if (profileSession.IsPlaying())
             {
-                throw new ProfileStateSynchronizationException(profile.Profile, "unable to restore commit during profile play session");
+                throw new ProfileStateSynchronizationException(profileSession.Profile, "unable to restore commit during profile play session");
             }
 
             // A null commit removes the stored state, so the next read starts again from zero.
@@ -180,7 +180,7 @@ namespace TellaRel.Demo
             {
                 commit = null;
                 
-                PlayerPrefs.DeleteKey(DemoGame.GetStorageKey(profile.Profile.Id));    
+                PlayerPrefs.DeleteKey(DemoGame.GetStorageKey(profileSession.Profile.Id));    
                 
                 return;
             }
@@ -188,13 +188,13 @@ namespace TellaRel.Demo
             commit = new Commit(state);
             
             // Writes the same key and JSON shape that DemoGame.LoadState reads.
-            PlayerPrefs.SetString(DemoGame.GetStorageKey(profile.Profile.Id), JsonUtility.ToJson(DemoGame.State.FromBytes(state.Data)));
+            PlayerPrefs.SetString(DemoGame.GetStorageKey(profileSession.Profile.Id), JsonUtility.ToJson(DemoGame.State.FromBytes(state.Data)));
         }
 
         private void OnStateChanged(IProfile profile, DemoGame.State state)
         {
             // Changes are turned into commits only while this manager's profile is playing.
-            if (this.profile.IsPlaying())
+            if (this.profileSession.IsPlaying())
             {
                 UpdateState(new Commit(state));
             }
@@ -202,7 +202,7 @@ namespace TellaRel.Demo
 
         private DemoGame.State GenerateStorageData()
         {
-            var key = DemoGame.GetStorageKey(profile.Profile.Id);
+            var key = DemoGame.GetStorageKey(profileSession.Profile.Id);
             
             if (!PlayerPrefs.HasKey(key))
             {

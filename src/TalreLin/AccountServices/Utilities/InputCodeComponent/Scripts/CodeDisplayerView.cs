@@ -2,17 +2,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using valrovia.ViewSystem;
 
-namespace TalreLin.AccountServices.Utilities.Quit
-{
-    public static class AppQuitUtility
-    {
-        public static void Quit()
-        {
-            Application.Quit();
-        }
-    }
-}
-
 namespace TalreLin.AccountServices.Utilities.InputCodeComponent.Scripts
 {
     /// <summary>

@@ -34,14 +34,14 @@ namespace TalreLin.AccountServices.Storage
          }
       }
 
-      private void OnDataModelChanged(string arg1, IFullDataStorage arg2)
+      private void OnDataModelChanged(string id, IFullDataStorage dataStorage)
       {
-         onDataModelChanged?.Invoke(arg1, arg2);
+         onDataModelChanged?.Invoke(id, dataStorage);
       }
 
-      private void OnDataModelPersisted(string arg1, IFullDataStorage arg2)
+      private void OnDataModelPersisted(string id, IFullDataStorage dataStorage)
       {
-         onDataModelPersisted?.Invoke(arg1, arg2);
+         onDataModelPersisted?.Invoke(id, dataStorage);
       }
 
       private IDataStorageManager implementation;

@@ -352,7 +352,7 @@ namespace VALROVIA.NumberSentenceToSpeech
             if (loadHandle.Status == AsyncOperationStatus.Succeeded) {
                 // Splitting on both '\n' and '\r' with empty entries removed handles Windows and
                 // Unix line endings alike.
-                var indexFile = (loadHandle.Result as TextAsset).text.Split(new[] {'\n', '\r'}, StringSplitOptions.RemoveEmptyEntries);
+                var indexFile = loadHandle.Result.text.Split(new[] {'\n', '\r'}, StringSplitOptions.RemoveEmptyEntries);
 
                 // The text has already been copied into the split array, so the asset can be
                 // released at once.
@@ -373,7 +373,7 @@ namespace VALROVIA.NumberSentenceToSpeech
 
             IList<IResourceLocation> loc;
             if (locationsHandle.Status == AsyncOperationStatus.Succeeded) {
-                loc = locationsHandle.Result as IList<IResourceLocation>;
+                loc = locationsHandle.Result;
 
                 if (loc.Count == 0) {
                     Addressables.Release(locationsHandle);
@@ -397,8 +397,7 @@ namespace VALROVIA.NumberSentenceToSpeech
             // On success the load handle is kept, so the caller must later pass the clip to
             // UnloadAudioClip to release it.
             if (loadHandle.Status == AsyncOperationStatus.Succeeded) {
-                var audioClip = loadHandle.Result as AudioClip;
-                return audioClip;
+                return loadHandle.Result;
             }
             
             Addressables.Release(loadHandle);

@@ -122,7 +122,7 @@ namespace VALROVIA.NumberSentenceToSpeech
                 return retVal;
             }
             
-            if (!Int32.TryParse(numberInfo.Name, out var number))
+            if (!Int32.TryParse(numberInfo.Name, out var numberToPlay))
             {
                 Debug.LogException(new Exception("Unknown sound (" + numberInfo.Name + ") in current language (" + twoLetterISOLanguageName + ")"));
                 // An unknown non-numeric word is logged and replaced by the PLUS clip, when that
@@ -134,8 +134,6 @@ namespace VALROVIA.NumberSentenceToSpeech
                 }
                 return retVal;
             }
-            
-            var numberToPlay = Int32.Parse(numberInfo.Name);
             
             // unit
             var digit_1 = numberToPlay % 10;
@@ -282,7 +280,7 @@ namespace VALROVIA.NumberSentenceToSpeech
                 return retVal;
             }
             
-            if (!Int32.TryParse(numberInfo.Name, out var number))
+            if (!Int32.TryParse(numberInfo.Name, out var numberToPlay))
             {
                 Debug.LogException(new Exception("Unknown sound (" + numberInfo.Name + ") in current language (" + twoLetterISOLanguageName + ")"));
                 var plusNumberInfo = new NumberInfo("PLUS", numberInfo.Option);
@@ -292,8 +290,6 @@ namespace VALROVIA.NumberSentenceToSpeech
                 }
                 return retVal;
             }
-            
-            var numberToPlay = Int32.Parse(numberInfo.Name);
             
             // unit
             var digit_1 = numberToPlay % 10;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using valrovia.ViewSystem;
 
 namespace TellaRel.UserDialogSystem
@@ -11,5 +12,13 @@ namespace TellaRel.UserDialogSystem
         bool IsWaitingForUser { get; }
         bool Cancellable { get; }
 
+    }
+
+    /// <summary>
+    /// Dialog that shows a request and returns the user's response.
+    /// </summary>
+    public interface IUserDialog<T> : IUserDialog
+    {
+        IObservable<T> DisplayRequest(Dictionary<string, object> parameters);
     }
 }

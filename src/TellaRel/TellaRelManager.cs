@@ -176,7 +176,7 @@ namespace TellaRel
             {
                 if (ProfileSessionManager.GetCurrent() != null)
                 {
-                    var activeProfilePlaySession = await ProfileSessionManager.Quit(ProfileManager.Current ?? ProfileSessionManager.GetCurrent().Profile);
+                    await ProfileSessionManager.Quit(ProfileManager.Current ?? ProfileSessionManager.GetCurrent().Profile);
                 }
 
                 await SceneManager.LoadSceneAsync("TellaRelGameMenu");

@@ -42,7 +42,7 @@ namespace TellaRel.Events
                 if (int.TryParse(parts[0], out var statusCode))
                 {
                     HasResponse = true;
-                    StatusCode = (long)statusCode;
+                    StatusCode = statusCode;
                 }
             }
 

@@ -200,7 +200,7 @@ namespace TellaRel.Login
             this.oAuthManager = oAuthManager;
             browser = Application.platform == RuntimePlatform.Android ? new AndroidBrowserWithGoogleSignIn()
                 : Application.platform == RuntimePlatform.IPhonePlayer ? new IOSBrowserWithGoogleSignIn()
-                : (IBrowser)new ExternalBrowser();
+                : new ExternalBrowser();
         }
 
         protected override void UseToken(AuthorizationToken token)

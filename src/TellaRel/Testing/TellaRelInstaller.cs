@@ -224,7 +224,7 @@ namespace TellaRel.Testing
 
         private void InstallPurchasingManager()
         {
-            store = BackendSettings.BackendEnvironment == BackendEnvironment.stub ? (IStore)new StoreStub(TestSettings.Products) : new Store();
+            store = BackendSettings.BackendEnvironment == BackendEnvironment.stub ? new StoreStub(TestSettings.Products) : new Store();
 
             manager.PurchasingManager = new Subscription.PurchasingManager(Settings.FeatureName, Settings.NonConsumablesSettings, manager.Service, store, manager.LoginAccessController, manager.SlackMessageSender);
         }
@@ -233,7 +233,7 @@ namespace TellaRel.Testing
         private void InstallService()
         {
             manager.Service = BackendSettings.BackendEnvironment == BackendEnvironment.stub ?
-                            (ITellaRelService)new TellaRelServiceStub(testSettings, Session) :
+                            new TellaRelServiceStub(testSettings, Session) :
                             new TellaRelServiceBackend(BackendSettings, manager.LoginAccessController, Settings.XRalvaniaTracking, Settings.BackendSettings.OAuthSettings);
             manager.Disposables.Add(manager.Service);
         }
@@ -268,7 +268,7 @@ namespace TellaRel.Testing
         private void InstallAnalytics()
         {
 
-            manager.Analytics = BackendSettings.UseAnalytics ? (IAnalytics)new AmplitudeAnalytics() : new DebugLogAnalytics();
+            manager.Analytics = BackendSettings.UseAnalytics ? new AmplitudeAnalytics() : new DebugLogAnalytics();
             manager.Analytics.Initialize(TestSettings.useTestAnalytics? TestSettings.amplitudeTestAPIKey : Settings.AmplitudeAPIKey, Settings.RalvaniaAppName);
 
             manager.Disposables.Add(new Analytics.AnalyticsProfileIdSetter(manager.ProfileManager, manager.Analytics));

@@ -136,10 +136,10 @@ namespace TellaRel
 
                 if (manager.Session.Data.IsStubUser && manager.Settings.SharedLogInEnabled)
                 {
-                    SharedLoginUsersList session = manager.LoginAccessController.GetUsersFromSharedKeystore(true, manager.BackendSettings.BackendEnvironment.ToString());
-                    if (session.users.Length > 0)
+                    SharedLoginUsersList sharedLoginUsers = manager.LoginAccessController.GetUsersFromSharedKeystore(true, manager.BackendSettings.BackendEnvironment.ToString());
+                    if (sharedLoginUsers.users.Length > 0)
                     {
-                        SharedLoginUser stubUser = session.users.FirstOrDefault(x => x.uuid == manager.LoginAccessController.CurrentUserID);
+                        SharedLoginUser stubUser = sharedLoginUsers.users.FirstOrDefault(x => x.uuid == manager.LoginAccessController.CurrentUserID);
                         if (stubUser != null)
                         {
                             LoginWithStubUserFromSharedLogin(stubUser).Forget();
@@ -683,7 +683,7 @@ namespace TellaRel
 
         private void OnAccessGranted()
         {
-            if (manager.IsUserLoggedIn && !manager.Session.Data.IsStubUser && (((IProfileManager)manager.ProfileManager).Current == null || !string.IsNullOrEmpty(manager.ReferrerApp)))
+            if (manager.IsUserLoggedIn && !manager.Session.Data.IsStubUser && (manager.ProfileManager.Current == null || !string.IsNullOrEmpty(manager.ReferrerApp)))
             {
                 //only take parents to game play profile if no profile is selected. This can happen in cases
                 //where we did not actually ask to select a profile, like in a direct case of app purchase.

@@ -6,11 +6,11 @@ namespace TellaRel.DeepLink
     public class DeepLinkManager : IDisposable
     {
         private List<IDeepLinkListener> deepLinkListeners;
-        private TellaRelManager tellaRelService;
+        private TellaRelManager tellaRelManager;
 
-        public DeepLinkManager(TellaRelManager tellaRelService)
+        public DeepLinkManager(TellaRelManager tellaRelManager)
         {
-            this.tellaRelService = tellaRelService;
+            this.tellaRelManager = tellaRelManager;
             deepLinkListeners = new List<IDeepLinkListener>();
             UnityEngine.Application.deepLinkActivated += OnDeepLinkActivated;
         }

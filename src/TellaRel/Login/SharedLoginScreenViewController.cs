@@ -38,9 +38,9 @@ namespace TellaRel.Login
             RemoveEventListeners();
             AddEventListeners();
 
-            var params_ = (SharedLoginScreenLaunchData) screenLaunchData;
+            var launchData = (SharedLoginScreenLaunchData) screenLaunchData;
             sharedUsersList = Manager.LoginAccessController
-                .GetUsersFromSharedKeystore(params_.ClearCache, Manager.BackendSettings.BackendEnvironment.ToString());
+                .GetUsersFromSharedKeystore(launchData.ClearCache, Manager.BackendSettings.BackendEnvironment.ToString());
 
             // When the keystore has no users, the screen completes at once and the "without
             // logging in" flag stays false.

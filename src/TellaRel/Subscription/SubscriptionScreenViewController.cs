@@ -145,10 +145,10 @@ namespace TellaRel.Subscription
                 }
                 else
                 {
-                    var lk = "No buttons to show in the Subscription page";
-                    Debug.LogException(new Exception(lk));
+                    var reason = "No buttons to show in the Subscription page";
+                    Debug.LogException(new Exception(reason));
                     Analytics.LogEvent("Subscription Error No buttons to show");
-                    Manager.TriggerSkipToGameEvent("Subscription screen", lk);
+                    Manager.TriggerSkipToGameEvent("Subscription screen", reason);
                     SkipToGameDueToBackendError();
                 }
             }

@@ -232,7 +232,7 @@ namespace TellaRel.Profiles.View
 			}
 		}
 
-		private void OnGameProfileCreationFailed(Exception obj)
+		private void OnGameProfileCreationFailed(Exception exception)
 		{
 			SetSpinner(false);
 			userDialog.RequestChoice("Something went wrong", "Please, try again", "Ok")

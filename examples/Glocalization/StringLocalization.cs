@@ -1,4 +1,4 @@
-// The caller's part of 004 Glocalization: a string bundle and the string type manager. The start's
+// The caller's part of Glocalization: a string bundle and the string type manager. The start's
 // AccountServicesExample compiles this file too.
 using System;
 using System.Collections.Generic;

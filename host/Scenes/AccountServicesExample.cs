@@ -30,8 +30,8 @@ using Zenject;
 namespace TellaRel.Host
 {
     /// <summary>
-    /// 002 is a library for apps; this example scene plays the app's part: a Zenject context
-    /// installing what 002's installers bind, with the teacher-mode toggle and keypad, the
+    /// AccountServices is a library for apps; this example scene plays the app's part: a Zenject context
+    /// installing what AccountServices' installers bind, with the teacher-mode toggle and keypad, the
     /// teacher-mode scene loader, a storage saved by the data-storage manager, the profile
     /// selector synchronized with the user backend, the class-code dialog with its localized
     /// message, the sync status icon and a view toggled by a button.
@@ -99,7 +99,7 @@ namespace TellaRel.Host
         /// <summary>Sets a serialized field the scene file would hold.</summary>
         internal static void Set(object target, string field, object value) => Field(target, field).SetValue(target, value);
 
-        /// <summary>What the example app binds for 002's components.</summary>
+        /// <summary>What the example app binds for AccountServices' components.</summary>
         public class ExampleInstaller : MonoInstaller
         {
             public override void InstallBindings()

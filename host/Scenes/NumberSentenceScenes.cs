@@ -6,7 +6,7 @@ using VALROVIA.Store.Examples;
 namespace TellaRel.Host
 {
     /// <summary>
-    /// 008's test scene and store example: the root components and the controls whose events the
+    /// NumberSentenceToSpeech's test scene and the store example: the root components and the controls whose events the
     /// scene file binds to their handlers.
     /// </summary>
     public static class NumberSentenceScenes

@@ -79,7 +79,7 @@ namespace TellaRel.Tests
         private static ICommit Score(int score, long timestamp)
             => new Commit(Encoding.UTF8.GetBytes("score " + score), new Dictionary<string, string> { { Commit.TimestampKey, timestamp.ToString() } });
 
-        /// <summary>The profile manager with 002's synchronizers, as the profile system installer joins them.</summary>
+        /// <summary>The profile manager with AccountServices' synchronizers, as the profile system installer joins them.</summary>
         private (SyncProfileManager, ProfileSynchronizerManager, Dictionary<string, GameState>, LoginAccessController) ProfileSystem()
         {
             var (controller, settings, _) = backend.SignIn();

@@ -22,7 +22,7 @@ namespace TellaRel.Profiles
 {
     /// <summary>
     /// Joins the profile system for the app: the profiles kept on the device and, in Synchronized
-    /// mode, on the profile service, each synchronized with its cloud storage through 002's
+    /// mode, on the profile service, each synchronized with its cloud storage through AccountServices'
     /// synchronizers; the sessions that play the game scene; and the game's state managers.
     /// </summary>
     public abstract class ProfileSystemInstaller : ScriptableObject

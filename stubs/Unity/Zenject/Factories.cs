@@ -1,5 +1,5 @@
 // Stand-in for Zenject's factories, MonoInstaller, ScriptableObjectInstaller and the prefab
-// sub-container binding that 002 calls.
+// sub-container binding that AccountServices calls.
 using System;
 using System.Linq;
 using UnityEngine;

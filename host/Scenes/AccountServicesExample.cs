@@ -30,9 +30,9 @@ using Zenject;
 namespace TellaRel.Host
 {
     /// <summary>
-    /// AccountServices is a library for apps; this example scene plays the app's part: a Zenject context
-    /// installing what AccountServices' installers bind, with the teacher-mode toggle and keypad, the
-    /// teacher-mode scene loader, a storage saved by the data-storage manager, the profile
+    /// AccountServices is a library for apps; this example scene plays the app's part: a Zenject
+    /// context installing what AccountServices' installers bind, with the teacher-mode toggle and
+    /// keypad, the teacher-mode scene loader, a storage saved by the data-storage manager, the profile
     /// selector synchronized with the user backend, the class-code dialog with its localized
     /// message, the sync status icon and a view toggled by a button.
     /// </summary>

@@ -6,8 +6,8 @@ using VALROVIA.Store.Examples;
 namespace TellaRel.Host
 {
     /// <summary>
-    /// NumberSentenceToSpeech's test scene and the store example: the root components and the controls whose events the
-    /// scene file binds to their handlers.
+    /// NumberSentenceToSpeech's test scene and the store example: the root components and the
+    /// controls whose events the scene file binds to their handlers.
     /// </summary>
     public static class NumberSentenceScenes
     {

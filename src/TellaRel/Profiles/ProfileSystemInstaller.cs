@@ -22,8 +22,9 @@ namespace TellaRel.Profiles
 {
     /// <summary>
     /// Joins the profile system for the app: the profiles kept on the device and, in Synchronized
-    /// mode, on the profile service, each synchronized with its cloud storage through AccountServices'
-    /// synchronizers; the sessions that play the game scene; and the game's state managers.
+    /// mode, on the profile service, each synchronized with its cloud storage through
+    /// AccountServices' synchronizers; the sessions that play the game scene; and the game's state
+    /// managers.
     /// </summary>
     public abstract class ProfileSystemInstaller : ScriptableObject
     {
